@@ -1,0 +1,7 @@
+#!/bin/bash
+# Builds the solution and runs all tests under Mono and Xvfb.
+set -euo pipefail
+cd "$(dirname "$0")"
+export MONO_IOMAP=all
+dotnet build Pulling.sln -c Release
+xvfb-run -a mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe tests/bin/Release/net48/Tests.dll -parallel none
