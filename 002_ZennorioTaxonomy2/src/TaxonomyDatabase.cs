@@ -763,7 +763,7 @@ namespace Zennorio.Taxonomy2
 			{
 				// Flag names are shown with " | " between them. For example, "FrontMatch,
 				// Contains" becomes "FrontMatch | Contains".
-				if (LatinMatchKind == TaxonomyNode.StringMatchKind.NoMatch)
+				if (LatinMatchKind == TaxonomyNode.StringMatchKind.None)
 					return (TranslationMatch + " (" + TranslationMatchKind.ToString().Replace(", ", " | ") + ")");
 				else
 					return (LatinMatch + " (" + LatinMatchKind.ToString().Replace(", ", " | ") + ")");

@@ -282,7 +282,7 @@ namespace Zennorio.Utils
         /// Searches depth-first: the exception itself, then each AggregateException entry in order,
         /// otherwise the InnerException chain. Returns null for null input or when nothing matches.
         /// </summary>
-        public static TException FindFirstException<TException>(Exception exception) where TException : Exception
+        public static TException FindFirstException<TException>(this Exception exception) where TException : Exception
         {
             if (exception == null)
             {

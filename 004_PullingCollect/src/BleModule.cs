@@ -43,16 +43,16 @@ namespace PullingCollect
                         messageQueue.Broadcast(
                             new
                             {
-                                command = "linescale_raw_ble",
-                                dataBase64 = Convert.ToBase64String(item.Item2),
+                                msg = "linescale_raw_ble",
+                                val = Convert.ToBase64String(item.Item2),
                             });
                         break;
                     case BleReader.CentralUnit2.EventID:
                         messageQueue.Broadcast(
                             new
                             {
-                                command = "centralunit2_raw_ble",
-                                dataBase64 = Convert.ToBase64String(item.Item2),
+                                msg = "centralunit2_raw_ble",
+                                val = Convert.ToBase64String(item.Item2),
                             });
                         break;
                 }

@@ -379,7 +379,7 @@ namespace PullingCollect
                 return;
 
             ComReaderModule.SerialMultiWriter.BeginWrite(
-                streamId: streamId, buff: bytes, bytesUsedAfterwards: bytesUsedAfterwards, timestamp: timestamp.UtcDateTime);
+                streamId: streamId, bytes: bytes, bytesUsedAfterwards: bytesUsedAfterwards, timestamp: timestamp.UtcDateTime);
             DateTime utcTimestamp = timestamp.UtcDateTime;
             CollectorModule.Instance.AppendToDB_IfRecording(
                 streamId, in utcTimestamp, bytes, bytesUsedAfterwards);

@@ -10,7 +10,6 @@ using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
 using PullingCollect;
 using System.IO;
-using SerialRecordLib;
 using Zennorio.Utils;
 using System.Windows.Forms;
 using Zennorio.Streams;
@@ -186,8 +185,8 @@ namespace PullingCollect
 				currentRecordingFile = FileLocker.Lock(filePath, FileMode.Create, false, false);
 
 				lock (sqliteSync) {
-					var connection = SqliteUtils.CreateConnectionFromFile(currentRecordingFile.FullPath);
-					currentDb = SharedDbTransaction.BeginOn(connection);
+					var connection = SqliteUtils.CreateConnectionFromFile(currentRecordingFile.FullPath, false);
+					currentDb = SharedDbTransaction.BeginOn(connection, true);
 					// These streams also stop recording.
 					StartNewDbStreamAppender_Unlocked(currentDb.CurrentTransaction_Unlocked);
 					StartNewDbDataAppender_Unlocked(currentDb.CurrentTransaction_Unlocked);
@@ -614,13 +613,13 @@ namespace PullingCollect
 						case "inclino_data":
 							// Readings flagged out of range are dropped whole. This differs from
 							// dlen_data, where a single bad channel becomes null.
-							if ((bool)msg.message["oor"] || !IsRecording)
+							if ((bool)msg.message["outofrange"] || !IsRecording)
 								break;
 
 							JObject item = new JObject();
 
 							item = new JObject();
-							item["val"] = msg.message["val"];
+							item["val"] = msg.message["distance"];
 							item["raw"] = (string)msg.message["raw"];
 							item["timestamp"] = DateTime.Now.ToString("o");
 							if (msg.originator=="inclino") {
@@ -633,16 +632,16 @@ namespace PullingCollect
 							break;
 						case "inclino_tara":
 							if (msg.originator=="inclino")
-								SetMetadata_Locked("inclino_tara", Invariant($"{(float)msg.message["valx"]:0.00};{(float)msg.message["valy"]:0.00}"));
+								SetMetadata_Locked("inclino_tara", Invariant($"{(float)msg.message["x"]:0.00};{(float)msg.message["y"]:0.00}"));
 							else if (msg.originator == "inclino2")
-								SetMetadata_Locked("inclino2_tara", Invariant($"{(float)msg.message["valx"]:0.00};{(float)msg.message["valy"]:0.00}"));
+								SetMetadata_Locked("inclino2_tara", Invariant($"{(float)msg.message["x"]:0.00};{(float)msg.message["y"]:0.00}"));
 							break;
 						case "force_data":
 							if (!IsRecording)
 								break;
 							current_force = new JObject();
 							current_force["val"] = msg.message["val"];
-							current_force["raw"] = msg.message["raw"];
+							current_force["raw"] = msg.message["extra"];
 							current_force["timestamp"] = DateTime.Now.ToString("o");
 							checkDataPoint();
 							break;
@@ -652,12 +651,12 @@ namespace PullingCollect
 						case "dlen_data":
 							// The reading is dropped only when both channels are out of range.
 							// With one bad channel it is kept, and that value is stored as null.
-							if ((msg.message?["oor1"]?.Value<bool>() ?? false) && (msg.message?["oor2"]?.Value<bool>() ?? false) || !IsRecording)
+							if ((msg.message?["ch1_um_overflow"]?.Value<bool>() ?? false) && (msg.message?["ch2_um_overflow"]?.Value<bool>() ?? false) || !IsRecording)
 								break;
 							current_dlen = new JObject();
-							current_dlen["val1"] = msg.message?["oor1"]?.Value<bool>() ?? false ? null : msg.message["val1"];
-							current_dlen["val2"] = msg.message?["oor2"]?.Value<bool>() ?? false ? null : msg.message["val2"];
-							current_dlen["raw"] = msg.message["raw"];
+							current_dlen["val1"] = msg.message?["ch1_um_overflow"]?.Value<bool>() ?? false ? null : msg.message["val1_um"];
+							current_dlen["val2"] = msg.message?["ch2_um_overflow"]?.Value<bool>() ?? false ? null : msg.message["val2_um"];
+							current_dlen["raw"] = msg.message["extra"] ?? msg.message["extraLDC"];
 							current_dlen["timestamp"] = DateTime.Now.ToString("o");
 							checkDataPoint();
 							break;
@@ -670,7 +669,8 @@ namespace PullingCollect
 	
 						// special filtered messages
 						case "inclino_status_change":
-							var value = DeviceStatusTracker.Parse(msg.message["val"].ToString());
+							var value = DeviceStatusTracker.Parse(msg.message["status"].ToString());
+							if (msg.originator == "inclino2") inclino2_isalive = value != DeviceStatusTracker.Status.NoData; else
 							inclino_isalive = value != DeviceStatusTracker.Status.NoData;
 							break;
 						case "force_status_change":

@@ -192,19 +192,19 @@ namespace PullingCollect
                     // with bytes above 0x7F turned into '?'.
                     if (bytes.DataFormat == "unified_raw")
                     {
-                        messageQueue.Broadcast(new { datatype = bytes.DataFormat, data = Convert.ToBase64String(bytesArray) });
+                        messageQueue.Broadcast(new { msg = bytes.DataFormat, val = Convert.ToBase64String(bytesArray) });
                     }
                     else if (bytes.DataFormat == "linescale3")
                     {
-                        messageQueue.Broadcast(new { datatype = "linescale_raw_com", data = Convert.ToBase64String(bytesArray) });
+                        messageQueue.Broadcast(new { msg = "linescale_raw_com", val = Convert.ToBase64String(bytesArray) });
                     }
                     else if (bytes.DataFormat == "centralunit2")
                     {
-                        messageQueue.Broadcast(new { datatype = "centralunit2_raw_com", data = Convert.ToBase64String(bytesArray) });
+                        messageQueue.Broadcast(new { msg = "centralunit2_raw_com", val = Convert.ToBase64String(bytesArray) });
                     }
                     else
                     {
-                        messageQueue.Broadcast(new { datatype = bytes.DataFormat, data = str });
+                        messageQueue.Broadcast(new { msg = bytes.DataFormat, val = str });
                     }
                     // The buffer is cleared after every broadcast, so each message holds only
                     // bytes that were not sent before.

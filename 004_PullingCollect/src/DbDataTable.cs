@@ -198,7 +198,7 @@ CREATE TABLE IF NOT EXISTS ""data"" (
 
             // The stream is rewound because writing the content left its position at the end.
             dataStream.Position = 0;
-            var compOpt = compress ? DbCompressionOptions.SevenZip : DbCompressionOptions.None;
+            var compOpt = compress ? DbCompressionOptions.GZIP : DbCompressionOptions.Uncompressed;
             dbFiles.Insert(fileNameAndExt, dataStream, compOpt, out file_id, transaction);
         }
 

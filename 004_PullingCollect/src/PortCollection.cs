@@ -53,7 +53,7 @@ class PortCollection
     internal void SearchAndUpdatePorts()
     {
         var existingPorts = FindSerialPorts(out var bluetoothPorts)
-            .Where(info => info.PortName.StartsWith("COM", StringComparison.OrdinalIgnoreCase)
+            .Where(info => (info.PortName.StartsWith("COM", StringComparison.OrdinalIgnoreCase) || info.PortName.StartsWith("/dev/", StringComparison.Ordinal))
                 && info.IsBluetoothOutgoing == false
                 && !SkipPortName(info.PortName))
             .ToArray();
@@ -416,7 +416,7 @@ class PortCollection
                     }
 
                     knownPort.LastDataReceivedTime = totalMessageTimestampUtc;
-                    SerialMultiWriter.BeginWrite(serialPort.PortName, buffer, 0, readBytes, totalMessageTimestampUtc);
+                    SerialMultiWriter.BeginWrite(System.IO.Path.GetFileName(serialPort.PortName), buffer, 0, readBytes, totalMessageTimestampUtc);
                     CollectorModule.Instance?.AppendCopyToDB_IfRecording(serialPort.PortName, totalMessageTimestampUtc, buffer, 0, readBytes);
                     Queue.Append(buffer, readBytes, in totalMessageTimestampUtc);
                     ComReaderModule.SetDataAvailableFlag();

@@ -5,6 +5,7 @@ using System.Threading;
 using Zennorio.Log;
 using Zennorio.WinForms.Utils;
 using Zennorio.Utils;
+using PullingView;
 
 namespace PullingCollect
 {

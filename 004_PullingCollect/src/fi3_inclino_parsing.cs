@@ -182,7 +182,7 @@ namespace PullingCollect
                     // Only text after the matched frame is kept.
                     buffer = extraAhead;
 
-                    if (PullingView.AppSettings.RinstrumForceUnit == RinstrumUnits.Units.LegacyGlobalSetting)
+                    if (PullingView.AppSettings.RinstrumForceUnit == RinstrumUnits.Units.Autodetect)
                     {
                         // The legacy setting applies the global multiplier. A value with two
                         // decimals and up to three integer digits is then taken to be kilonewtons

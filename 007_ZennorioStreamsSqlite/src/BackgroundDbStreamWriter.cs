@@ -231,7 +231,7 @@ namespace Zennorio.Streams.Sqlite
                     // Read once, right at stop time, so a value set before the background thread
                     // gets here is the one that applies.
                     var compress = CompressOnStop;
-                    if (compress != DbCompressionOptions.NONE)
+                    if (compress != DbCompressionOptions.Uncompressed)
                         dbStreams.CompressAllUncompressedStreams(compress);
                 }
                 catch (Exception ex)

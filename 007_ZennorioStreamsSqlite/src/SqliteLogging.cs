@@ -39,7 +39,7 @@ namespace Zennorio.Streams.Sqlite
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public static void Log(SqliteCommand cmd)
+        public static void Log(this SqliteCommand cmd)
         {
             if (!IsEnabled) return;
 

@@ -13,7 +13,13 @@ namespace Zennorio.Streams.Sqlite
         Uncompressed,
         Zstd_9,
         Fzst_Lines_c9_b8K,
-        Fzst_MsgPack_c9_b8K
+        Fzst_MsgPack_c9_b8K,
+        GZIP,
+        ZstandardMax,
+
+        // Flags of DbByteStreams.CompressAllStreams, above the compression method:
+        DeleteUncompressedIfCompressionWins = 0x100,
+        PurgeUnusedEntries = 0x200
     }
 
     public static class SqliteUtils

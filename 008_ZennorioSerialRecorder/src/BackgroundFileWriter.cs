@@ -54,7 +54,7 @@ namespace Zennorio.SerialRecorder
                     recordWriter.Append(item);
                     // Both consumers have finished with the bytes before they go back to the pool;
                     // neither may keep a reference to them.
-                    item.ReturnToPool(returnBytesAsWell: true);
+                    item.ReturnToPool(ownsBytes: true);
                 }
             }
             catch (Exception ex)

@@ -134,7 +134,7 @@ namespace Zennorio.SerialRecorder
                     // WaitToReadAsync returned true.
                     reader.TryRead(out item);
                     WriteToFile(streamId: item.streamId, entry: item.entry, writers);
-                    item.entry.ReturnToPool(returnBytesAsWell: true);
+                    item.entry.ReturnToPool(ownsBytes: true);
                 }
             }
             catch (Exception ex)

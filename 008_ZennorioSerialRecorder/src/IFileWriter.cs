@@ -8,5 +8,6 @@ namespace Zennorio.SerialRecorder
     public interface IFileWriter : IDisposable
     {
         void Append(RecordEntry entry);
+        DateTime? LastWriteTimestamp { get; }
     }
 }

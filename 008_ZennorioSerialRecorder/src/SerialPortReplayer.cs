@@ -81,8 +81,8 @@ namespace Zennorio.SerialRecorder
                     }
                 }
                 while (repeatEntries && !cancellationToken.IsCancellationRequested);
-                // Index Length-1 rounds to 100% for any length above one.
-                UpdateProgressPercentage(entries.Length - 1);
+                // All entries sent: 100%.
+                UpdateProgressPercentage(entries.Length);
             }
             catch (TaskCanceledException)
             { // Expected exception.

@@ -455,15 +455,19 @@ namespace Zennorio.Taxonomy2.WinForms
                 form.ShowsTreeTab = showTreeTab;
                 form.ShowGreenDensity_CallFromUI = showGreenDensity;
                 form.SelectedTaxonomyNode_CallFromUI = initialNode;
+                // Read when the dialog closes: Mono destroys a closed dialog's handles, and its
+                // TreeView then answers no SelectedNode.
+                TaxonomyNode selectionAtClose = null;
+                form.FormClosed += (s, e) => selectionAtClose = form.SelectedTaxonomyNode_CallFromUI;
                 var result = form.ShowDialog(owner);
                 showTreeTab = form.ShowsTreeTab;
-                if (result != DialogResult.OK || form.SelectedTaxonomyNode_CallFromUI == null)
+                if (result != DialogResult.OK || selectionAtClose == null)
                 {
                     selectedNode = null;
                     return false;
                 }
 
-                selectedNode = form.SelectedTaxonomyNode_CallFromUI;
+                selectedNode = selectionAtClose;
                 return true;
             }
         }

@@ -117,9 +117,9 @@ namespace Zennorio.Taxonomy2.WinForms
           return;
         }
         _showGreenDensity = value;
-        // A disabled control has no node to show, so switching density only redraws when a node is
-        // displayed; the next node assignment picks the new choice up.
-        if (Enabled)
+        // Switching density only redraws when a node is displayed; the next node assignment picks
+        // the new choice up.
+        if (TaxonomyNode_CallFromUI != null)
         {
           EnableDisplay();
         }
@@ -169,14 +169,14 @@ namespace Zennorio.Taxonomy2.WinForms
       AValue_Label.Text = node.A.ToString("0.###", numberCulture);
       // Green wood density is shown by default; with the flag off the dry Density value is shown
       // instead.
-      var density = ShowGreenDensity_CallFromUI ? node.GreenWoodDensityKgPerM3 : node.Density;
+      var density = ShowGreenDensity_CallFromUI ? node.GreenWoodDensityKgPerM3 : node.DryDensityMC12;
       DensityValue_Label.Text = density.ToString("F0", numberCulture) + " kg/m3";
       DragFactorValue_Label.Text = node.DragFactor_Wessolly.ToString("0.##", numberCulture);
       // ElasticLimit is multiplied by 10 for display in per mille, e.g. 0.012 becomes 0.12 ‰.
       var elasticLimit = node.ElasticLimit * 10;
       ElasticLimitValue_Label.Text = elasticLimit.ToString("0.##", numberCulture) + " ‰";
       MORValue_Label.Text = node.YieldStrength.ToString("0.#", numberCulture) + " MPa";      
-      RadialRefVelocityValue_Label.Text = node.RadialReferenceVelocity.ToString("F0", numberCulture) + " m/s";
+      RadialRefVelocityValue_Label.Text = node.HasRadialReferenceVelocity ? node.RadialReferenceVelocity.ToString("F0", numberCulture) + " m/s" : string.Empty;
     }
 
     private void SetTranslations_CallFromUI()

@@ -57,6 +57,7 @@ namespace Zennorio.Taxonomy2.WinForms {
                 RecentTreeSpecies.Push( oldSpecies );
             }
             RecentTreeSpecies.Push( newSpecies );
+            RecentTreeSpecies.EnforceMaxCount();
         }
 
         [Browsable( false )]

@@ -1,5 +1,4 @@
 using Zennorio.Log;
-using Zennorio.LowLevelAccess;
 using Zennorio.Taxonomy2;
 using Zennorio.Utils;
 using Zennorio.WinForms.Utils;
@@ -7,7 +6,6 @@ using EldaRia;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PullingCollect;
-using PullingLib.Deprecated.Calculations.DataCalculation;
 using System;
 using System.Data.Common;
 using System.Diagnostics;
@@ -17,16 +15,12 @@ using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using static Zennorio.Translation3.Translations;
-using static PullingLib.Deprecated.Calculations.DataCalculation.Tools;
-using static SerialRecordLib.SerialRecordPerson;
 using Path = System.IO.Path;
 using IO = System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using Zennorio.Translation3;
-using PullingCollect.GUI;
 using PullingView.Report;
-using PullingLib.Taxonomy2;
 
 namespace PullingView
 {
@@ -54,6 +48,17 @@ namespace PullingView
 
 
         static WindowStatus? _pullingView_MainWindowStatus = null;
+
+        static RinstrumUnits.Units _rinstrumForceUnit = RinstrumUnits.Units.Autodetect;
+        /// <summary>
+        /// The force unit the collector assumes for Rinstrum readings; kept by the collector's
+        /// settings.
+        /// </summary>
+        public static RinstrumUnits.Units RinstrumForceUnit
+        {
+            get { lock (syncLock) { return _rinstrumForceUnit; } }
+            set { lock (syncLock) { _rinstrumForceUnit = value; } }
+        }
 
 
 
@@ -621,7 +626,7 @@ namespace PullingView
             // handler are in place.
             FLog.AllowCreatingLogFiles = true;
 
-            ZennorioUtils.SilentErrorLog += (t) => FLog.Debug($"[{t.className}] {t.message}", t.exception, t.sourceFilePath, t.memberName, t.sourceLineNumber);
+            ZennorioUtils.SilentErrorLog += (t) => FLog.Debug($"[{t.AssemblyTag}] {t.Message}", t.exception, t.FilePath, t.MemberName, t.LineNumber);
 
             FLog.CompressCsvFiles();
         }

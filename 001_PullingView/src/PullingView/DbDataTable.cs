@@ -210,7 +210,7 @@ CREATE TABLE IF NOT EXISTS ""data"" (
             }
             // The writer left the position at the end. Insert must read from the start.
             dataStream.Position = 0;
-            DbCompressionOptions compression = compress ? DbCompressionOptions.GZIP : DbCompressionOptions.NONE;
+            DbCompressionOptions compression = compress ? DbCompressionOptions.GZIP : DbCompressionOptions.Uncompressed;
             files.Insert(fileNameAndExt, dataStream, compression, out file_id, transaction);
         }
 

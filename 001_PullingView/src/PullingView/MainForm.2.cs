@@ -1,14 +1,9 @@
 using Zennorio.Log;
 using Zennorio.Utils;
-using Zennorio.WinForms;
-using Zennorio.WinForms.FolderChooserDialog;
 using Zennorio.WinForms.Utils;
-using Zennorio.WinForms.XDMessaging;
 using Newtonsoft.Json.Linq;
 using PullingCollect;
-using PullingView.Dialogs;
 using PullingView.ProjectUpload;
-using PullingView.Settings;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -174,7 +169,7 @@ namespace PullingView
             PullingCollect.RinstrumUnits.Units forceType = doc.RinstrumForceUnit;
 
             // Old int value for touch panel.
-            float fMul = forceType == PullingCollect.RinstrumUnits.Units.Force_kgf
+            float fMul = forceType == PullingCollect.RinstrumUnits.Units.Autodetect
                 ? ProjectFile.DetectFMUL(docdata, doc.ForceTara.GetValueOrDefault())
                 : 1f;
             // Tara is subtracted only from forces parsed from a raw string, and only when
@@ -337,7 +332,7 @@ namespace PullingView
             PullingCollect.RinstrumUnits.Units forceType = doc.RinstrumForceUnit;
 
             // Old int value for touch panel.
-            float fMul = forceType == PullingCollect.RinstrumUnits.Units.Force_kgf
+            float fMul = forceType == PullingCollect.RinstrumUnits.Units.Autodetect
                 ? ProjectFile.DetectFMUL(docdata, doc.ForceTara.GetValueOrDefault())
                 : 1f;
             float forceTara = doc.ForceTara.GetValueOrDefault();
@@ -541,7 +536,7 @@ namespace PullingView
             this.assignMetaToTb("tree_anchor_level", this.tbAnchorTreeLevel);
             this.assignMetaToTb("tree_anchor_distance", this.tbAnchorTreeDistance);
 
-            UpdateDragFactorTextBoxText(withoutError: false);
+            UpdateDragFactorTextBoxText(disableEmptyTextError: false);
 
             ///// Panel: Meteorology
             this.assignMetaToTb("wind_speed", this.tbWind);
@@ -551,7 +546,7 @@ namespace PullingView
             this.assignMetaToTb("center_height", this.tbCrownCenterHeight);
 
             ///// Panel: Elastokierre
-            this.UpdateElasticLimitTextBoxText(withoutError: false);
+            this.UpdateElasticLimitTextBoxText(disableEmptyTextError: false);
             SetElastoHeight(tbElasto1Height, document.Elasto1HeightM);
             SetElastoHeight(tbElasto2Height, document.Elasto2HeightM);
 

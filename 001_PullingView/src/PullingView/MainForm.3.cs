@@ -4,7 +4,7 @@ using Zennorio.Streams.Sqlite;
 using Zennorio.Taxonomy2;
 using Zennorio.Taxonomy2.WinForms;
 using Zennorio.Updater2;
-using Zennorio.Utils.FileLocker;
+using static Zennorio.Utils.FileLocker;
 using Zennorio.WinForms.Utils;
 using Zennorio.Utils;
 using Microsoft.Data.Sqlite;
@@ -208,14 +208,14 @@ namespace PullingView
         }
 
         /// <summary>
-        /// Always uses no tare filtering and no monotony filters, so the result does not depend on
-        /// the filter checkboxes. It returns NaN when there are too few points or the fit fails,
+        /// Always drops the manual force tara and forces all filters on, so the result does not
+        /// depend on the filter checkboxes. It returns NaN when there are too few points or the fit fails,
         /// and result is assigned on every path.
         /// </summary>
         internal double GetInclinoFitErrorNormalizedRmse(string inclino_key, out CalcUtil.FitResult result)
         {
-            var its_data = jsonToFiDataList(document, inclino_key, filterHigherTare: false);
-            var its_filtered_data = FilterRawDoc(its_data, noMonotonyFilters: true);
+            var its_data = jsonToFiDataList(document, inclino_key, useManualForceTara: false);
+            var its_filtered_data = FilterRawDoc(its_data, useAllFilters: true);
             if (TooFewPointsForInclinoFit(its_filtered_data))
             {
                 result = CalcUtil.FitResult.NoFit(Array.Empty<CalcUtil.FitExceptionInfo>());
@@ -249,7 +249,7 @@ namespace PullingView
                 // Invalid input leaves the stored value unchanged.
                 if (ValidateDoubleInput(sender, out double val))
                 {
-                    document.Set("rope_height", val, userIsChanging: true);
+                    document.Set("rope_height", val, markAsChanged: true);
                     refreshAll();
                 }
             }
@@ -266,7 +266,7 @@ namespace PullingView
                 if (ignoreTextChanged) return;
                 if (ValidateDoubleInput(sender, out double val))
                 {
-                    document.Set("tree_anchor_level", val, userIsChanging: true);
+                    document.Set("tree_anchor_level", val, markAsChanged: true);
                     refreshAll();
                 }
             }
@@ -283,7 +283,7 @@ namespace PullingView
                 if (ignoreTextChanged) return;
                 if (ValidateDoubleInput(sender, out double val))
                 {
-                    document.Set("tree_anchor_distance", val, userIsChanging: true);
+                    document.Set("tree_anchor_distance", val, markAsChanged: true);
                     refreshAll();
                 }
             }
@@ -943,7 +943,7 @@ namespace PullingView
                 if (ignoreTextChanged) return;
 
                 TextBox tb = (TextBox)sender;
-                document.Set("name", tb.Text, userIsChanging: true);
+                document.Set("name", tb.Text, markAsChanged: true);
                 refreshAll();
             }
             catch (Exception ex)

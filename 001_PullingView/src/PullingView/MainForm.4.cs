@@ -7,11 +7,7 @@ using System.Threading;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Windows.Forms;
-using PullingView.Taxonomy2;
-using PullingView.Utils;
 using XDMessaging;
-using PullingCollect.Configuration;
-using PullingCollect.Measuring;
 using System.Threading.Tasks;
 using PullingCollect;
 using Microsoft.Data.Sqlite;
@@ -21,7 +17,6 @@ using Microsoft.Win32;
 using Zennorio.Updater2;
 using Zennorio.Taxonomy2;
 using Zennorio.WinForms.Utils;
-using PullingCollect.Serialization;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.Runtime.CompilerServices;
@@ -92,7 +87,7 @@ namespace PullingView
 					if (trySend)
 					{
 						await FLog.DisableFileLoggingWhileAsync(async () =>
-							await errorReport.TrySaveAndSendAsync());
+							await errorReport.TrySaveAndSendAsync(CancellationToken.None));
 					}
 					else
 					{

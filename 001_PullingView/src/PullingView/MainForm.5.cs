@@ -844,6 +844,7 @@ namespace PullingView
 				if (Taxonomy2FindNodeForm.ShowDialog(this,
 					out var resultNode,
 					ref treeTabOpen,
+					true,
 					null,
 					null,
 					taxonomy2RecentListView.SelectedNode))
@@ -881,9 +882,9 @@ namespace PullingView
 					&& (nextTreeSpecies is null)
 					&& !(lastBiomechOutput is null))
 				{
-					var density = currTreeSpecies.GetDensity_Rounded().Value;
+					var density = ProjectFile.GetDensity_Rounded(currTreeSpecies).Value;
 
-					lastBiomechOutput.SetDensity(density);
+					lastBiomechOutput.SetDensity(density, false);
 
 					SaveDrawnBiomech(true);
 				}

@@ -67,7 +67,7 @@ namespace PullingView
         {
             try {
                 Exception tlsFixException = null;
-                if (!ZennorioUtils.TryApplyWin7TlsFix(ref tlsFixException))
+                if (!ZennorioUtils.TryApplyWin7TlsFix(out tlsFixException))
                     FLog.Error("Failed to apply Win7 TLS fix!", tlsFixException);
 
                 LoadVersionText();

@@ -1027,6 +1027,7 @@ namespace PullingView
             this.resultsTableLayoutPanel.RowStyles.Add(new System.Windows.Forms.RowStyle());
             this.resultsTableLayoutPanel.Size = new System.Drawing.Size(120, 97);
             this.resultsTableLayoutPanel.TabIndex = 21;
+            this.resultsTableLayoutPanel.CellPaint += new System.Windows.Forms.TableLayoutCellPaintEventHandler(this.resultsTableLayoutPanel_CellPaint);
             // 
             // lbMwindUnit
             // 

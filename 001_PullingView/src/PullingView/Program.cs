@@ -1,6 +1,6 @@
 using Zennorio.Utils;
 using Zennorio.WinForms.Utils;
-using InterProcessComm;
+using static PullingView.InterProcessComm;
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -405,7 +405,7 @@ namespace PullingView {
 								this.dbFiles.Insert(
 									ProjectFile.BiomechImageFileName,
 									memStream,
-									DbCompressionOptions.None,
+									DbCompressionOptions.Uncompressed,
 									out int newImageFileId,
 									transaction
 								);
@@ -429,7 +429,7 @@ namespace PullingView {
 							this.dbFiles.Insert(
 								ProjectFile.BiomechJsonFileName,
 								memStream,
-								DbCompressionOptions.Brotli,
+								DbCompressionOptions.GZIP,
 								out int newJsonFileId,
 								transaction
 							);

@@ -9,7 +9,7 @@ namespace PullingView {
 	/// Holds the display language and its dictionary; all reads and writes go through syncLock so
 	/// the two always change together.
 	/// </summary>
-	static class Translations {
+	static partial class Translations {
 		static readonly object syncLock = new object();
 
 		static CultureInfo _currentLanguage = null;

@@ -10,9 +10,9 @@ namespace EldaRia
     /// Holds one image either as a file path or as an in-memory byte array, always with a non-empty
     /// file name; the constructor rejects instances that have neither source.
     /// </summary>
-    internal class Win7ImageSource
+    public partial class ImageSource
     {
-        private Win7ImageSource(string fileName, string filePath, byte[] bytes)
+        private ImageSource(string fileName, string filePath, byte[] bytes)
         {
             if (String.IsNullOrEmpty(fileName))
             {
@@ -31,32 +31,32 @@ namespace EldaRia
             Bytes = bytes;
         }
 
-        public static Win7ImageSource FromFilePath(string filePath)
+        public static ImageSource FromFilePath(string filePath)
         {
             if (!File.Exists(filePath))
             {
                 throw new FileNotFoundException();
             }
-            return new Win7ImageSource(Path.GetFileName(filePath), filePath, null);
+            return new ImageSource(Path.GetFileName(filePath), filePath, null);
         }
 
-        public static Win7ImageSource FromBytes(string fileName, byte[] bytes)
+        public static ImageSource FromBytes(string fileName, byte[] bytes)
         {
             if ((bytes == null) || (bytes.Length == 0))
             {
                 throw new ArgumentException("Empty array!");
             }
-            return new Win7ImageSource(fileName, null, bytes);
+            return new ImageSource(fileName, null, bytes);
         }
 
         /// <summary>
         /// Encodes the image as JPEG and wraps the resulting bytes; the caller keeps ownership of
         /// the image.
         /// </summary>
-        public static Win7ImageSource ToJpegBytes(string fileName, System.Drawing.Image image, int quality)
+        public static ImageSource ToJpegBytes(string fileName, System.Drawing.Image image, int quality)
         {
             byte[] data = GetJpegBytes(image, quality);
-            return Win7ImageSource.FromBytes(fileName, data);
+            return ImageSource.FromBytes(fileName, data);
         }
 
         /// <summary>
@@ -83,7 +83,7 @@ namespace EldaRia
         /// Returns null and sets imageTooBigException when GDI+ reports overflow or out-of-memory
         /// while loading or preparing; other exceptions propagate.
         /// </summary>
-        public static Win7ImageSource ToPreparedJpegBytes(string filePath, int maxSize, int quality, out Exception imageTooBigException)
+        public static ImageSource ToPreparedJpegBytes(string filePath, int maxSize, int quality, out Exception imageTooBigException)
         {
             imageTooBigException = null;
             if (!File.Exists(filePath))
@@ -115,7 +115,7 @@ namespace EldaRia
                 using (img)
                 using (var prepImg = PrepareImage(img, maxSize))
                 {
-                    return Win7ImageSource.ToJpegBytes(fileName, prepImg, quality);
+                    return ImageSource.ToJpegBytes(fileName, prepImg, quality);
                 }
             }
             catch (OutOfMemoryException ex)

@@ -139,7 +139,7 @@ namespace PullingtestGui
 
         public delegate double DoubleDelegate();
 
-        private void UpdateLabelResult(Label label, DoubleDelegate getval, string prefix)
+        private void UpdateLabelResult(System.Windows.Forms.Label label, DoubleDelegate getval, string prefix)
         {
             try
             {

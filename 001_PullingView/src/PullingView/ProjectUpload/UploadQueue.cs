@@ -228,7 +228,7 @@ namespace PullingView.ProjectUpload
             // write starts at 0.
             stream.SetLength(0);  // clear previously contained data
 
-            Util.SaveJsonToStream(obj, stream, leaveOpen: leaveOpen, compress: false);
+            Util.SaveJsonToStream(obj, stream, leaveOpen: leaveOpen, compactFormat: false);
         }
 
         private static string ToSHA1(Stream inputStream)
@@ -276,7 +276,7 @@ namespace PullingView.ProjectUpload
         {
             // Returns null when there is no object or no imageBase64 property; the part is then
             // skipped.
-            if (project?.GetEN1991Biomech(createIfMissing: true) is not JObject biometObj)
+            if (project?.GetEN1991Biomech(includeImage: true) is not JObject biometObj)
                 return null;
 
             JToken imageToken = biometObj.GetPropertyValue("imageBase64");
@@ -290,7 +290,7 @@ namespace PullingView.ProjectUpload
         {
             JObject metadataObj = project.ExportMetadataOnly();
 
-            if (project.GetEN1991Biomech(createIfMissing: false) is JObject biometObj)
+            if (project.GetEN1991Biomech(includeImage: false) is JObject biometObj)
                 metadataObj["en1991_biomech"] = biometObj;
 
             return metadataObj;

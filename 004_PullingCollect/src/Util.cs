@@ -1,0 +1,54 @@
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+
+/// <summary>
+/// The collector's own helpers; the shared ones are in 001's Util.cs.
+/// </summary>
+internal static partial class Util
+{
+	static readonly Stopwatch tickStopwatch = Stopwatch.StartNew();
+
+	/// <summary>
+	/// Milliseconds since the program started, never going back when the clock is changed.
+	/// </summary>
+	internal static long TickCount => tickStopwatch.ElapsedMilliseconds;
+
+	/// <summary>
+	/// True when the program was restarted by itself ("--norestart"), so it must not restart again.
+	/// </summary>
+	internal static bool HasNorestartFlag()
+	{
+		return Environment.GetCommandLineArgs().Any(arg => string.Equals(arg, "--norestart", StringComparison.OrdinalIgnoreCase));
+	}
+
+	/// <summary>
+	/// Tries to create and delete a file in the folder.
+	/// </summary>
+	internal static bool isDirWriteable(string dirPath)
+	{
+		try
+		{
+			string probePath = Path.Combine(dirPath, Path.GetRandomFileName());
+			using (File.Create(probePath, 1, FileOptions.DeleteOnClose))
+			{
+			}
+			return true;
+		}
+		catch
+		{
+			return false;
+		}
+	}
+
+	/// <summary>
+	/// Text that isn't a number gives 0.
+	/// </summary>
+	internal static float safeParseFloat(string text)
+	{
+		float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out float value);
+		return value;
+	}
+}
