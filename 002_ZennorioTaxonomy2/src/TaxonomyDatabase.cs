@@ -1,5 +1,6 @@
 using CsvHelper;
 using System;
+using Zennorio.Translation3;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
@@ -536,7 +537,7 @@ namespace Zennorio.Taxonomy2
 			int fieldIdx = 3;//First language
 			//These strings / Latin names are stored in the same order as the /columns/ in the database file. ([Dictionary] doesn't guarantee any particular order.)
 
-			var translations = new Dictionary<CultureInfo, string>(CultureInfoComparer.Default);
+			var translations = new Dictionary<CultureInfo, string>(LanguageComparer.Default);
 			foreach (var language in languages)
 			{
 				fieldValue = reader.GetField<string>(fieldIdx);

@@ -1,4 +1,5 @@
 using System;
+using Zennorio.Translation3;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
@@ -17,7 +18,7 @@ namespace Zennorio.Taxonomy2
         public static readonly StringComparer ConstantNameComparer = StringComparer.Ordinal;
 
         private static readonly Dictionary<CultureInfo, ReadOnlyCollection<string>> EmptyTranslations =
-            new Dictionary<CultureInfo, ReadOnlyCollection<string>>(CultureInfoComparer.Default);
+            new Dictionary<CultureInfo, ReadOnlyCollection<string>>(LanguageComparer.Default);
 
         internal static readonly ReadOnlyCollection<string> EmptyStringCollection = new ReadOnlyCollection<string>(Array.Empty<string>());
 
@@ -58,7 +59,7 @@ namespace Zennorio.Taxonomy2
 
             if (translations?.Count > 0)
             {
-                var dict = new Dictionary<CultureInfo, ReadOnlyCollection<string>>(CultureInfoComparer.Default);
+                var dict = new Dictionary<CultureInfo, ReadOnlyCollection<string>>(LanguageComparer.Default);
 
                 foreach (var pair in translations)
                 {

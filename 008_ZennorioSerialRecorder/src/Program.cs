@@ -47,6 +47,7 @@ namespace Zennorio.SerialRecorder
 
         private static void Record(CommandLineOptions.Record options)
         {
+            // The file writer makes the output's folder, so it is given a path that names one.
             var recorder = SerialPortRecorder.StartNew(options.ComPortName, options.BaudRate, Path.GetFullPath(options.OutputFilePath), options.PassthruPortName, dumpDataOnly: false, autoFlush: true);
             OnCtrlC(recorder.Stop);
             STDOUT.VerboseWriteLine($"Recording {options.ComPortName} to {options.OutputFilePath}, press CTRL+C to stop.");

@@ -231,9 +231,17 @@ namespace Tests.PullingView
         {
             var o = new JObject();
             Meta(o, name);
+            o["elastic_limit"] = 0.1;
             var data = new JArray();
             foreach (var (kg, tilt) in Curve(80))
-                data.Add(new JObject { ["force"] = new JObject { ["val"] = kg }, ["inclino"] = new JObject { ["val"] = tilt } });
+                data.Add(new JObject
+                {
+                    ["force"] = new JObject { ["val"] = kg },
+                    ["inclino"] = new JObject { ["val"] = tilt },
+                    ["inclino2"] = new JObject { ["val"] = tilt / 2 },
+                    // The elastometers lengthen 1 µm per 20 kg.
+                    ["dlen"] = new JObject { ["val1"] = kg / 20, ["val2"] = -kg / 25 },
+                });
             o["data"] = data;
             string path = Path.Combine(Dir, name + ".pul");
             File.WriteAllText(path, o.ToString());

@@ -35,13 +35,12 @@ namespace Tests.SerialRecorder
             Thread.Sleep(500);
             Write(device, " world");
             Thread.Sleep(500);
-            // CTRL+C until it stops: Mono's terminal driver may take the first key while it starts.
-            for (int i = 0; i < 60 && !recorder.WaitForExit(500); i++)
-            {
-                recorder.StandardInput.Write('\x03');
-                recorder.StandardInput.Flush();
-            }
-            Assert.True(recorder.HasExited);
+            recorder.StandardInput.Write('\x03');
+            recorder.StandardInput.Flush();
+            // On Mono a pending port read ends only at the device's next byte or hang-up.
+            Thread.Sleep(1000);
+            device.StandardInput.Close();
+            Assert.True(recorder.WaitForExit(30000));
             Assert.Equal(0, recorder.ExitCode);
             var entries = RecordReader.LoadAllFromFile(output);
             Assert.Equal(new[] { "hello", " world" }, entries.Select(e => Encoding.ASCII.GetString(e.Bytes)));
@@ -133,8 +132,8 @@ namespace Tests.SerialRecorder
 
         public void Dispose()
         {
-            foreach (var process in started.Where(p => !p.HasExited))
-                process.Kill();
+            foreach (var process in started)
+                try { process.Kill(); } catch (Exception) { } // Most have ended already.
         }
     }
 }

@@ -4,7 +4,7 @@ using System.Globalization;
 namespace Zennorio.Translation3
 {
     /// <summary>
-    /// Compares languages by LCID, like Zennorio.Taxonomy2's internal CultureInfoComparer; two nulls are
+    /// Compares languages by LCID; two nulls are
     /// equal and a null never equals a culture.
     /// </summary>
     public sealed class LanguageComparer : IEqualityComparer<CultureInfo>

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using Zennorio.Utils;
 
 namespace Zennorio.Updater2
 {
@@ -34,7 +35,7 @@ namespace Zennorio.Updater2
             changelog = null;
             try
             {
-                var request = WebRequest.Create(url);
+                var request = WebRequest.Create(ServiceUrl.Resolve(url));
                 request.Timeout = 10000;
                 using (var response = request.GetResponse())
                 using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))

@@ -104,7 +104,7 @@ namespace Zennorio.Updater2
             LatestAppInstaller latest;
             try
             {
-                var request = WebRequest.Create(metadataUrl);
+                var request = WebRequest.Create(ServiceUrl.Resolve(metadataUrl));
                 request.Timeout = (int)(timeout ?? TimeSpan.FromSeconds(10)).TotalMilliseconds;
                 if (request is HttpWebRequest httpRequest && clientInfoDict != null && clientInfoDict.TryGetValue("version", out var version))
                     httpRequest.UserAgent = "Zennorio.Updater2/" + version;
@@ -162,7 +162,7 @@ namespace Zennorio.Updater2
             }
 
             var partFilePath = filePath + ".part";
-            var request = WebRequest.Create(InstallerUrl);
+            var request = WebRequest.Create(ServiceUrl.Resolve(InstallerUrl));
             using (cancellationToken.Register(() => request.Abort()))
             using (var response = await request.GetResponseAsync().ConfigureAwait(false))
             using (var input = response.GetResponseStream())

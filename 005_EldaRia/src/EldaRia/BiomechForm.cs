@@ -83,7 +83,7 @@ namespace EldaRia
         {
             if (lastOutput == null) throw new ArgumentNullException(nameof(lastOutput));
 
-            return ShowDialog_CallFromUI(parentForm, toSource, isEN1991, lastOutput.ImageSource, lastOutput.ImageState, lastOutput.WindowSettings, dragFactor, treeDensity, initialUniformMaximalWind, windowTitleSuffix);
+            return ShowDialog_CallFromUI(parentForm, toSource ?? ImageSource.FromFilePath, isEN1991, lastOutput.ImageSource, lastOutput.ImageState, lastOutput.WindowSettings, dragFactor, treeDensity, initialUniformMaximalWind, windowTitleSuffix);
         }
 
 

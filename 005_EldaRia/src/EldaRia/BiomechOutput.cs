@@ -151,7 +151,7 @@ namespace EldaRia
             var crownArea = Area.FromSquareMeters(JsonHelper.ToDouble(obj, "crownArea_m2"));
             var crownCenterHeight = Length.FromMeters(JsonHelper.ToDouble(obj, "crownCenterHeight_m"));
 
-            var result = new UniformResult(crownArea, crownCenterHeight, formulaBuilder: null);
+            var result = new UniformResult(crownArea, crownCenterHeight, formulas: null);
             return result;
         }
 

@@ -1,5 +1,3 @@
-using UnitsNet = UnitsNet;
-using MathNet.Numerics.LinearAlgebra;
 using System;
 using System.CodeDom;
 using System.Collections.Generic;

@@ -81,6 +81,7 @@ namespace Zennorio.Updater2.Gui
             Controls.AddRange(new Control[] { titleLabel, changelogTextBox, progressBar, installButton, skipButton, laterButton });
             AcceptButton = installButton;
             CancelButton = laterButton;
+            ActiveControl = installButton;
         }
 
         public UpdateResult Result { get; private set; } = UpdateResult.Cancelled;

@@ -1,13 +1,11 @@
 using System;
 
-using MathNet.Numerics.LinearAlgebra;
 
 using UnitsNet;
 using UnitsNet.Units;
 
 using static System.FormattableString;
 
-using Zennorio.WinViUtils;
 using System.Drawing.Drawing2D;
 
 namespace EldaRia.EN1991 {

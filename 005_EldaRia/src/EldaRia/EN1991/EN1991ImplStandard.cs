@@ -285,8 +285,8 @@ namespace EldaRia.EN1991
             b.Title("TerrainRoughness_Title", f.StripName).NewLine().NewLine();
             if (p.FormulaParams.ExplanationFormat == ExplanationKind.Full)
             {
-                b.Translation("TerrainRoughness1", bookPageNr: "4.5", sectionNr: "4.3.2").NewLine()
-                    .Translation("TerrainRoughness2", bookPageNr: "4.1", sectionNr: "4.3.2").NewLine()
+                b.Translation("TerrainRoughness1", num1: "4.5", num2: "4.3.2").NewLine()
+                    .Translation("TerrainRoughness2", num1: "4.1", num2: "4.3.2").NewLine()
                     .NewLine();
             }
             b.EquationPadding().Kr().NewLine()
@@ -309,7 +309,7 @@ namespace EldaRia.EN1991
             if (p.FormulaParams.ExplanationFormat == ExplanationKind.Full)
             {
                 b.NewLine().NewLine()
-                    .Translation("RoughnessFactor1").Raw(" ").Translation("RoughnessFactor2", bookPageNr: "4.4", sectionNr: "4.3.2");
+                    .Translation("RoughnessFactor1").Raw(" ").Translation("RoughnessFactor2", num1: "4.4", num2: "4.3.2");
             }
 
             Length z_corr;
@@ -345,7 +345,7 @@ namespace EldaRia.EN1991
             b.NewLine().NewLine().Title("MeanWindVelocity_Title", f.StripName).NewLine().NewLine();
             if (p.FormulaParams.ExplanationFormat == ExplanationKind.Full)
             {
-                b.Translation("MeanWindVelocity", bookPageNr: "4.3", sectionNr: "4.3.1").NewLine().NewLine();
+                b.Translation("MeanWindVelocity", num1: "4.3", num2: "4.3.1").NewLine().NewLine();
             }
             b.EquationPadding().VmZ().NewLine()
                 .EquationPadding().VmZ(z, cr_z, co_z, vb).NewLine()
@@ -359,7 +359,7 @@ namespace EldaRia.EN1991
             if (p.FormulaParams.ExplanationFormat == ExplanationKind.Full)
             {
                 b.NewLine().NewLine()
-                    .Translation("WindTurbulence1", bookPageNr: "4.7", sectionNr: "4.4").NewLine()
+                    .Translation("WindTurbulence1", num1: "4.7", num2: "4.4").NewLine()
                     .Translation("WindTurbulence2");
             }
 
@@ -398,7 +398,7 @@ namespace EldaRia.EN1991
             var ro_air_str = NumberFormatter.ToDensityKgPerM3(in ro_air, true);
             if (p.FormulaParams.ExplanationFormat == ExplanationKind.Full)
             {
-                b.Translation("PeakVelocityPressure1", bookPageNr: "4.8", sectionNr: "4.5").NewLine()
+                b.Translation("PeakVelocityPressure1", num1: "4.8", num2: "4.5").NewLine()
                     .Translation("PeakVelocityPressure2", null, null, "4.5", ro_air_str, null, null, null).NewLine().NewLine();
             }
             b.EquationPadding().QpZ().NewLine()
@@ -524,8 +524,8 @@ namespace EldaRia.EN1991
             if (p.FormulaParams.ShowTitle) { b.Title("WindForce_Title", f.Strip.StripName).NewLine().NewLine(); }
             if (p.FormulaParams.ExplanationFormat == ExplanationKind.Full)
             {
-                b.Translation("WindForce1", bookPageNr: "5.3", sectionNr: "5.3").NewLine()
-                    .Translation("WindForce2").Raw(" ").Translation("WindForce3", bookPageNr: "6").Raw(" ").Translation("WindForce4", null, null, "6.2", null, null, null, null).NewLine();
+                b.Translation("WindForce1", num1: "5.3", num2: "5.3").NewLine()
+                    .Translation("WindForce2").Raw(" ").Translation("WindForce3", num1: "6").Raw(" ").Translation("WindForce4", null, null, "6.2", null, null, null, null).NewLine();
 
                 OptionallyAppendCfCrownOrTrunk(b, p.FormulaParams, isCrown, 1.2, false);
 

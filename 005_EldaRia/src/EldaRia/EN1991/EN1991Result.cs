@@ -1,12 +1,10 @@
 using System;
 using System.Collections.ObjectModel;
 
-using MathNet.Numerics.LinearAlgebra;
 using UnitsNet;
 using UnitsNet.Units;
 
 using System.Drawing.Drawing2D;
-using Zennorio.WinViUtils;
 
 namespace EldaRia.EN1991 {
     /// <summary>

@@ -1,4 +1,3 @@
-using Zennorio.WinViUtils;
 
 using UnitsNet;
 using UnitsNet.Units;

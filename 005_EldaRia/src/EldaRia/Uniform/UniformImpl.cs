@@ -45,12 +45,12 @@ namespace EldaRia.Uniform
             // factor 0.6 below.
             Density AirDensity = Density.FromKilogramsPerCubicMeter(1.20); // EN1991-1-4 4.5 (1) Note 1
 
-            if (p.FormulaParams.ExplanationFormat == FormulaExplanationFormat.Full)
+            if (p.FormulaParams.ExplanationFormat == ExplanationKind.Full)
             {
                 formulaBuilder
                     .Translation("WindForce1")
                     .NewLine()
-                    .Translation("WindForce2", NumberFormatter.ToDensityKgPerM3(AirDensity, true))
+                    .Translation("WindForce2", value1: NumberFormatter.ToDensityKgPerM3(AirDensity, true))
                     .NewLine()
                     .NewLine();
             }
@@ -81,10 +81,10 @@ namespace EldaRia.Uniform
                 .NewLine()
                 .NewLine();
 
-            if (p.FormulaParams.ExplanationFormat == FormulaExplanationFormat.Full)
+            if (p.FormulaParams.ExplanationFormat == ExplanationKind.Full)
             {
                 formulaBuilder
-                    .Translation("WindTorque", langDictName: "EN1991_FormulaExplanations")
+                    .Translation("WindTorque", category: "EN1991_FormulaExplanations")
                     .NewLine()
                     .NewLine();
             }

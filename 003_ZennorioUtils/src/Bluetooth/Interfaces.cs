@@ -65,4 +65,34 @@ namespace Zennorio.Bluetooth.Reflection
 		string BluetoothAddress { get; }
 		string LastNameSeen { get; }
 	}
+
+	/// <summary>
+	/// A search for Bluetooth classic devices. It ends by itself when a device the filter accepts
+	/// is found (DeviceFound) or when the search time is over (DeviceFound stays null); each change
+	/// of IsSearching raises SearchStatusChanged.
+	/// </summary>
+	public interface ISimpleBtClassicSearch
+	{
+		event Action SearchStatusChanged;
+
+		bool IsSearching { get; }
+		IBtClassicDevice DeviceFound { get; }
+
+		void Start(Func<IBtClassicDevice, bool> filter);
+		void Stop();
+	}
+
+	public interface IBtClassicDevice : IDisposable
+	{
+		string DeviceName { get; }
+		bool IsPaired { get; }
+		ulong BluetoothAddressUInt64 { get; }
+
+		Task InitializeAsync();
+
+		/// <summary>
+		/// Throws when the device refuses the PIN.
+		/// </summary>
+		Task PairAsync_WithPin(string pin);
+	}
 }

@@ -51,6 +51,9 @@ namespace Zennorio.Bluetooth.Reflection
 		public static IBleValue CopyValueFrom(byte[] bytes) =>
 			(IBleValue)Call(nameof(CopyValueFrom), bytes);
 
+		public static ISimpleBtClassicSearch CreateSimpleBtClassicSearch() =>
+			(ISimpleBtClassicSearch)Call(nameof(CreateSimpleBtClassicSearch));
+
 		static object Call(string methodName, params object[] args)
 		{
 			Type type = platformType.Value ?? throw new PlatformNotSupportedException("No Bluetooth implementation!");

@@ -1,0 +1,63 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Zennorio.Utils;
+
+namespace Tests.MakerLibs
+{
+    /// <summary>
+    /// Runs stubs/ServiceStandIn on a free local port with its own data folder and points the
+    /// code's service addresses at it (ZENNORIO_SERVICE_URL) until disposed.
+    /// </summary>
+    internal sealed class StandInServer : IDisposable
+    {
+        private Process process;
+
+        public StandInServer(bool start = true)
+        {
+            DataDirPath = Path.Combine(Path.GetTempPath(), "standin-" + Path.GetRandomFileName());
+            Directory.CreateDirectory(DataDirPath);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Environment.SetEnvironmentVariable(ServiceUrl.EnvironmentVariable, "http://127.0.0.1:" + Port + "/");
+            if (start)
+                Start();
+        }
+
+        public string DataDirPath { get; }
+        public int Port { get; }
+
+        public void Start()
+        {
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceStandIn.exe");
+            process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" \"" + DataDirPath + "\" " + Port)
+            { UseShellExecute = false, RedirectStandardOutput = true });
+            for (int i = 0; i < 100; i++)
+            {
+                try
+                {
+                    using (var client = new TcpClient("127.0.0.1", Port))
+                        return;
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            throw new TimeoutException("The stand-in server didn't start.");
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable(ServiceUrl.EnvironmentVariable, null);
+            if (process != null && !process.HasExited)
+                process.Kill();
+            process?.Dispose();
+        }
+    }
+}
