@@ -41,7 +41,9 @@ namespace PullingCollect
         public MainForm()
         {
             InitializeComponent();
+            InitializeBluetoothPairing();
             form = this;
+            CollectorIpcReceiver.Start();
             string versionText = GetVersionText();
             if (!string.IsNullOrEmpty(versionText))
                 this.Text += " v" + versionText;

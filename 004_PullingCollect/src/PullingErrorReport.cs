@@ -63,7 +63,8 @@ namespace PullingCollect
 			try
 			{
 				var errorReport = new PullingErrorReport(null);
-				errorReport.AddCurrentProject();
+				if (addCurrentProject)
+					errorReport.AddCurrentProject();
 				errorReport.AddLogFiles();
 				errorReport.AddAppSettingsFiles();
 				errorReport.AddTodaysSerialLogFiles();
@@ -137,7 +138,7 @@ namespace PullingCollect
 				if(File.Exists(filePath))
 				{
 					errorReportBuilder.AddFile(filePath, Path.GetFileName(filePath),
-						includeSubDirectories: false,
+						addFileToZipRootFolder: false,
 						isAlreadyCompressed: false
 					);
 				}
@@ -175,7 +176,7 @@ namespace PullingCollect
 				if (pviewLogFiles.Length > 0)
 				{
 					errorReportBuilder.AddFile(pviewLogFiles.Last(), "logs/" + Path.GetFileName(pviewLogFiles.Last()),
-						includeSubDirectories: false,
+						addFileToZipRootFolder: false,
 						isAlreadyCompressed: IsAlreadyCompressed(pviewLogFiles.Last())
 					);
 				}
@@ -183,7 +184,7 @@ namespace PullingCollect
 				if (pcollLogFiles.Length > 0)
 				{
 					errorReportBuilder.AddFile(pcollLogFiles.Last(), "logs/" + Path.GetFileName(pcollLogFiles.Last()),
-						includeSubDirectories: false,
+						addFileToZipRootFolder: false,
 						isAlreadyCompressed: IsAlreadyCompressed(pcollLogFiles.Last())
 					);
 				}
@@ -191,7 +192,7 @@ namespace PullingCollect
 				var logFileMemoryString = FLog.FlushMemoryLogToString(true); // we also need to reset the FLog memory log since that is where errors will be saved now that report is being sent
 				if (!string.IsNullOrEmpty(logFileMemoryString))
 				{
-					errorReportBuilder.AddTextFile("logs/memory_log.csv", logFileMemoryString, isFileCsv: false);
+					errorReportBuilder.AddTextFile("logs/memory_log.csv", logFileMemoryString, addFileToZipRootFolder: false);
 				}
 			}
 			catch (Exception e)
@@ -213,13 +214,13 @@ namespace PullingCollect
 				if (File.Exists(PullingView.AppSettings.CollectorSettingsFilePath))
 				{
 					errorReportBuilder.AddFileToRoot(PullingView.AppSettings.CollectorSettingsFilePath,
-						isAlreadyCompressed: false);
+						addFileToZipRootFolder: false);
 				}
 
 				if (File.Exists(PullingView.AppSettings.ViewerSettingsFilePath))
 				{
 					errorReportBuilder.AddFileToRoot(PullingView.AppSettings.ViewerSettingsFilePath,
-						isAlreadyCompressed: false);
+						addFileToZipRootFolder: false);
 				}
 			}
 			catch (Exception e)
@@ -249,7 +250,7 @@ namespace PullingCollect
 					var entryPath = "seriallog/" + Path.GetFileName(filePath);
 
 					errorReportBuilder.AddFile(filePath, entryPath,
-						includeSubDirectories: false,
+						addFileToZipRootFolder: false,
 						isAlreadyCompressed: false
 					);
 				}

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -15,6 +16,7 @@ namespace Tests.MakerLibs
     internal sealed class StandInServer : IDisposable
     {
         private Process process;
+        private readonly List<string> requests = new List<string>();
 
         public StandInServer(bool start = true)
         {
@@ -37,6 +39,9 @@ namespace Tests.MakerLibs
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceStandIn.exe");
             process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" \"" + DataDirPath + "\" " + Port)
             { UseShellExecute = false, RedirectStandardOutput = true });
+            // The server prints one line per request ("GET /host/path?query").
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (requests) requests.Add(e.Data); };
+            process.BeginOutputReadLine();
             for (int i = 0; i < 100; i++)
             {
                 try
@@ -52,12 +57,28 @@ namespace Tests.MakerLibs
             throw new TimeoutException("The stand-in server didn't start.");
         }
 
+        /// <summary>The requests received so far that start with the given text, e.g. "POST /uploads.example/".</summary>
+        public int CountRequests(string prefix)
+        {
+            lock (requests)
+                return requests.FindAll(r => r.StartsWith(prefix, StringComparison.Ordinal)).Count;
+        }
+
+        public void Stop()
+        {
+            if (process != null && !process.HasExited)
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
+            process?.Dispose();
+            process = null;
+        }
+
         public void Dispose()
         {
             Environment.SetEnvironmentVariable(ServiceUrl.EnvironmentVariable, null);
-            if (process != null && !process.HasExited)
-                process.Kill();
-            process?.Dispose();
+            Stop();
         }
     }
 }

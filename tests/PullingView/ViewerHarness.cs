@@ -231,7 +231,7 @@ namespace Tests.PullingView
         {
             var o = new JObject();
             Meta(o, name);
-            o["elastic_limit"] = 0.1;
+            o["elastic_limit"] = 0.5;
             var data = new JArray();
             foreach (var (kg, tilt) in Curve(80))
                 data.Add(new JObject

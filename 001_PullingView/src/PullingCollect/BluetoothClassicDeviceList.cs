@@ -21,7 +21,7 @@ namespace PullingCollect
     {
         private const bool NOT_SENT = false;
         private const bool SENT = true;
-        private const string URL = "https://service.example/pullingtest/v1/save_classic_bt_device";
+        private static readonly string URL = ServiceUrl.Resolve("https://service.example/pullingtest/v1/save_classic_bt_device");
 
         private static readonly Dictionary<BtDeviceInfo, bool> cachedDevices = new Dictionary<BtDeviceInfo, bool>();
         private static readonly string CsvFilePath = Path.Combine(AppSettings.SettingsDirPath, "bt_devices.csv");

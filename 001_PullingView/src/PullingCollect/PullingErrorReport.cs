@@ -151,7 +151,10 @@ namespace PullingCollect
                 // Falls back to "project.pul" when the document has no path yet, so an unsaved
                 // project still gets a name in the zip.
                 fileName = string.IsNullOrEmpty(fileName) ? "project.pul" : Path.GetFileName(fileName);
-                var fileContent = CollectorMainForm.Instance.document.ToString();
+                // The project as JSON text (metadata and "data"), the legacy project form the viewer opens.
+                var projectJson = CollectorMainForm.Instance.document.ExportMetadataOnly();
+                projectJson["data"] = CollectorMainForm.Instance.document.GetData();
+                var fileContent = projectJson.ToString();
 
                 AddProjectFileText(fileName, fileContent);
             }

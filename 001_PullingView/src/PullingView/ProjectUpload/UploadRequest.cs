@@ -10,7 +10,7 @@ namespace PullingView.ProjectUpload
     // this could be converted to .NET Standard 2.0 library for future use..
     internal class UploadRequest // this could be static class too
     {
-        private const string UrlBase = "https://uploads.example/pullingtest/v1/";
+        private static readonly string UrlBase = Zennorio.Utils.ServiceUrl.Resolve("https://uploads.example/pullingtest/v1/");
         private static readonly TimeSpan FileUploadTimeout = TimeSpan.FromSeconds(10);
         /// <summary>
         /// Together these limit each request to about 10 seconds.

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 using DocxTemplater;
 using Zennorio.Log;
 using Zennorio.Utils;
-using PullingView.TemplateList;
+using static PullingView.Report.TemplateList;
 using Zennorio.WinForms.Utils;
 using DocxTemplater.Images;
 
@@ -28,14 +28,14 @@ namespace PullingView.Report {
 			addBiomechImageLabel.Text = Translations.Get(nameof(addBiomechImageCheckBox));
 			partialBiomechWarningLabel.Text = Translations.Get(nameof(partialBiomechWarningLabel));
 			templateFilesLabel.Text = Translations.Get(nameof(templateFilesLabel));
-			saveReportButton.Text = Translations.Get(nameof(saveToolStripMenuItem));
-			cancelButton.Text = Translations.Get(nameof(cancelBiomechanicsMenuItem));
+			saveReportButton.Text = Translations.Get("saveToolStripMenuItem");
+			cancelButton.Text = Translations.Get("cancelBiomechanicsMenuItem");
 
 			// Fill the list before trying to select the last used template, then the default one.
 			ReportForm_Activated(this, EventArgs.Empty);
 
 			if (!TrySelectTemplateFromFilePath(AppSettings.LastReportTemplateFilePath)
-					&& !TrySelectTemplateFromFilePath(TemplateList.TemplateList.DefaultTemplateFilePath)) {
+					&& !TrySelectTemplateFromFilePath(TemplateList.DefaultTemplateFilePath)) {
 				templateFilesListBox.SelectedIndex = -1;
 			}
 		}
@@ -68,7 +68,7 @@ namespace PullingView.Report {
 				// Trailing separators are trimmed so that "dir\" and "dir" compare equal. The loop
 				// asks again until the report lies outside the template directory.
 				string? reportDirPath = Path.GetDirectoryName(reportFilePath)?.TrimEnd(DirSeparatorChars);
-				templateDirPath = TemplateList.TemplateList.TemplateDirPath?.TrimEnd(DirSeparatorChars);
+				templateDirPath = TemplateList.TemplateDirPath?.TrimEnd(DirSeparatorChars);
 				if (!FileLocker.IsSamePath(reportDirPath, templateDirPath)) {
 					break;
 				}
@@ -273,6 +273,13 @@ namespace PullingView.Report {
 			? null
 			: templateFiles[templateFilesListBox.SelectedIndex];
 
+		/// <summary>
+		/// A report can be saved only with a template selected.
+		/// </summary>
+		private void templateFilesListBox_SelectedIndexChanged(object sender, EventArgs e) {
+			this.saveReportButton.Enabled = SelectedTemplate != null;
+		}
+
 		private void templateFilesListBox_DoubleClick(object sender, EventArgs e) {
 			if (this.saveReportButton.Enabled) {
 				this.saveReportButton.PerformClick();
@@ -297,8 +304,8 @@ namespace PullingView.Report {
 
 		private void showTemplateDirButton_Click(object sender, EventArgs e) {
 			try {
-				Directory.CreateDirectory(TemplateList.TemplateList.TemplateDirPath);
-				Process.Start(TemplateList.TemplateList.TemplateDirPath);
+				Directory.CreateDirectory(TemplateList.TemplateDirPath);
+				Process.Start(TemplateList.TemplateDirPath);
 			} catch (Exception ex) {
 				FLog.Error("Failed to show user's template directory!", ex);
 				MessageBox.Show(this, ex.Message, Translations.Get(nameof(Translations.Error)),
@@ -320,10 +327,10 @@ namespace PullingView.Report {
 
 					string templateFilePath = templateFiles[copyTemplateForm.SelectedTemplateIndex].FilePath;
 					var newTemplateFilePath =
-						Path.Combine(TemplateList.TemplateList.TemplateDirPath, copyTemplateForm.NewTemplateName)
+						Path.Combine(TemplateList.TemplateDirPath, copyTemplateForm.NewTemplateName)
 						+ Path.GetExtension(templateFilePath);
 
-					Directory.CreateDirectory(TemplateList.TemplateList.TemplateDirPath);
+					Directory.CreateDirectory(TemplateList.TemplateDirPath);
 					// Does not overwrite. An existing name throws and goes to HandleException.
 					File.Copy(templateFilePath, newTemplateFilePath, false);
 					// Rebuild the list first so the copy can be found and selected.

@@ -17,7 +17,7 @@ internal class TemplateList
     /// </summary>
     internal static string TemplateDirPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "Northwind PullingTest Templates");
 
-    internal static string DefaultTemplateFilePath => Path.Combine(Path.GetDirectoryName(typeof(MainForm).Assembly.Location), "DefaultTemplate.docx");
+    internal static string DefaultTemplateFilePath => Path.Combine(Path.GetDirectoryName(typeof(TemplateList).Assembly.Location), "DefaultTemplate.docx");
 
 
     private readonly List<TemplateFile> templates = new();

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 
 namespace PullingCollect
@@ -37,7 +38,7 @@ namespace PullingCollect
         {
             AddLog("LM048: " + status + (portName == null ? "" : " (" + portName + ")"));
             btPairLM048.Enabled = status == LM048Pairing.StatusOption.ReadyToSearch || status == LM048Pairing.StatusOption.Paired;
-            btPairLM048.Text = status == LM048Pairing.StatusOption.ReadyToSearch ? "Pair LM048" : status == LM048Pairing.StatusOption.Paired ? "Paired: " + portName : status + "…";
+            btPairLM048.Text = status == LM048Pairing.StatusOption.ReadyToSearch ? "Pair LM048" : status == LM048Pairing.StatusOption.Paired ? "Paired: " + Path.GetFileName(portName) : status + "…";
         }
     }
 }

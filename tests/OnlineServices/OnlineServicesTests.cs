@@ -1,0 +1,338 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using PullingView;
+using PullingView.ProjectUpload;
+using Tests.MakerLibs;
+using Tests.PullingView;
+using Xunit;
+using Zennorio.ErrorReport;
+using Zennorio.Updater2.Gui;
+using Zennorio.Utils;
+
+namespace Tests.OnlineServices
+{
+    /// <summary>
+    /// The programs' online jobs (issue 10) against stubs/ServiceStandIn, the viewer through its
+    /// window as <see cref="Viewer"/> starts it, the collector as its own process.
+    /// </summary>
+    public class OnlineServicesTests
+    {
+        // One server for the process: the viewer reads some addresses once (UploadRequest.UrlBase).
+        static readonly StandInServer Server = new StandInServer(start: false);
+
+        /// <summary>Points the setting at the stand-in (running or stopped) while the action runs.</summary>
+        static void Online(bool running, Action action)
+        {
+            if (!running) Server.Stop();
+            else if (!IsListening()) Server.Start();
+            Environment.SetEnvironmentVariable(ServiceUrl.EnvironmentVariable, "http://127.0.0.1:" + Server.Port + "/");
+            try { Viewer.Run(action); }
+            finally { Environment.SetEnvironmentVariable(ServiceUrl.EnvironmentVariable, null); }
+        }
+
+        static bool IsListening()
+        {
+            try { using (new System.Net.Sockets.TcpClient("127.0.0.1", Server.Port)) return true; }
+            catch (System.Net.Sockets.SocketException) { return false; }
+        }
+
+        static string ServerDir(params string[] parts) => Path.Combine(new[] { Server.DataDirPath }.Concat(parts).ToArray());
+
+        static string[] Files(string dir) => Directory.Exists(dir) ? Directory.GetFiles(dir) : new string[0];
+
+        static void Open(MainForm f, string path)
+        {
+            new InterProcessComm.Sender(InterProcessComm.ViewerIpcId).Send(path);
+            Viewer.PumpUntil(() => f.document?.FilePath == path);
+            Viewer.Pump(300);
+        }
+
+        static void Close(MainForm f)
+        {
+            Viewer.Answering(() => { f.Close(); Viewer.Pump(100); }, d => { d.DialogResult = DialogResult.No; return true; });
+            f.Dispose();
+        }
+
+        static bool Press(Form d, string text)
+        {
+            var button = Viewer.AllControls(d).OfType<Button>().FirstOrDefault(b => b.Text == text);
+            button?.PerformClick();
+            return button != null;
+        }
+
+        [Fact]
+        public void ViewerStartOffersANewerVersionWithItsChangelogAndGoesOnSilentlyWithTheSame()
+        {
+            Online(true, () =>
+            {
+                var dir = ServerDir("updates.example", "pullingtest");
+                Directory.CreateDirectory(dir);
+                File.WriteAllText(Path.Combine(dir, "changelog.csv"), "version,date,en\n1.34.0,2026-12-01,\"Faster plots, new report\"\n1.33.0,2026-10-01,Fixes\n");
+                var current = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "version.txt")).Trim();
+
+                File.WriteAllText(Path.Combine(dir, "latest.json"), "{\"version\":\"" + current + "\",\"installer_url\":\"setup.exe\"}");
+                int checks = Server.CountRequests("GET /updates.example/pullingtest/latest.json");
+                MainForm f = null;
+                var seen = Viewer.Answering(() => f = Viewer.Start(), d => Press(d, "Later"));
+                Assert.Empty(seen);
+                Viewer.PumpUntil(() => Server.CountRequests("GET /updates.example/pullingtest/latest.json") > checks);
+                Close(f);
+
+                File.WriteAllText(Path.Combine(dir, "latest.json"), "{\"version\":\"1.34.0\",\"installer_url\":\"setup_1.34.0.exe\"}");
+                seen = Viewer.Answering(() => f = Viewer.Start(), d => d is UpdaterForm && Press(d, "Later"));
+                var offer = Assert.Single(seen);
+                Assert.Contains("1.34.0", offer);
+                Assert.Contains("Faster plots, new report", offer);
+                Assert.DoesNotContain("Fixes", offer);
+                Close(f);
+            });
+        }
+
+        [Fact]
+        public void SavedProjectIsUploadedOnceAndPexistsKeepsASecondSaveFromUploadingAgain()
+        {
+            var isEnabled = typeof(UploadQueue).GetField("<IsEnabled>k__BackingField", BindingFlags.Static | BindingFlags.NonPublic);
+            // The harness sets ZENNORIO_REPOS (no uploads from the other tries); here the queue is on.
+            isEnabled.SetValue(null, true);
+            try
+            {
+                Online(true, () =>
+                {
+                    var uploads = ServerDir("uploads.example", "pullingtest", "v1", "uploads");
+                    var f = Viewer.Start();
+                    string path = Viewer.MakeJson("upload_json");
+                    Open(f, path);
+                    C<TextBox>(f, "tbName").Text = "uploaded name";
+                    Viewer.Get<Button>(f, "btSave").PerformClick();
+                    Viewer.PumpUntil(() => !f.document.HasChanged);
+                    var queued = Files(UploadQueue.QueueDirPath).Select(Path.GetFileName).ToList();
+                    Assert.Contains(queued, n => n.StartsWith("main."));
+                    Assert.Contains(queued, n => n.StartsWith("part."));
+                    Close(f);
+
+                    // The next start sends the queue.
+                    int posts = Server.CountRequests("POST /uploads.example/");
+                    f = Viewer.Start();
+                    Viewer.PumpUntil(() => Files(UploadQueue.QueueDirPath).Length == 0);
+                    Assert.Equal(posts + queued.Count, Server.CountRequests("POST /uploads.example/"));
+                    Assert.All(queued, n => Assert.True(File.Exists(Path.Combine(uploads, n))));
+
+                    // Opened and saved again where queue.dat doesn't know the parts (e.g. it was
+                    // emptied): queued again, and pexists keeps those the server holds from being
+                    // sent a second time.
+                    Close(f);
+                    File.WriteAllText(UploadQueue.QueueFilePath, "");
+                    f = Viewer.Start();
+                    Open(f, path);
+                    Viewer.Get<Button>(f, "btSave").PerformClick();
+                    var again = Files(UploadQueue.QueueDirPath).Select(Path.GetFileName).ToList();
+                    int fresh = again.Count(n => !File.Exists(Path.Combine(uploads, n)));
+                    Assert.True(again.Count > fresh);
+                    Close(f);
+                    int asks = Server.CountRequests("GET /uploads.example/pullingtest/v1/pexists");
+                    f = Viewer.Start();
+                    Viewer.PumpUntil(() => Files(UploadQueue.QueueDirPath).Length == 0);
+                    Assert.Equal(asks + again.Count, Server.CountRequests("GET /uploads.example/pullingtest/v1/pexists"));
+                    Assert.Equal(posts + queued.Count + fresh, Server.CountRequests("POST /uploads.example/"));
+                    Close(f);
+                });
+            }
+            finally
+            {
+                isEnabled.SetValue(null, false);
+            }
+        }
+
+        static T C<T>(MainForm f, string name) where T : class => Viewer.Get<T>(f, name);
+
+        /// <summary>
+        /// Raises an error the way the window's handlers pass theirs on and answers the report
+        /// form with Send; pumps until done.
+        /// </summary>
+        static void RaiseAndSend(MainForm f, Func<bool> done)
+        {
+            var seen = Viewer.Answering(() =>
+            {
+                MainForm.HandleException(new InvalidOperationException("online services try"));
+                Viewer.PumpUntil(done);
+            }, d => d is ErrorReportForm && Press(d, "Send"));
+            Assert.Single(seen);
+        }
+
+        static readonly string ReportsDir = ServerDir("errorreports.example", "v1", "upload");
+
+        [Fact]
+        public void UnhandledErrorShowsTheReportFormAndSendDeliversAZipWithTheLogAndTheProject()
+        {
+            Online(true, () =>
+            {
+                var f = Viewer.Start();
+                Open(f, Viewer.MakeJson("report_json"));
+                int before = Files(ReportsDir).Length;
+                RaiseAndSend(f, () => Files(ReportsDir).Length > before);
+
+                var zipPath = Files(ReportsDir).OrderBy(File.GetLastWriteTimeUtc).Last();
+                Viewer.PumpUntil(() => { try { using (File.OpenRead(zipPath)) return true; } catch (IOException) { return false; } });
+                using (var zip = new ZipArchive(File.OpenRead(zipPath)))
+                {
+                    var names = zip.Entries.Select(e => e.FullName).ToList();
+                    Assert.Contains(names, n => n.StartsWith("logs/pviewlog_") || n == "logs/memory_log.csv");
+                    var project = new StreamReader(zip.GetEntry("report_json.pul").Open()).ReadToEnd();
+                    Assert.Contains("\"name\": \"report_json\"", project);
+                    Assert.Contains("\"inclino\"", project);
+                    Assert.Contains("online services try", new StreamReader(zip.GetEntry("error_report.txt").Open()).ReadToEnd());
+                }
+                Close(f);
+            });
+        }
+
+        [Fact]
+        public void ReportMadeWhileTheServerIsDownStaysAndIsSentAtTheNextStart()
+        {
+            string local = Path.Combine(AppSettings.SettingsDirPath, "errorReports");
+            int sent = 0;
+            Online(false, () =>
+            {
+                var f = Viewer.Start();
+                int before = Files(local).Count(p => p.EndsWith(".zip"));
+                RaiseAndSend(f, () => Files(local).Count(p => p.EndsWith(".zip")) > before);
+                Viewer.Pump(500);
+                Assert.True(Files(local).Count(p => p.EndsWith(".zip")) > before);
+                Close(f);
+                sent = Files(ReportsDir).Length;
+            });
+            Online(true, () =>
+            {
+                var f = Viewer.Start();
+                Viewer.PumpUntil(() => Files(local).Count(p => p.EndsWith(".zip")) == 0);
+                Assert.True(Files(ReportsDir).Length > sent);
+                Close(f);
+            });
+        }
+
+        [Fact]
+        public void SendLogFilesDeliversTheLogs()
+        {
+            Online(true, () =>
+            {
+                var f = Viewer.Start();
+                int before = Files(ReportsDir).Length;
+                Viewer.Get<ToolStripMenuItem>(f, "sendLogFilesToolStripMenuItem").PerformClick();
+                Viewer.PumpUntil(() => Files(ReportsDir).Length > before);
+                var zipPath = Files(ReportsDir).OrderBy(File.GetLastWriteTimeUtc).Last();
+                Viewer.Pump(300);
+                using (var zip = new ZipArchive(File.OpenRead(zipPath)))
+                    Assert.Contains(zip.Entries, e => e.FullName.StartsWith("logs/pviewlog_"));
+                Close(f);
+            });
+        }
+
+        [Fact]
+        public void ViewerStartsOfflineWithoutTheSetting()
+        {
+            Environment.SetEnvironmentVariable(ServiceUrl.EnvironmentVariable, null);
+            Viewer.Run(() =>
+            {
+                MainForm f = null;
+                var seen = Viewer.Answering(() => { f = Viewer.Start(); Viewer.Pump(2000); }, d => { d.Close(); return true; });
+                Assert.Empty(seen);
+                Open(f, Viewer.MakeJson("offline_json"));
+                Assert.True(C<Label>(f, "lbFmaxValue").Visible);
+                Close(f);
+            });
+        }
+
+        #region The collector, as its own process
+
+        /// <summary>
+        /// PullingCollect.exe with its settings in a new folder holding bt_devices.csv with one
+        /// device not sent yet; --debugLog makes it print its log lines (errors included).
+        /// </summary>
+        static Process StartCollector(string configDir, bool online, Action<string> output)
+        {
+            var settings = Path.Combine(configDir, "Zennorio", "PullingTest");
+            Directory.CreateDirectory(settings);
+            File.WriteAllText(Path.Combine(settings, "bt_devices.csv"), "LS3,00:11:22:33:44:55,LineScale 3,AQIDBA==,false\r\n");
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PullingCollect.exe");
+            if (!File.Exists(exe))
+                exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../004_PullingCollect/bin/Release/net48/PullingCollect.exe"));
+            var info = new ProcessStartInfo("mono", "\"" + exe + "\" --norestart --debugLog") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            info.EnvironmentVariables["XDG_CONFIG_HOME"] = configDir;
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (online)
+                info.EnvironmentVariables[ServiceUrl.EnvironmentVariable] = "http://127.0.0.1:" + Server.Port + "/";
+            else
+                info.EnvironmentVariables.Remove(ServiceUrl.EnvironmentVariable);
+            var process = Process.Start(info);
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) output(e.Data); };
+            process.ErrorDataReceived += (s, e) => { if (e.Data != null) output(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
+
+        static void WaitFor(Func<bool> condition, int timeoutMs = 30000)
+        {
+            for (var end = DateTime.UtcNow.AddMilliseconds(timeoutMs); !condition(); Thread.Sleep(100))
+                if (DateTime.UtcNow > end)
+                    throw new TimeoutException("Condition not met in time.");
+        }
+
+        [Fact]
+        public void CollectorsDeviceListReachesTheStandIn()
+        {
+            if (!IsListening())
+                Server.Start();
+            var configDir = Path.Combine(Path.GetTempPath(), "collectoronline-" + Path.GetRandomFileName());
+            var received = ServerDir("service.example", "pullingtest", "v1", "save_classic_bt_device");
+            int before = Files(received).Length;
+            var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            using (var collector = StartCollector(configDir, true, log.Enqueue))
+            {
+                try
+                {
+                    WaitFor(() => Files(received).Length > before);
+                    var posted = File.ReadAllText(Files(received).OrderBy(File.GetLastWriteTimeUtc).Last());
+                    Assert.Contains("\"bluetoothAddress\":\"00:11:22:33:44:55\"", posted);
+                    Assert.Contains("\"data\":\"AQIDBA==\"", posted);
+                    var csv = Path.Combine(configDir, "Zennorio", "PullingTest", "bt_devices.csv");
+                    WaitFor(() => File.ReadAllText(csv).Contains("true"));
+                }
+                finally
+                {
+                    if (!collector.HasExited) collector.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void CollectorStartsOfflineWithoutTheSetting()
+        {
+            var configDir = Path.Combine(Path.GetTempPath(), "collectoroffline-" + Path.GetRandomFileName());
+            var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            using (var collector = StartCollector(configDir, false, log.Enqueue))
+            {
+                try
+                {
+                    Thread.Sleep(8000);
+                    Assert.False(collector.HasExited, string.Join("\n", log));
+                    Assert.DoesNotContain(log, l => l.Contains("Unhandled exception") || l.Contains("Error:"));
+                    // The device stays unsent for the next start.
+                    Assert.Contains(",false", File.ReadAllText(Path.Combine(configDir, "Zennorio", "PullingTest", "bt_devices.csv")));
+                }
+                finally
+                {
+                    if (!collector.HasExited) collector.Kill();
+                }
+            }
+        }
+
+        #endregion
+    }
+}
