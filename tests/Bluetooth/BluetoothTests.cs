@@ -52,7 +52,9 @@ namespace Tests.Bluetooth
         {
             using (var collector = new CollectorProcess())
             {
-                collector.Declare(LineScale3 + collector.StartDeviceOutputFile("ls3.bin", "centralunit2.pl"));
+                var bytes = Path.Combine(collector.Dir, "ls3.bin");
+                File.WriteAllBytes(bytes, new byte[0]);
+                collector.Declare(LineScale3 + bytes);
                 collector.WaitForLine("[LS3] Device 00:1e:c0:aa:bb:cc (LineScale 3) refused by verify.");
                 Thread.Sleep(2000);
                 Assert.DoesNotContain("[LS3] Connected", collector.Log);
@@ -76,6 +78,20 @@ namespace Tests.Bluetooth
                 // Its port is now the adapter's outgoing Bluetooth port, which the collector doesn't
                 // read (opening it would dial the adapter; PortCollection reads incoming ports only).
                 collector.WaitForLine("/dev/ttyUSB97: closing");
+            }
+        }
+
+        [Fact]
+        public void AnLM048ThatRefusesThePinIsNotPaired()
+        {
+            using (var collector = new CollectorProcess())
+            {
+                collector.Declare("classic;00:1e:c0:44:55:77;SerialADT_4477;0000;/dev/ttyUSB96");
+                collector.Click(PairLM048X, PairLM048Y);
+
+                collector.WaitForLine("LM048: Pairing");
+                collector.WaitForLine("LM048: ReadyToSearch", skip: collector.IndexOf("LM048: Pairing") + 1);
+                Assert.DoesNotContain("LM048: Paired", collector.Log);
             }
         }
 
@@ -116,7 +132,12 @@ namespace Tests.Bluetooth
                 int opened = collector.LineCount;
 
                 using (var second = collector.Start("--dropPort/dev/ttyUSB98"))
-                    Assert.True(second.WaitForExit(20000));
+                {
+                    bool exited = second.WaitForExit(20000);
+                    if (!exited)
+                        CollectorProcess.Run("kill", second.Id.ToString());
+                    Assert.True(exited, "The second start didn't hand over to the running collector.");
+                }
 
                 collector.WaitForLine("/dev/ttyUSB98: closing", skip: opened);
             }

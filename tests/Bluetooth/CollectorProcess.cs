@@ -83,10 +83,13 @@ namespace Tests.Bluetooth
                     break;
                 Thread.Sleep(100);
             }
-            throw new TimeoutException("The collector logged no \"" + text + "\". Its log:\n" + Log);
+            throw new TimeoutException("The collector " + (process.HasExited ? "ended (is another collector running on this machine?) and " : "")
+                + "logged no \"" + text + "\". Its log:\n" + Log);
         }
 
         internal int LineCount { get { lock (lines) return lines.Count; } }
+
+        internal int IndexOf(string text) { lock (lines) return lines.FindIndex(l => l.Contains(text)); }
 
         internal string Log { get { lock (lines) return string.Join("\n", lines); } }
 

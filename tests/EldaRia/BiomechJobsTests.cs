@@ -256,7 +256,7 @@ namespace Tests.EldaRia
         public void TreeNoTallerThanZmin_GetsOneStripWithoutCombinedPart()
         {
             var state = State();
-            state["userParameters"]["terrainCategory"] = "III";   // zmin 5 m, the tree is 5 m
+            state["userParameters"]["terrainCategory"] = "IV";   // zmin 10 m, the tree is 5 m
 
             using (var parent = new Form())
             {

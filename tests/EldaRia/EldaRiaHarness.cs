@@ -69,6 +69,8 @@ namespace Tests.EldaRia
         internal static T Find<T>(Control root, string name = null) where T : Control =>
             root.Controls.Cast<Control>().Select(c => c is T t && (name == null || c.Name == name) ? t : Find<T>(c, name)).FirstOrDefault(c => c != null);
 
+        internal static System.Collections.Generic.IEnumerable<Control> Walk(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Walk(c)));
+
         internal static void Mouse(Control control, string what, Vector client, MouseButtons button = MouseButtons.Left)
         {
             var args = new MouseEventArgs(button, 1, (int)Math.Round(client.X), (int)Math.Round(client.Y), 0);
@@ -116,11 +118,11 @@ namespace Tests.EldaRia
                             Find<Button>(numberForm, "okButton").PerformClick();
                             return;
                         }
-                        if (form.GetType().Name.Contains("FileDialog") && form.Visible && fileToOpen != null)
+                        if (fileToOpen != null && form.Visible && Walk(form).OfType<Button>().Any(b => b.Text == "Open"))
                         {
-                            Find<ComboBox>(form).Text = fileToOpen;
-                            form.Controls.Cast<Control>().Concat(form.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()))
-                                .OfType<Button>().First(b => b.Text.Replace("&", "") == "Open").PerformClick();
+                            // Mono's own file dialog: the file name box and its "Open" button.
+                            Walk(form).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.Text == "").Text = fileToOpen;
+                            Walk(form).OfType<Button>().First(b => b.Text == "Open").PerformClick();
                             return;
                         }
                         if (form.GetType().Name.Contains("MessageBox") && form.Visible)

@@ -74,7 +74,14 @@ namespace Tests.Report
             return true;
         };
 
-        static Func<Form, bool> Target(string path) => d => !(d is ReportForm) && Viewer.AcceptFileDialog(d, path);
+        /// <summary>In the file dialog: accepts the path (after this step's turn, so a question it asks comes next).</summary>
+        static Func<Form, bool> Target(string path) => d =>
+        {
+            if (d is ReportForm || d.GetType().Name == "MessageBoxForm")
+                return false;
+            d.BeginInvoke((Action)(() => Viewer.AcceptFileDialog(d, path)));
+            return true;
+        };
 
         static Func<Form, bool> Message(DialogResult answer) => d =>
         {
@@ -208,7 +215,7 @@ namespace Tests.Report
                 File.WriteAllText(target, "open elsewhere");
                 List<string> messages;
                 using (new FileStream(target, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
-                    messages = SaveReport(f, Report(), Target(target), Message(DialogResult.OK), Cancel);
+                    messages = SaveReport(f, Report(), Target(target), Message(DialogResult.Yes), Message(DialogResult.OK), Cancel);
                 Assert.Contains(string.Format(Translations.report_targetLocked_MsgBoxText, "report_locked.docx"), messages);
                 Assert.Equal("open elsewhere", File.ReadAllText(target));
                 Close(f);

@@ -391,10 +391,6 @@ namespace EldaRia
             paintControl.Invalidate();
         }
 
-        internal string CalculationsText => isEN1991 ? en1991CalculationsControl.FormulasText : uniformFormulasTextBox.Text;
-
-        internal EN1991CalculationsControl CalculationsControl => en1991CalculationsControl;
-
         // --- export ---
 
         /// <summary>

@@ -59,8 +59,6 @@ namespace EldaRia
 
         internal IEnumerable<StripMetadata> AllStrips_CallFromUI => strips;
 
-        internal string FormulasText => formulasTextBox.Text;
-
         /// <summary>
         /// A null result (nothing to calculate yet) empties the control and shows the message
         /// instead of the totals.

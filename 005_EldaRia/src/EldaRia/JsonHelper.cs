@@ -10,7 +10,6 @@ namespace EldaRia
         internal static JProperty JProperty(string name, double? value) => new JProperty(name, value);
         internal static JProperty JProperty(string name, int value) => new JProperty(name, value);
         internal static JProperty JProperty(string name, bool value) => new JProperty(name, value);
-        internal static JProperty JProperty(string name, string value) => new JProperty(name, value);
 
         /// <summary>
         /// A missing key or a JSON null throws; the name of the key is in the message.
