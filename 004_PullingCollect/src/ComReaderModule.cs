@@ -66,6 +66,8 @@ namespace PullingCollect
                 portCollection.ClosePortsBlockedForTooLong();
                 portCollection.SearchAndUpdatePorts();
             }
+            // Mono ends no process while a thread still waits in a serial port read, so the ports close at app exit.
+            portCollection.GetActivePorts().ToList().ForEach(port => port.Close());
         }
 
         /// <summary>
@@ -78,8 +80,6 @@ namespace PullingCollect
         {
             // This module does not receive messages, it only broadcasts.
             messageQueue.StopReceivingMessages();
-            // Mono ends no process while a thread still waits in a serial port read, so the ports close at app exit.
-            RunOnAppExiting(() => portCollection.GetActivePorts().ToList().ForEach(port => port.Close()));
 
             BluetoothClassicDeviceList.LoadAndSend();
 

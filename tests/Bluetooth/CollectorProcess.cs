@@ -36,7 +36,15 @@ namespace Tests.Bluetooth
             process = Start("--debugLog");
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
             process.BeginOutputReadLine();
-            WaitForLine("[BLE] BLE is supported.");
+            try
+            {
+                WaitForLine("[BLE] BLE is supported.");
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         /// <summary>

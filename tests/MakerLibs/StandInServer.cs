@@ -38,10 +38,13 @@ namespace Tests.MakerLibs
         {
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceStandIn.exe");
             process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" \"" + DataDirPath + "\" " + Port)
-            { UseShellExecute = false, RedirectStandardOutput = true });
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
             // The server prints one line per request ("GET /host/path?query").
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (requests) requests.Add(e.Data); };
             process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            // A server still running when the tests end goes with them.
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Stop();
             for (int i = 0; i < 100; i++)
             {
                 try

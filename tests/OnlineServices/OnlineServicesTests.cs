@@ -195,10 +195,11 @@ namespace Tests.OnlineServices
         [Fact]
         public void ReportMadeWhileTheServerIsDownStaysAndIsSentAtTheNextStart()
         {
-            string local = Path.Combine(AppSettings.SettingsDirPath, "errorReports");
+            string local = null;
             int sent = 0;
             Online(false, () =>
             {
+                local = Path.Combine(AppSettings.SettingsDirPath, "errorReports");
                 var f = Viewer.Start();
                 int before = Files(local).Count(p => p.EndsWith(".zip"));
                 RaiseAndSend(f, () => Files(local).Count(p => p.EndsWith(".zip")) > before);

@@ -63,6 +63,7 @@ namespace Tests.PullingCollect
             var data = project.GetData();
             Assert.True(data.Count >= 10);
             var last = data.Last();
+            Assert.True(last["force"] != null && last["inclino"] != null && last["dlen"] != null, last.ToString());
             Assert.Equal(25f, (float)last["force"]["val"]);
             Assert.Contains("125.0G", (string)last["force"]["raw"]);
             Assert.Equal(0.901, (double)last["inclino"]["val"], 3);
@@ -91,6 +92,7 @@ namespace Tests.PullingCollect
             Assert.Equal("1500.00;2600.00", project.GetString("dlen_tara"));
             Assert.Equal("2.00;1.00", project.GetString("inclino_tara"));
             var last = project.GetData().Last();
+            Assert.True(last["force"] != null && last["inclino"] != null && last["dlen"] != null, last.ToString());
             Assert.Equal(20f, (float)last["force"]["val"]);
             Assert.Equal(40f, (float)last["dlen"]["val1"]);
             Assert.Equal(0.0, (double)last["inclino"]["val"], 3);

@@ -57,7 +57,7 @@ namespace Tests.PullingView
 
                 Viewer.Answering(() => Click(f, "btOpen"), d => Accept(d, pit));
                 Viewer.PumpUntil(() => f.document.FilePath == pit);
-                Assert.Equal("8", C<TextBox>(f, "tbRopeHeight").Text);
+                Assert.Equal(NumberFormatter.Format(8, 2), C<TextBox>(f, "tbRopeHeight").Text);
 
                 Click(f, "btRecent");
                 var recent = C<ListBox>(f, "lbRecent");
@@ -92,7 +92,7 @@ namespace Tests.PullingView
 
                 double alpha = CalcUtil.Alpha(8, 1, 20);
                 Assert.Equal(NumberFormatter.Format(CalcUtil.RadToDeg(alpha), 2), C<Label>(f, "lbAlphaValue").Text);
-                double fmax = double.Parse(C<Label>(f, "lbFmaxValue").Text, NumberStyles.Any, CultureInfo.CurrentCulture);
+                double fmax = double.Parse(C<Label>(f, "lbFmaxValue").Text.Replace(" ", ""), Zennorio.WinForms.Utils.WinFormsUtils.NumberCulture);
                 Assert.InRange(fmax, Viewer.FmaxN * 0.9, Viewer.FmaxN * 1.1);
                 double mWind = CalcUtil.M_wind(60, 32.7, 0.25, 11);
                 Assert.Equal(NumberFormatter.Format(mWind, 0), C<Label>(f, "lbMwindValue").Text);
@@ -152,6 +152,8 @@ namespace Tests.PullingView
                 var node = Zennorio.Taxonomy2.LatestTaxonomy.GetOrWaitForDB().Nodes.First(n => n.Constants.ContainsKey("Wessolly Drag Factor"));
                 species.SelectedNode = node;
                 Viewer.Pump(100);
+                Assert.Equal(node, species.SelectedNode);
+                Assert.Equal(node.Id.ToString(), f.document.GetString("tree_species_id"));
                 Assert.Equal(node, f.document.TreeSpecies);
                 Assert.True(C<TextBox>(f, "tbDrag").ReadOnly);
                 Assert.Equal(node.DragFactor_Wessolly.ToString("0.##", Zennorio.WinForms.Utils.WinFormsUtils.NumberCulture), C<TextBox>(f, "tbDrag").Text);
