@@ -43,7 +43,8 @@ namespace Tests.MakerLibs
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (requests) requests.Add(e.Data); };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            // A server still running when the tests end goes with them.
+            // A server still running when the tests end goes with them (xunit unloads their domain).
+            AppDomain.CurrentDomain.DomainUnload += (s, e) => Stop();
             AppDomain.CurrentDomain.ProcessExit += (s, e) => Stop();
             for (int i = 0; i < 100; i++)
             {

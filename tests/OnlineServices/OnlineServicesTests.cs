@@ -1,13 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using PullingView;
-using PullingView.ProjectUpload;
 using Tests.MakerLibs;
 using Tests.PullingView;
 using Xunit;
@@ -25,6 +24,9 @@ namespace Tests.OnlineServices
     {
         // One server for the process: the viewer reads some addresses once (UploadRequest.UrlBase).
         static readonly StandInServer Server = new StandInServer(start: false);
+
+        // The setting is given only while a test wants it.
+        static OnlineServicesTests() => Environment.SetEnvironmentVariable(ServiceUrl.EnvironmentVariable, null);
 
         /// <summary>Points the setting at the stand-in (running or stopped) while the action runs.</summary>
         static void Online(bool running, Action action)
@@ -48,7 +50,7 @@ namespace Tests.OnlineServices
 
         static void Open(MainForm f, string path)
         {
-            new InterProcessComm.Sender(InterProcessComm.ViewerIpcId).Send(path);
+            Viewer.Answering(() => { Viewer.Get<Button>(f, "btOpen").PerformClick(); Viewer.Pump(100); }, d => Viewer.AcceptFileDialog(d, path));
             Viewer.PumpUntil(() => f.document?.FilePath == path);
             Viewer.Pump(300);
         }
@@ -73,8 +75,9 @@ namespace Tests.OnlineServices
             {
                 var dir = ServerDir("updates.example", "pullingtest");
                 Directory.CreateDirectory(dir);
-                File.WriteAllText(Path.Combine(dir, "changelog.csv"), "version,date,en\n1.34.0,2026-12-01,\"Faster plots, new report\"\n1.33.0,2026-10-01,Fixes\n");
-                var current = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "version.txt")).Trim();
+                var current = Version.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "version.txt")).Trim());
+                var newer = new Version(current.Major, current.Minor + 1, 0);
+                File.WriteAllText(Path.Combine(dir, "changelog.csv"), $"version,date,en\n{newer},2026-12-01,\"Faster plots, new report\"\n{current},2026-10-01,Fixes\n");
 
                 File.WriteAllText(Path.Combine(dir, "latest.json"), "{\"version\":\"" + current + "\",\"installer_url\":\"setup.exe\"}");
                 int checks = Server.CountRequests("GET /updates.example/pullingtest/latest.json");
@@ -84,69 +87,107 @@ namespace Tests.OnlineServices
                 Viewer.PumpUntil(() => Server.CountRequests("GET /updates.example/pullingtest/latest.json") > checks);
                 Close(f);
 
-                File.WriteAllText(Path.Combine(dir, "latest.json"), "{\"version\":\"1.34.0\",\"installer_url\":\"setup_1.34.0.exe\"}");
-                seen = Viewer.Answering(() => f = Viewer.Start(), d => d is UpdaterForm && Press(d, "Later"));
+                File.WriteAllText(Path.Combine(dir, "latest.json"), "{\"version\":\"" + newer + "\",\"installer_url\":\"setup.exe\"}");
+                try { seen = Viewer.Answering(() => f = Viewer.Start(), d => d is UpdaterForm && Press(d, "Later")); }
+                finally { File.Delete(Path.Combine(dir, "latest.json")); }
                 var offer = Assert.Single(seen);
-                Assert.Contains("1.34.0", offer);
+                Assert.Contains(newer.ToString(), offer);
                 Assert.Contains("Faster plots, new report", offer);
                 Assert.DoesNotContain("Fixes", offer);
                 Close(f);
             });
         }
 
+        /// <summary>
+        /// The viewer as users start it, as its own process: the upload queue is read once per
+        /// process, and the other tries run with it off (ZENNORIO_REPOS).
+        /// </summary>
+        static Process StartViewer(string configDir, string project = null)
+        {
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PullingView.exe");
+            var info = new ProcessStartInfo("mono", "\"" + exe + "\" --norestart" + (project == null ? "" : " \"" + project + "\""))
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            info.EnvironmentVariables["XDG_CONFIG_HOME"] = configDir;
+            info.EnvironmentVariables.Remove("ZENNORIO_REPOS");
+            info.EnvironmentVariables.Remove("ZENNORIO_SHARED");
+            info.EnvironmentVariables[ServiceUrl.EnvironmentVariable] = "http://127.0.0.1:" + Server.Port + "/";
+            var process = Process.Start(info);
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
+
+        /// <summary>Presses Ctrl+S in the viewer's window showing the project and waits for the file to be written.</summary>
+        static void Save(string project)
+        {
+            var written = File.GetLastWriteTimeUtc(project);
+            var xdotool = Process.Start(new ProcessStartInfo("xdotool", "search --sync --onlyvisible --name \" - " + Path.GetFileNameWithoutExtension(project) + "$\" windowfocus --sync key ctrl+s") { UseShellExecute = false });
+            Assert.True(xdotool.WaitForExit(30000));
+            WaitFor(() => File.GetLastWriteTimeUtc(project) != written);
+        }
+
+        /// <summary>The server's count of these requests, once it has printed the expected number (or after 5 s).</summary>
+        static int Requests(string prefix, int expected)
+        {
+            for (int i = 0; i < 50 && Server.CountRequests(prefix) < expected; i++)
+                Thread.Sleep(100);
+            return Server.CountRequests(prefix);
+        }
+
+        static void Stop(Process viewer)
+        {
+            if (!viewer.HasExited) viewer.Kill();
+            viewer.WaitForExit();
+            viewer.Dispose();
+        }
+
+        /// <summary>
+        /// Opens the project with the server down (so the parts stay queued), saves it, and
+        /// returns the names then queued.
+        /// </summary>
+        static List<string> OpenAndSaveOffline(string configDir, string queue, string project)
+        {
+            Server.Stop();
+            var viewer = StartViewer(configDir, project);
+            Save(project);
+            WaitFor(() => Files(queue).Any(n => n.Contains("main.")) && Files(queue).Any(n => n.Contains("part.")));
+            Thread.Sleep(1000);
+            Stop(viewer);
+            Server.Start();
+            return Files(queue).Select(Path.GetFileName).ToList();
+        }
+
         [Fact]
         public void SavedProjectIsUploadedOnceAndPexistsKeepsASecondSaveFromUploadingAgain()
         {
-            var isEnabled = typeof(UploadQueue).GetField("<IsEnabled>k__BackingField", BindingFlags.Static | BindingFlags.NonPublic);
-            // The harness sets ZENNORIO_REPOS (no uploads from the other tries); here the queue is on.
-            isEnabled.SetValue(null, true);
-            try
-            {
-                Online(true, () =>
-                {
-                    var uploads = ServerDir("uploads.example", "pullingtest", "v1", "uploads");
-                    var f = Viewer.Start();
-                    string path = Viewer.MakeJson("upload_json");
-                    Open(f, path);
-                    C<TextBox>(f, "tbName").Text = "uploaded name";
-                    Viewer.Get<Button>(f, "btSave").PerformClick();
-                    Viewer.PumpUntil(() => !f.document.HasChanged);
-                    var queued = Files(UploadQueue.QueueDirPath).Select(Path.GetFileName).ToList();
-                    Assert.Contains(queued, n => n.StartsWith("main."));
-                    Assert.Contains(queued, n => n.StartsWith("part."));
-                    Close(f);
+            var configDir = Path.Combine(Path.GetTempPath(), "uploadtest-" + Path.GetRandomFileName());
+            var queue = Path.Combine(configDir, "Zennorio", "PullingTest", "queue");
+            var uploads = ServerDir("uploads.example", "pullingtest", "v1", "uploads");
+            string project = Viewer.MakeJson("upload_json");
 
-                    // The next start sends the queue.
-                    int posts = Server.CountRequests("POST /uploads.example/");
-                    f = Viewer.Start();
-                    Viewer.PumpUntil(() => Files(UploadQueue.QueueDirPath).Length == 0);
-                    Assert.Equal(posts + queued.Count, Server.CountRequests("POST /uploads.example/"));
-                    Assert.All(queued, n => Assert.True(File.Exists(Path.Combine(uploads, n))));
+            var queued = OpenAndSaveOffline(configDir, queue, project);
+            // The next start sends the queue.
+            int posts = Server.CountRequests("POST /uploads.example/");
+            var viewer = StartViewer(configDir);
+            WaitFor(() => Files(queue).Length == 0);
+            Stop(viewer);
+            Assert.Equal(posts + queued.Count, Requests("POST /uploads.example/", posts + queued.Count));
+            Assert.All(queued, n => Assert.True(File.Exists(Path.Combine(uploads, n))));
 
-                    // Opened and saved again where queue.dat doesn't know the parts (e.g. it was
-                    // emptied): queued again, and pexists keeps those the server holds from being
-                    // sent a second time.
-                    Close(f);
-                    File.WriteAllText(UploadQueue.QueueFilePath, "");
-                    f = Viewer.Start();
-                    Open(f, path);
-                    Viewer.Get<Button>(f, "btSave").PerformClick();
-                    var again = Files(UploadQueue.QueueDirPath).Select(Path.GetFileName).ToList();
-                    int fresh = again.Count(n => !File.Exists(Path.Combine(uploads, n)));
-                    Assert.True(again.Count > fresh);
-                    Close(f);
-                    int asks = Server.CountRequests("GET /uploads.example/pullingtest/v1/pexists");
-                    f = Viewer.Start();
-                    Viewer.PumpUntil(() => Files(UploadQueue.QueueDirPath).Length == 0);
-                    Assert.Equal(asks + again.Count, Server.CountRequests("GET /uploads.example/pullingtest/v1/pexists"));
-                    Assert.Equal(posts + queued.Count + fresh, Server.CountRequests("POST /uploads.example/"));
-                    Close(f);
-                });
-            }
-            finally
-            {
-                isEnabled.SetValue(null, false);
-            }
+            // Saved again where queue.dat doesn't know the parts (e.g. it was emptied): queued
+            // again, and pexists keeps those the server holds from being sent a second time.
+            File.WriteAllText(Path.Combine(configDir, "Zennorio", "PullingTest", "queue.dat"), "");
+            var again = OpenAndSaveOffline(configDir, queue, project);
+            int fresh = again.Count(n => !File.Exists(Path.Combine(uploads, n)));
+            Assert.True(again.Count > fresh);
+            int asks = Server.CountRequests("GET /uploads.example/pullingtest/v1/pexists");
+            viewer = StartViewer(configDir);
+            WaitFor(() => Files(queue).Length == 0);
+            Stop(viewer);
+            Assert.Equal(asks + again.Count, Requests("GET /uploads.example/pullingtest/v1/pexists", asks + again.Count));
+            Assert.Equal(posts + queued.Count + fresh, Requests("POST /uploads.example/", posts + queued.Count + fresh));
         }
 
         static T C<T>(MainForm f, string name) where T : class => Viewer.Get<T>(f, name);
@@ -182,7 +223,7 @@ namespace Tests.OnlineServices
                 using (var zip = new ZipArchive(File.OpenRead(zipPath)))
                 {
                     var names = zip.Entries.Select(e => e.FullName).ToList();
-                    Assert.Contains(names, n => n.StartsWith("logs/pviewlog_") || n == "logs/memory_log.csv");
+                    Assert.Contains(names, n => n.StartsWith("logs/pviewlog_"));
                     var project = new StreamReader(zip.GetEntry("report_json.pul").Open()).ReadToEnd();
                     Assert.Contains("\"name\": \"report_json\"", project);
                     Assert.Contains("\"inclino\"", project);
@@ -282,7 +323,21 @@ namespace Tests.OnlineServices
         {
             for (var end = DateTime.UtcNow.AddMilliseconds(timeoutMs); !condition(); Thread.Sleep(100))
                 if (DateTime.UtcNow > end)
+                {
+                    Process.Start("import", "-window root /tmp/os_fail.png").WaitForExit(); // DEBUGSHOT
                     throw new TimeoutException("Condition not met in time.");
+                }
+        }
+
+        /// <summary>Waits while the collector runs (only one collector runs on a machine at a time).</summary>
+        static void WaitFor(Process collector, System.Collections.Concurrent.ConcurrentQueue<string> log, Func<bool> condition, int timeoutMs = 30000)
+        {
+            for (var end = DateTime.UtcNow.AddMilliseconds(timeoutMs); !condition(); Thread.Sleep(100))
+            {
+                Assert.False(collector.HasExited, "The collector exited:\n" + string.Join("\n", log));
+                if (DateTime.UtcNow > end)
+                    throw new TimeoutException("Condition not met in time.");
+            }
         }
 
         [Fact]
@@ -298,12 +353,12 @@ namespace Tests.OnlineServices
             {
                 try
                 {
-                    WaitFor(() => Files(received).Length > before);
+                    WaitFor(collector, log, () => Files(received).Length > before);
                     var posted = File.ReadAllText(Files(received).OrderBy(File.GetLastWriteTimeUtc).Last());
                     Assert.Contains("\"bluetoothAddress\":\"00:11:22:33:44:55\"", posted);
                     Assert.Contains("\"data\":\"AQIDBA==\"", posted);
                     var csv = Path.Combine(configDir, "Zennorio", "PullingTest", "bt_devices.csv");
-                    WaitFor(() => File.ReadAllText(csv).Contains("true"));
+                    WaitFor(collector, log, () => File.ReadAllText(csv).Contains("true"));
                 }
                 finally
                 {
@@ -321,7 +376,9 @@ namespace Tests.OnlineServices
             {
                 try
                 {
-                    Thread.Sleep(8000);
+                    // The reader module sends the list first, then looks for ports.
+                    WaitFor(collector, log, () => log.Any(l => l.Contains("module com_reader")));
+                    Thread.Sleep(5000);
                     Assert.False(collector.HasExited, string.Join("\n", log));
                     Assert.DoesNotContain(log, l => l.Contains("Unhandled exception") || l.Contains("Error:"));
                     // The device stays unsent for the next start.

@@ -3,7 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -39,9 +41,16 @@ namespace Tests.PullingCollect
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Dir, "config"));
             Directory.CreateDirectory(SettingsDir);
             File.WriteAllText(Path.Combine(SettingsDir, "settings.json"), "{\"inclino_limit\": 4.5, \"collector_dir\": \"" + Dir + "\"}");
+            // As if started with --skipPort<NAME> for each serial port of this machine: Mono can't end a read
+            // of a port that never answers, and such a thread would keep the test run from ending.
+            typeof(Collect.PortCollection).GetField("PortNamesToSkip", BindingFlags.NonPublic | BindingFlags.Static)
+                .SetValue(null, SerialPort.GetPortNames().Where(name => !name.StartsWith("/dev/ttyUSB8", StringComparison.Ordinal)).ToArray());
             mainThread = new Thread(() => Collect.Program.Main(new string[0])) { IsBackground = true };
             mainThread.Start();
-            WaitUntil(() => Collect.MainForm.form is Form f && f.IsHandleCreated, 60);
+            // InvokeRequired turns true once the window thread owns the handle, a moment after the handle exists.
+            WaitUntil(() => Collect.MainForm.form is Form f && f.IsHandleCreated && f.InvokeRequired || !mainThread.IsAlive, 60, "window");
+            if (!mainThread.IsAlive)
+                throw new InvalidOperationException("The collector ended at once: another collector runs on this machine (one at a time).");
         }
 
         internal Collect.MainForm Form => (Collect.MainForm)Collect.MainForm.form;
@@ -72,7 +81,7 @@ namespace Tests.PullingCollect
             catch (TimeoutException ex)
             {
                 throw new TimeoutException(ex.Message + ". The window shows: " + Ui(() => string.Join(" | ",
-                    Form.gbDevices.Controls.Cast<Control>().Concat(Form.gbRecording.Controls.Cast<Control>()).OfType<Label>().Select(l => l.Text))), ex);
+                    Form.Controls.Cast<Control>().SelectMany(box => box.Controls.Cast<Control>()).Select(c => c.Text))), ex);
             }
         }
 

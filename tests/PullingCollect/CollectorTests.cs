@@ -147,32 +147,6 @@ namespace Tests.PullingCollect
         }
 
         [Fact]
-        public void DebugLogOptionWritesItsLog()
-        {
-            string exeDir = Path.GetDirectoryName(CollectorApp.CollectorExePath);
-            var before = Directory.GetFiles(exeDir, "log_*.txt");
-            var collector = Process.Start(new ProcessStartInfo("mono", $"\"{CollectorApp.CollectorExePath}\" --debugLog")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                EnvironmentVariables = { ["XDG_CONFIG_HOME"] = Path.Combine(app.Dir, "config-debuglog") },
-            });
-            collector.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
-            try
-            {
-                string logPath = null;
-                CollectorApp.WaitUntil(() => (logPath = Directory.GetFiles(exeDir, "log_*.txt").Except(before).FirstOrDefault()) != null
-                    && File.ReadAllText(logPath).Contains("1000ms timer tick: start"), 60, "debug log");
-                File.Delete(logPath);
-            }
-            finally
-            {
-                collector.Kill();
-                collector.WaitForExit(5000);
-            }
-        }
-
-        [Fact]
         public void NotWritableFolderShowsAccessDenied()
         {
             app.Send(new { msg = "user_sets_collector_dir", val = "/proc/no-such-folder" });
@@ -183,11 +157,8 @@ namespace Tests.PullingCollect
         [Fact]
         public void CentralUnit2FramesReachTheReaders()
         {
-            app.WaitUntilNoDeviceConnected();
-            using (var device = app.StartDevice("centralunit2.pl", "/dev/ttyUSB86", "0.5 -0.25 100 1000 2000"))
+            using (var device = StartTared("centralunit2.pl", "/dev/ttyUSB86"))
             {
-                app.WaitForUi(f => f.lbForceStatus.Text == "connected" && f.lbDlenStatus.Text == "connected" && f.lbInclinoStatus.Text == "connected", 30, "devices");
-                Tare();
                 device.Set("1.0 0.5 130 1100 2250");
                 app.WaitForUi(f => f.lbForceValue.Text == "30.0 kg" && f.lbDlenValue.Text == "100.0 / 250.0 µm"
                     && f.lbInclinoValue.Text.StartsWith("0.901°"), 20, "live values");
@@ -209,13 +180,16 @@ namespace Tests.PullingCollect
             }
         }
 
+        private CollectorApp.Device StartTaredUnified(string port, string values = "0.5 -0.25 100 1000 2000") =>
+            StartTared("unified.pl", port, values);
+
         /// <summary>
-        /// Starts the unified unit and tares its devices at the given values.
+        /// Starts the device and tares its sensors at the given values.
         /// </summary>
-        private CollectorApp.Device StartTaredUnified(string port, string values = "0.5 -0.25 100 1000 2000")
+        private CollectorApp.Device StartTared(string script, string port, string values = "0.5 -0.25 100 1000 2000")
         {
             app.WaitUntilNoDeviceConnected();
-            var device = app.StartDevice("unified.pl", port, values);
+            var device = app.StartDevice(script, port, values);
             try
             {
                 app.WaitForUi(f => f.lbForceStatus.Text == "connected" && f.lbDlenStatus.Text == "connected" && f.lbInclinoStatus.Text == "connected", 30, "devices");
@@ -243,6 +217,40 @@ namespace Tests.PullingCollect
             var lockedFile = FileLocker.Lock(path, FileMode.Open, true, false);
             Assert.True(global::PullingView.ProjectFile.TryLoadFromFile(lockedFile, out var project, out var exception), exception?.ToString());
             return project;
+        }
+    }
+
+    /// <summary>
+    /// A collector of its own (run after the Collector collection has closed its collector, since
+    /// one collector runs at a time).
+    /// </summary>
+    public class CollectorDebugLogTests
+    {
+        [Fact]
+        public void DebugLogOptionWritesItsLog()
+        {
+            string exeDir = Path.GetDirectoryName(CollectorApp.CollectorExePath);
+            var before = Directory.GetFiles(exeDir, "log_*.txt");
+            var collector = Process.Start(new ProcessStartInfo("mono", $"\"{CollectorApp.CollectorExePath}\" --debugLog")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                EnvironmentVariables = { ["XDG_CONFIG_HOME"] = Path.Combine(Path.GetTempPath(), "collecttest-" + Path.GetRandomFileName()) },
+            });
+            collector.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
+            try
+            {
+                string logPath = null;
+                CollectorApp.WaitUntil(() => (logPath = Directory.GetFiles(exeDir, "log_*.txt").Except(before).FirstOrDefault()) != null
+                    && File.ReadAllText(logPath).Contains("1000ms timer tick: start"), 60, "debug log");
+                File.Delete(logPath);
+            }
+            finally
+            {
+                if (!collector.HasExited)
+                    collector.Kill();
+                collector.WaitForExit(5000);
+            }
         }
     }
 }

@@ -193,7 +193,7 @@ namespace Tests.PullingView
         /// A .pul as the collector records it: SQLite with a "metadata" table and "data" rows
         /// (JSON lines with force val/raw and the inclinometer's raw ASCII frame, base64).
         /// </summary>
-        internal static string MakePul(string name)
+        internal static string MakePul(string name, bool oldTouchPanel = false)
         {
             string path = Path.Combine(Dir, name + ".pul");
             using (var conn = SqliteUtils.CreateConnectionFromFile(path, false))
@@ -206,7 +206,9 @@ namespace Tests.PullingView
                     meta.Set(p.Name, p.Value.Type == JTokenType.String ? (string)p.Value : ((double)p.Value).ToString(System.Globalization.CultureInfo.InvariantCulture));
                 meta.Set("force_tara", "0");
                 meta.Set("inclino_tara", "0;0");
-                meta.Set("rinstrum_units", "kgf");
+                // The old touch panel stored no unit and raw whole numbers ten times the force.
+                if (!oldTouchPanel)
+                    meta.Set("rinstrum_units", "kgf");
                 var data = new DbDataTable(conn);
                 data.CreateTableIfMissing();
                 var rows = new List<JObject>();
@@ -215,7 +217,7 @@ namespace Tests.PullingView
                     string frame = FormattableString.Invariant($"X=+00.000\r\nY={(tilt >= 0 ? "+" : "-")}{Math.Abs(tilt):00.000}");
                     rows.Add(new JObject
                     {
-                        ["force"] = new JObject { ["val"] = Math.Round(kg, 1), ["raw"] = FormattableString.Invariant($"\u0002 {kg:0000.0}G\u0003") },
+                        ["force"] = new JObject { ["val"] = Math.Round(kg, 1), ["raw"] = oldTouchPanel ? FormattableString.Invariant($"\u0002 {kg * 10:000000}G\u0003") : FormattableString.Invariant($"\u0002 {kg:0000.0}G\u0003") },
                         ["inclino"] = new JObject { ["val"] = tilt, ["raw"] = Convert.ToBase64String(Encoding.ASCII.GetBytes(frame)) },
                     });
                 }
@@ -227,9 +229,14 @@ namespace Tests.PullingView
         /// <summary>
         /// A JSON project: scalars are the metadata, "data" the rows (force and inclino values).
         /// </summary>
-        internal static string MakeJson(string name)
+        internal static string MakeJson(string name, JObject en1991Biomech = null)
         {
             var o = new JObject();
+            if (en1991Biomech != null)
+            {
+                o["en1991_biomech"] = en1991Biomech;
+                o["uses_en1991_biomech"] = true;
+            }
             Meta(o, name);
             o["elastic_limit"] = 0.5;
             var data = new JArray();

@@ -6,7 +6,10 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using EldaRia;
 using EldaRia.EN1991;
+using Newtonsoft.Json.Linq;
+using Tests.EldaRia;
 using PullingView;
 using Xunit;
 
@@ -193,6 +196,52 @@ namespace Tests.PullingView
         }
 
         [Fact]
+        public void ComputesClassicAndEN1991BiomechanicsAndSavesThemWithTheProject()
+        {
+            Viewer.Run(() =>
+            {
+                // A project with a crown drawing as 005's dialog saves it (tests/EldaRia's photo and shapes).
+                JObject drawn;
+                using (var parent = new Form())
+                    drawn = BiomechForm.CalculateOnly(parent, EldaRiaHarness.Output(EldaRiaHarness.MakePhoto(), EldaRiaHarness.State()), true)
+                        .ToImageJSON(File.ReadAllBytes);
+                string path = Viewer.MakeJson("biomech_json", drawn);
+                var f = Viewer.Start();
+                Open(f, path);
+                var torque = C<Label>(f, "en1991TorqueValueLabel");
+                Assert.EndsWith(" Nm", torque.Text);
+                string torqueText = torque.Text;
+                // With the EN 1991 model the wind moment is the drawing's torque.
+                Assert.Equal(torqueText, C<Label>(f, "lbMwindValue").Text + " Nm");
+
+                // The dialog of 005 opens on the drawing and gives it back.
+                EldaRiaHarness.RunDialog<object>(() => { Click(f, "showEN1991BiomechanicsButton"); return null; },
+                    form => EldaRiaHarness.Find<Button>(form, "okButton").PerformClick());
+                Assert.Equal(torqueText, torque.Text);
+
+                // Classic model from the photo: the wind speed comes from the drawing's parameters.
+                var tabs = C<TabControl>(f, "biomechTabControl");
+                tabs.SelectedTab = C<TabPage>(f, "classicBiomechTabPage");
+                C<ComboBox>(f, "uniformBiomechComboBox").SelectedIndex = 1;
+                Viewer.Pump(200);
+                Assert.True(C<TextBox>(f, "tbWind").ReadOnly);
+                Assert.Equal(NumberFormatter.Format(30, 2), C<TextBox>(f, "tbWind").Text);
+                double area = double.Parse(C<TextBox>(f, "tbCrownArea").Text, Zennorio.WinForms.Utils.WinFormsUtils.NumberCulture);
+                double height = double.Parse(C<TextBox>(f, "tbCrownCenterHeight").Text, Zennorio.WinForms.Utils.WinFormsUtils.NumberCulture);
+                Assert.Equal(NumberFormatter.Format(CalcUtil.M_wind(area, 30, 0.25, height), 0), C<Label>(f, "lbMwindValue").Text);
+
+                // Saved with the project and back after reopening.
+                Click(f, "btSave");
+                Open(f, Viewer.MakeJson("biomech_other"));
+                Assert.Equal("N/A", torque.Text);
+                Open(f, path);
+                Assert.Equal(torqueText, torque.Text);
+                Assert.False(C<ComboBox>(f, "uniformBiomechComboBox").SelectedIndex == 0);
+                Close(f);
+            });
+        }
+
+        [Fact]
         public void ExportsThePlotImage()
         {
             Viewer.Run(() =>
@@ -250,15 +299,12 @@ namespace Tests.PullingView
                 var seen = Viewer.Answering(() => Click(f, "aboutToolStripMenuItem"), d => { d.Close(); return true; });
                 Assert.Contains(seen, s => s.Contains("PullingView v1.33.0"));
 
-                // The manual opens in the desktop's viewer (xdg-open), stood in for by a script.
-                string bin = Path.Combine(Viewer.Dir, "bin"), opened = Path.Combine(Viewer.Dir, "opened.txt");
-                Directory.CreateDirectory(bin);
-                File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" > '" + opened + "'\n");
-                System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(bin, "xdg-open")).WaitForExit();
-                Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
-                Click(f, "showManualToolStripMenuItem");
-                Viewer.PumpUntil(() => File.Exists(opened) && File.ReadAllText(opened).Length > 0);
-                Assert.EndsWith("pullingtest_manual.pdf", File.ReadAllText(opened).Trim());
+                // The manual ships beside the exe. Mono cannot shell-open a document (it only
+                // executes files), so here the code's own error handling reports the failure.
+                string manual = Path.Combine(Path.GetDirectoryName(typeof(MainForm).Assembly.Location), "pullingtest_manual.pdf");
+                Assert.StartsWith("%PDF", File.ReadAllText(manual));
+                seen = Viewer.Answering(() => Click(f, "showManualToolStripMenuItem"), d => { d.Close(); return true; });
+                Assert.Contains(seen, s => s.Contains("showManualToolStripMenuItem_Click"));
                 Close(f);
             });
         }

@@ -22,9 +22,11 @@ namespace Tests.Report
     {
         static T C<T>(Form f, string name) where T : class => Viewer.Get<T>(f, name);
 
+        /// <summary>Opens the project with the Open button, discarding unsaved changes.</summary>
         static void Open(MainForm f, string path)
         {
-            new InterProcessComm.Sender(InterProcessComm.ViewerIpcId).Send(path);
+            Viewer.Answering(() => { C<Button>(f, "btOpen").PerformClick(); Viewer.Pump(100); }, d =>
+                d.GetType().Name == "MessageBoxForm" ? (d.DialogResult = DialogResult.No) == DialogResult.No : Viewer.AcceptFileDialog(d, path));
             Viewer.PumpUntil(() => f.document?.FilePath == path && C<Label>(f, "lbFmaxValue").Visible);
         }
 
@@ -219,6 +221,32 @@ namespace Tests.Report
                 Assert.Contains(string.Format(Translations.report_targetLocked_MsgBoxText, "report_locked.docx"), messages);
                 Assert.Equal("open elsewhere", File.ReadAllText(target));
                 Close(f);
+            });
+        }
+
+        [Fact]
+        public void RefusesAReportInTheTemplateFolderAndAsksAgain()
+        {
+            string name = "in_templates_" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Viewer.Run(() =>
+            {
+                try
+                {
+                    Directory.CreateDirectory(TemplateDir);
+                    var f = Viewer.Start();
+                    Open(f, Viewer.MakePul("report_folder"));
+                    string elsewhere = Path.Combine(Viewer.Dir, "report_folder.docx");
+                    var messages = SaveReport(f, Report(), Target(Path.Combine(TemplateDir, name + ".docx")),
+                        Message(DialogResult.OK), Target(elsewhere));
+                    Assert.Contains(Translations.report_invalidTargetDir_MsgBoxText, messages);
+                    Assert.False(File.Exists(Path.Combine(TemplateDir, name + ".docx")));
+                    Assert.True(File.Exists(elsewhere));
+                    Close(f);
+                }
+                finally
+                {
+                    DeleteUserTemplates(name);
+                }
             });
         }
 

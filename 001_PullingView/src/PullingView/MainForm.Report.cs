@@ -23,9 +23,6 @@ namespace PullingView
             bool saved = false;
             try
             {
-                if (document == null)
-                    return;
-
                 reportForm = new ReportForm();
                 var name = document.GetString("name");
                 reportForm.InitialReportNameWithoutExt = string.IsNullOrEmpty(name)

@@ -60,10 +60,11 @@ namespace PullingView
             }
 
             using (Mutex mutex = new Mutex(false, "Global\\4zb41688-59d6-419d-8b52-dfd18625a408")) // to make the application SingleInstance only
+            using (FileStream instanceLock = Util.TryLockFile("4zb41688-59d6-419d-8b52-dfd18625a408"))
             {
                 // WaitOne(0) does not wait. A second launch only forwards its project file to the
                 // running window and exits.
-                if (!mutex.WaitOne(0, false)) {
+                if (!mutex.WaitOne(0, false) || instanceLock == null) {
                     string projectFile_fromArgs = CmdLineOptions?.ProjectFile;
                     if (File.Exists(projectFile_fromArgs)) {
                         // This name must match the channel the running instance listens on.

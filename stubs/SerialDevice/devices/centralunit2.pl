@@ -9,10 +9,11 @@
 # Defaults: 0.5 -0.25 100.0 1000 2000 (A and B in um).
 use strict;
 use warnings;
-use FindBin;
-require "$FindBin::Bin/common.pl";
-require "$FindBin::Bin/inclino-ascii.pl";
-require "$FindBin::Bin/rinstrum.pl";
+my ($dir) = __FILE__ =~ m{^(.*)/} ? ($1) : (".");
+$dir = "./$dir" unless $dir =~ m{^[/.]};
+require "$dir/common.pl";
+require "$dir/inclino-ascii.pl";
+require "$dir/rinstrum.pl";
 
 sub cu2_frame {
     my ($type, $id, $payload) = @_;

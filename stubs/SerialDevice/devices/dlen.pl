@@ -4,8 +4,9 @@
 # on its own: perl dlen.pl [A B] (default 1000 2000).
 use strict;
 use warnings;
-use FindBin;
-require "$FindBin::Bin/common.pl";
+my ($dir) = __FILE__ =~ m{^(.*)/} ? ($1) : (".");
+$dir = "./$dir" unless $dir =~ m{^[/.]};
+require "$dir/common.pl";
 
 sub dlen_frame {
     my ($a, $b) = @_;

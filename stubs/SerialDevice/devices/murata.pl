@@ -6,8 +6,9 @@
 # perl murata.pl [X Y] (degrees, default 0.5 -0.25).
 use strict;
 use warnings;
-use FindBin;
-require "$FindBin::Bin/common.pl";
+my ($dir) = __FILE__ =~ m{^(.*)/} ? ($1) : (".");
+$dir = "./$dir" unless $dir =~ m{^[/.]};
+require "$dir/common.pl";
 
 sub murata_frame {
     my ($x, $y) = @_;

@@ -4,8 +4,9 @@
 # Usage: perl rinstrum.pl [KG] | ../serial-device.sh /dev/ttyUSB90     (KG defaults to 100.0)
 use strict;
 use warnings;
-use FindBin;
-require "$FindBin::Bin/common.pl";
+my ($dir) = __FILE__ =~ m{^(.*)/} ? ($1) : (".");
+$dir = "./$dir" unless $dir =~ m{^[/.]};
+require "$dir/common.pl";
 
 sub rinstrum_frame {
     my ($kg) = @_;

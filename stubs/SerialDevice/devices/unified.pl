@@ -6,12 +6,13 @@
 # Defaults: 0.5 -0.25 100.0 1000 2000.
 use strict;
 use warnings;
-use FindBin;
-require "$FindBin::Bin/common.pl";
-require "$FindBin::Bin/inclino-ascii.pl";
-require "$FindBin::Bin/murata.pl";
-require "$FindBin::Bin/rinstrum.pl";
-require "$FindBin::Bin/dlen.pl";
+my ($dir) = __FILE__ =~ m{^(.*)/} ? ($1) : (".");
+$dir = "./$dir" unless $dir =~ m{^[/.]};
+require "$dir/common.pl";
+require "$dir/inclino-ascii.pl";
+require "$dir/murata.pl";
+require "$dir/rinstrum.pl";
+require "$dir/dlen.pl";
 
 my $murata = @ARGV && $ARGV[0] eq '--murata' ? shift @ARGV : 0;
 
