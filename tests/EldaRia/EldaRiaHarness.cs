@@ -144,8 +144,19 @@ namespace Tests.EldaRia
                 };
                 dialogTimer.Start();
                 stepTimer.Start();
-                return showDialog();
+                // Mono's file dialog opens in its last folder and makes thumbnails of the images there on a
+                // thread that ends the process if the dialog closes under it: open it (and leave it) in an empty folder.
+                var emptyFolder = fileToOpen == null ? null : Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "eldaria-open-" + Guid.NewGuid().ToString("N"))).FullName;
+                SetLastFolder(emptyFolder);
+                try { return showDialog(); }
+                finally { SetLastFolder(emptyFolder); }
             }
+        }
+
+        private static void SetLastFolder(string folder)
+        {
+            if (folder != null)
+                typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig").GetMethod("SetValue").Invoke(null, new object[] { "FileDialog", "LastFolder", folder });
         }
     }
 }

@@ -120,12 +120,12 @@ namespace Tests.OnlineServices
         }
 
         /// <summary>Presses Ctrl+S in the viewer's window showing the project and waits for the file to be written.</summary>
-        static void Save(string project)
+        static void Save(Process viewer, string project)
         {
             var written = File.GetLastWriteTimeUtc(project);
             var xdotool = Process.Start(new ProcessStartInfo("xdotool", "search --sync --onlyvisible --name \" - " + Path.GetFileNameWithoutExtension(project) + "$\" windowfocus --sync key ctrl+s") { UseShellExecute = false });
             Assert.True(xdotool.WaitForExit(30000));
-            WaitFor(() => File.GetLastWriteTimeUtc(project) != written);
+            WaitFor(viewer, null, () => File.GetLastWriteTimeUtc(project) != written);
         }
 
         /// <summary>The server's count of these requests, once it has printed the expected number (or after 5 s).</summary>
@@ -151,8 +151,8 @@ namespace Tests.OnlineServices
         {
             Server.Stop();
             var viewer = StartViewer(configDir, project);
-            Save(project);
-            WaitFor(() => Files(queue).Any(n => n.Contains("main.")) && Files(queue).Any(n => n.Contains("part.")));
+            Save(viewer, project);
+            WaitFor(viewer, null, () => Files(queue).Any(n => n.Contains("main.")) && Files(queue).Any(n => n.Contains("part.")));
             Thread.Sleep(1000);
             Stop(viewer);
             Server.Start();
@@ -171,7 +171,7 @@ namespace Tests.OnlineServices
             // The next start sends the queue.
             int posts = Server.CountRequests("POST /uploads.example/");
             var viewer = StartViewer(configDir);
-            WaitFor(() => Files(queue).Length == 0);
+            WaitFor(viewer, null, () => Files(queue).Length == 0);
             Stop(viewer);
             Assert.Equal(posts + queued.Count, Requests("POST /uploads.example/", posts + queued.Count));
             Assert.All(queued, n => Assert.True(File.Exists(Path.Combine(uploads, n))));
@@ -184,7 +184,7 @@ namespace Tests.OnlineServices
             Assert.True(again.Count > fresh);
             int asks = Server.CountRequests("GET /uploads.example/pullingtest/v1/pexists");
             viewer = StartViewer(configDir);
-            WaitFor(() => Files(queue).Length == 0);
+            WaitFor(viewer, null, () => Files(queue).Length == 0);
             Stop(viewer);
             Assert.Equal(asks + again.Count, Requests("GET /uploads.example/pullingtest/v1/pexists", asks + again.Count));
             Assert.Equal(posts + queued.Count + fresh, Requests("POST /uploads.example/", posts + queued.Count + fresh));
@@ -319,22 +319,12 @@ namespace Tests.OnlineServices
             return process;
         }
 
-        static void WaitFor(Func<bool> condition, int timeoutMs = 30000)
-        {
-            for (var end = DateTime.UtcNow.AddMilliseconds(timeoutMs); !condition(); Thread.Sleep(100))
-                if (DateTime.UtcNow > end)
-                {
-                    Process.Start("import", "-window root /tmp/os_fail.png").WaitForExit(); // DEBUGSHOT
-                    throw new TimeoutException("Condition not met in time.");
-                }
-        }
-
-        /// <summary>Waits while the collector runs (only one collector runs on a machine at a time).</summary>
-        static void WaitFor(Process collector, System.Collections.Concurrent.ConcurrentQueue<string> log, Func<bool> condition, int timeoutMs = 30000)
+        /// <summary>Waits while the program runs (only one viewer and one collector run on a machine at a time).</summary>
+        static void WaitFor(Process program, System.Collections.Concurrent.ConcurrentQueue<string> log, Func<bool> condition, int timeoutMs = 30000)
         {
             for (var end = DateTime.UtcNow.AddMilliseconds(timeoutMs); !condition(); Thread.Sleep(100))
             {
-                Assert.False(collector.HasExited, "The collector exited:\n" + string.Join("\n", log));
+                Assert.False(program.HasExited, "The program exited:\n" + string.Join("\n", log ?? Enumerable.Empty<string>()));
                 if (DateTime.UtcNow > end)
                     throw new TimeoutException("Condition not met in time.");
             }
