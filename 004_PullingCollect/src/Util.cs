@@ -9,12 +9,11 @@ using System.Linq;
 /// </summary>
 internal static partial class Util
 {
-	static readonly Stopwatch tickStopwatch = Stopwatch.StartNew();
-
 	/// <summary>
-	/// Milliseconds since the program started, never going back when the clock is changed.
+	/// Milliseconds of the system's monotonic clock (counted from system start, as Environment.TickCount,
+	/// without its wrap-around); never goes back when the clock is changed.
 	/// </summary>
-	internal static long TickCount => tickStopwatch.ElapsedMilliseconds;
+	internal static long TickCount => Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
 
 	/// <summary>
 	/// True when the program was restarted by itself ("--norestart"), so it must not restart again.

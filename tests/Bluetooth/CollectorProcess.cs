@@ -33,7 +33,9 @@ namespace Tests.Bluetooth
             var settingsDir = Path.Combine(Dir, "config", "Zennorio", "PullingTest");
             Directory.CreateDirectory(settingsDir);
             File.WriteAllText(Path.Combine(settingsDir, "settings.json"), "{\"collector_dir\": \"" + RecordingDir + "\"}");
-            process = Start("--debugLog");
+            // Not the ports of the collector's in-process tests (tests/PullingCollect, /dev/ttyUSB8x), which may run
+            // at the same time: this collector would read their devices too.
+            process = Start(new[] { "--debugLog" }.Concat(Enumerable.Range(80, 10).Select(n => "--skipPort/dev/ttyUSB" + n)).ToArray());
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
             process.BeginOutputReadLine();
             try

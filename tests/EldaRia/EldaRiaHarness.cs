@@ -20,7 +20,8 @@ namespace Tests.EldaRia
     {
         internal static string MakePhoto()
         {
-            var path = Path.Combine(Path.GetTempPath(), "eldaria-tree-" + Guid.NewGuid().ToString("N") + ".png");
+            // In a folder of their own, not among the files of the temp folder that file dialogs may open.
+            var path = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "eldaria-photos")).FullName, "eldaria-tree-" + Guid.NewGuid().ToString("N") + ".png");
             using (var bitmap = new Bitmap(400, 600))
             using (var g = Graphics.FromImage(bitmap))
             {

@@ -139,8 +139,8 @@ namespace Tests.PullingCollect
                 {
                     try
                     {
-                        if (!process.HasExited)
-                            process.Kill();
+                        if (!process.HasExited) // TERM, not Kill(): socat then removes its /dev/ttyUSB8x link, which would point at a later pty.
+                            Process.Start("kill", process.Id.ToString()).WaitForExit();
                         process.WaitForExit(5000);
                     }
                     catch (InvalidOperationException)
@@ -164,6 +164,7 @@ namespace Tests.PullingCollect
             {
                 Ui(() => Form.Close());
                 mainThread.Join(10000);
+                Directory.Delete(Dir, true);
             }
             catch (Exception)
             {

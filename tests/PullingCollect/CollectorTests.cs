@@ -231,11 +231,12 @@ namespace Tests.PullingCollect
         {
             string exeDir = Path.GetDirectoryName(CollectorApp.CollectorExePath);
             var before = Directory.GetFiles(exeDir, "log_*.txt");
+            string configDir = Path.Combine(Path.GetTempPath(), "collecttest-" + Path.GetRandomFileName());
             var collector = Process.Start(new ProcessStartInfo("mono", $"\"{CollectorApp.CollectorExePath}\" --debugLog")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
-                EnvironmentVariables = { ["XDG_CONFIG_HOME"] = Path.Combine(Path.GetTempPath(), "collecttest-" + Path.GetRandomFileName()) },
+                EnvironmentVariables = { ["XDG_CONFIG_HOME"] = configDir },
             });
             collector.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
             try
@@ -243,6 +244,7 @@ namespace Tests.PullingCollect
                 string logPath = null;
                 CollectorApp.WaitUntil(() => (logPath = Directory.GetFiles(exeDir, "log_*.txt").Except(before).FirstOrDefault()) != null
                     && File.ReadAllText(logPath).Contains("1000ms timer tick: start"), 60, "debug log");
+                Assert.False(collector.HasExited, "the collector ended: another collector runs on this machine");
                 File.Delete(logPath);
             }
             finally
@@ -250,6 +252,7 @@ namespace Tests.PullingCollect
                 if (!collector.HasExited)
                     collector.Kill();
                 collector.WaitForExit(5000);
+                Directory.Delete(configDir, true);
             }
         }
     }
