@@ -51,6 +51,8 @@ namespace Tests.PullingCollect
             WaitUntil(() => Collect.MainForm.form is Form f && f.IsHandleCreated && f.InvokeRequired || !mainThread.IsAlive, 60, "window");
             if (!mainThread.IsAlive)
                 throw new InvalidOperationException("The collector ended at once: another collector runs on this machine (one at a time).");
+            // The start ends when the window has shown the stored settings; a test that changes them before would race it.
+            WaitForUi(f => f.tbFolder.Text == Dir, 60, "the stored settings");
         }
 
         internal Collect.MainForm Form => (Collect.MainForm)Collect.MainForm.form;
