@@ -28,8 +28,9 @@ namespace Tests.SerialRecorder
         {
             string port = Path.Combine(dir, "ttyUSB0"), output = Path.Combine(dir, "rec.msgpack");
             var device = StartDevice(port);
-            // In a terminal, as a user runs it, so that CTRL+C reaches the program.
-            var recorder = Start("script", $"-qec \"mono '{ExePath}' record --port '{port}' --output '{output}' --verbose\" /dev/null");
+            // In a terminal, as a user runs it, so that CTRL+C reaches the program. Mono handles CTRL+C only
+            // with a terminal type other than "dumb"; exec, as script's shell may be one that dies of CTRL+C.
+            var recorder = Start("script", $"-qec \"exec env TERM=xterm mono '{ExePath}' record --port '{port}' --output '{output}' --verbose\" /dev/null");
             Assert.True(Task.Run(() => { while (!recorder.StandardOutput.ReadLine().Contains("Recording")) { } }).Wait(30000));
             Write(device, "hello");
             Thread.Sleep(500);
