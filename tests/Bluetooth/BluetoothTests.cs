@@ -130,7 +130,7 @@ namespace Tests.Bluetooth
                 collector.StartSerialDevice("/dev/ttyUSB98", "rinstrum.pl 20");
                 collector.WaitForLine("/dev/ttyUSB98: opening");
                 // The ports may open before the window's constructor has started the IPC receiver.
-                CollectorProcess.Run("xdotool", "search --sync --onlyvisible --name ^PullingCollect");
+                CollectorProcess.Xdotool("search --sync --onlyvisible --name ^PullingCollect");
                 int opened = collector.LineCount;
 
                 using (var second = collector.Start("--dropPort/dev/ttyUSB98"))

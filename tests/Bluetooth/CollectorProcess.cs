@@ -108,8 +108,8 @@ namespace Tests.Bluetooth
         /// </summary>
         internal void Click(int x, int y)
         {
-            var window = Run("xdotool", "search --sync --onlyvisible --name ^PullingCollect").Split('\n').First(l => l.Length > 0);
-            Run("xdotool", "mousemove --window " + window + " " + x + " " + y + " click 1");
+            var window = Xdotool("search --sync --onlyvisible --name ^PullingCollect").Split('\n').First(l => l.Length > 0);
+            Xdotool("mousemove --window " + window + " " + x + " " + y + " click 1");
         }
 
         /// <summary>
@@ -192,6 +192,22 @@ namespace Tests.Bluetooth
                 }
             }
             try { Directory.Delete(Dir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        }
+
+        /// <summary>
+        /// xdotool (at most 30 s a try), again while it fails: its search aborts with BadWindow when a
+        /// window goes away while it looks.
+        /// </summary>
+        internal static string Xdotool(string args)
+        {
+            for (int i = 0; ; i++)
+                using (var p = Process.Start(new ProcessStartInfo("timeout", "30 xdotool " + args) { UseShellExecute = false, RedirectStandardOutput = true }))
+                {
+                    string output = p.StandardOutput.ReadToEnd();
+                    p.WaitForExit();
+                    if (p.ExitCode == 0 || i == 4)
+                        return output;
+                }
         }
 
         internal static string Run(string file, string args)

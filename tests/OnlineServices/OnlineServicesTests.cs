@@ -123,8 +123,7 @@ namespace Tests.OnlineServices
         static void Save(Process viewer, string project)
         {
             var written = File.GetLastWriteTimeUtc(project);
-            var xdotool = Process.Start(new ProcessStartInfo("xdotool", "search --sync --onlyvisible --name \" - " + Path.GetFileNameWithoutExtension(project) + "$\" windowfocus --sync key ctrl+s") { UseShellExecute = false });
-            Assert.True(xdotool.WaitForExit(30000));
+            Tests.Bluetooth.CollectorProcess.Xdotool("search --sync --onlyvisible --name \" - " + Path.GetFileNameWithoutExtension(project) + "$\" windowfocus --sync key ctrl+s");
             WaitFor(viewer, null, () => File.GetLastWriteTimeUtc(project) != written);
         }
 
