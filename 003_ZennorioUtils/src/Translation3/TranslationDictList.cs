@@ -100,7 +100,10 @@ namespace Zennorio.Translation3
             return 0;
         }
 
-        private static List<List<string>> ParseCsv(string text)
+        /// <summary>
+        /// Rows of comma-separated fields; fields may be quoted with "", as in RFC 4180. The changelog reads its CSV here too.
+        /// </summary>
+        internal static List<List<string>> ParseCsv(string text)
         {
             var rows = new List<List<string>>();
             var row = new List<string>();

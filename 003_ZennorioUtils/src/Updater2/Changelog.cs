@@ -51,7 +51,7 @@ namespace Zennorio.Updater2
 
         public static Changelog Parse(string csv)
         {
-            var rows = ReadCsv(csv).Where(r => r.Count > 0 && !(r.Count == 1 && r[0].Length == 0)).ToList();
+            var rows = Translation3.TranslationDictList.ParseCsv(csv).Where(r => r.Count > 0 && !(r.Count == 1 && r[0].Length == 0)).ToList();
             if (rows.Count == 0)
                 throw new InvalidDataException("The changelog is empty!");
             var header = rows[0].Select(h => h.Trim()).ToList();
@@ -97,38 +97,6 @@ namespace Zennorio.Updater2
                 sb.AppendLine();
             }
             return sb.ToString().TrimEnd();
-        }
-
-        private static IEnumerable<List<string>> ReadCsv(string csv)
-        {
-            var row = new List<string>();
-            var field = new StringBuilder();
-            bool quoted = false;
-            for (int i = 0; i < csv.Length; i++)
-            {
-                char c = csv[i];
-                if (quoted)
-                {
-                    if (c == '"' && i + 1 < csv.Length && csv[i + 1] == '"') { field.Append('"'); i++; }
-                    else if (c == '"') quoted = false;
-                    else field.Append(c);
-                }
-                else if (c == '"') quoted = true;
-                else if (c == ',') { row.Add(field.ToString()); field.Clear(); }
-                else if (c == '\n' || c == '\r')
-                {
-                    if (c == '\r' && i + 1 < csv.Length && csv[i + 1] == '\n') i++;
-                    row.Add(field.ToString()); field.Clear();
-                    yield return row;
-                    row = new List<string>();
-                }
-                else field.Append(c);
-            }
-            if (field.Length > 0 || row.Count > 0)
-            {
-                row.Add(field.ToString());
-                yield return row;
-            }
         }
     }
 }
