@@ -17,7 +17,6 @@ namespace Tests.Bluetooth
     /// </summary>
     internal sealed class CollectorProcess : IDisposable
     {
-        internal static readonly string RepoDir = FindRepoDir();
         internal static readonly string ExePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PullingCollect.exe");
         static readonly Lazy<string> launcher = new Lazy<string>(CopyMonoAsPullingCollect);
 
@@ -71,7 +70,7 @@ namespace Tests.Bluetooth
             info.EnvironmentVariables["ZENNORIO_BLUETOOTH_DEVICES"] = Path.Combine(Dir, "devices.txt");
             info.EnvironmentVariables["ZENNORIO_SERVICE_URL"] = "http://127.0.0.1:9/";
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            info.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(RepoDir, "stubs", "SerialDevice", "libptyioctl.so");
+            info.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Tests.PullingCollect.CollectorApp.DeviceDir, "libptyioctl.so");
             return Process.Start(info);
         }
 
@@ -117,7 +116,7 @@ namespace Tests.Bluetooth
         /// </summary>
         internal void StartSerialDevice(string port, string deviceScriptAndArgs)
         {
-            var dir = Path.Combine(RepoDir, "stubs", "SerialDevice");
+            var dir = Tests.PullingCollect.CollectorApp.DeviceDir;
             devices.Add(Process.Start(new ProcessStartInfo("sh", "-c \"perl " + dir + "/devices/" + deviceScriptAndArgs + " | " + dir + "/serial-device.sh " + port + "\"") { UseShellExecute = false }));
             var end = DateTime.UtcNow.AddSeconds(10);
             while (!File.Exists(port) && DateTime.UtcNow < end)
@@ -130,7 +129,7 @@ namespace Tests.Bluetooth
         internal string StartDeviceOutputFile(string name, string deviceScriptAndArgs)
         {
             var path = Path.Combine(Dir, name);
-            var dir = Path.Combine(RepoDir, "stubs", "SerialDevice", "devices");
+            var dir = Path.Combine(Tests.PullingCollect.CollectorApp.DeviceDir, "devices");
             devices.Add(Process.Start(new ProcessStartInfo("sh", "-c \"exec perl " + dir + "/" + deviceScriptAndArgs + " > " + path + "\"") { UseShellExecute = false }));
             return path;
         }
@@ -232,14 +231,6 @@ namespace Tests.Bluetooth
                 Run("chmod", "+x " + path);
             }
             return path;
-        }
-
-        static string FindRepoDir()
-        {
-            var dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (dir != null && !Directory.Exists(Path.Combine(dir, "stubs", "SerialDevice")))
-                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
-            return dir;
         }
     }
 }

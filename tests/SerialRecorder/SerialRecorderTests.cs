@@ -19,7 +19,7 @@ namespace Tests.SerialRecorder
     {
         // CodeBase, not Location: the test runner runs a shadow copy of the assemblies.
         private static readonly string ExePath = new Uri(typeof(Program).Assembly.CodeBase).LocalPath;
-        private static readonly string DeviceDir = FindDeviceDir();
+        private static readonly string DeviceDir = Tests.PullingCollect.CollectorApp.DeviceDir;
         private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "srtest-" + Path.GetRandomFileName())).FullName;
         private readonly List<Process> started = new List<Process>();
 
@@ -121,14 +121,6 @@ namespace Tests.SerialRecorder
             });
             started.Add(process);
             return process;
-        }
-
-        private static string FindDeviceDir()
-        {
-            for (var d = new DirectoryInfo(Path.GetDirectoryName(ExePath)); d != null; d = d.Parent)
-                if (Directory.Exists(Path.Combine(d.FullName, "stubs", "SerialDevice")))
-                    return Path.Combine(d.FullName, "stubs", "SerialDevice");
-            throw new DirectoryNotFoundException("stubs/SerialDevice");
         }
 
         public void Dispose()
