@@ -42,16 +42,11 @@ namespace ClipperLib
         /// </summary>
         public bool Execute(ClipType clipType, List<List<IntPoint>> solution, PolyFillType subjFillType, PolyFillType clipFillType)
         {
-            var clipper = new Clipper64();
-            clipper.AddSubject(subjects);
-            clipper.AddClip(clips);
-
-            var result = new Paths64();
-            var ok = clipper.Execute(clipType == ClipType.ctIntersection ? Clipper2Lib.ClipType.Intersection : Clipper2Lib.ClipType.Difference, FillRule.NonZero, result);
+            var result = Clipper2Lib.Clipper.BooleanOp(clipType == ClipType.ctIntersection ? Clipper2Lib.ClipType.Intersection : Clipper2Lib.ClipType.Difference, subjects, clips, FillRule.NonZero);
 
             solution.Clear();
             solution.AddRange(result.Select(path => path.Select(p => new IntPoint(p.X, p.Y)).ToList()));
-            return ok;
+            return true;
         }
     }
 }

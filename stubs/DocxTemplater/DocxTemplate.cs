@@ -106,8 +106,6 @@ namespace DocxTemplater
             var output = new Output();
             var body = new XElement(document.Root);
             Expand(body, new Scope(null, null, false), output);
-            foreach (var tagged in body.DescendantsAndSelf().Where(e => e.Attribute(TagAttribute) != null).ToList())
-                tagged.Attribute(TagAttribute).Remove();
             if (output.Images.Count > 0)
             {
                 foreach (var (prefix, ns) in Output.DrawingNamespaces)
@@ -525,13 +523,11 @@ namespace DocxTemplater
 
         internal sealed class Output
         {
-            internal static readonly (string prefix, XNamespace ns)[] DrawingNamespaces =
-            {
-                ("wp", "http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing"),
-                ("a", "http://schemas.openxmlformats.org/drawingml/2006/main"),
-                ("pic", "http://schemas.openxmlformats.org/drawingml/2006/picture"),
-                ("r", "http://schemas.openxmlformats.org/officeDocument/2006/relationships"),
-            };
+            internal static readonly XNamespace WP = "http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing";
+            internal static readonly XNamespace A = "http://schemas.openxmlformats.org/drawingml/2006/main";
+            internal static readonly XNamespace PIC = "http://schemas.openxmlformats.org/drawingml/2006/picture";
+            internal static readonly XNamespace R = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+            internal static readonly (string prefix, XNamespace ns)[] DrawingNamespaces = { ("wp", WP), ("a", A), ("pic", PIC), ("r", R) };
 
             internal sealed class Image
             {

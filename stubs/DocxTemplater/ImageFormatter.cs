@@ -4,6 +4,8 @@
 using System;
 using System.Collections.Generic;
 using System.Xml.Linq;
+using static DocxTemplater.DocxTemplate;
+using static DocxTemplater.DocxTemplate.Output;
 
 namespace DocxTemplater.Images
 {
@@ -11,12 +13,6 @@ namespace DocxTemplater.Images
     {
         private const long EmuPerPixel = 9525;          // 914400 EMU per inch / 96 dpi
         private const long MaxWidthEmu = 16 * 360000;   // 16 cm
-
-        private static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
-        private static readonly XNamespace WP = "http://schemas.openxmlformats.org/drawingml/2006/wordprocessingDrawing";
-        private static readonly XNamespace A = "http://schemas.openxmlformats.org/drawingml/2006/main";
-        private static readonly XNamespace PIC = "http://schemas.openxmlformats.org/drawingml/2006/picture";
-        private static readonly XNamespace R = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
 
         public string Name => "img";
 
