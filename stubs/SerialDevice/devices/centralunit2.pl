@@ -9,8 +9,8 @@
 # Defaults: 0.5 -0.25 100.0 1000 2000 (A and B in um).
 use strict;
 use warnings;
-my ($dir) = __FILE__ =~ m{^(.*)/} ? ($1) : (".");
-$dir = "./$dir" unless $dir =~ m{^[/.]};
+use FindBin;
+my $dir = $FindBin::Bin;
 require "$dir/common.pl";
 require "$dir/inclino-ascii.pl";
 require "$dir/rinstrum.pl";

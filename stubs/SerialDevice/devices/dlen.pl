@@ -4,8 +4,8 @@
 # on its own: perl dlen.pl [A B] (default 1000 2000).
 use strict;
 use warnings;
-my ($dir) = __FILE__ =~ m{^(.*)/} ? ($1) : (".");
-$dir = "./$dir" unless $dir =~ m{^[/.]};
+use FindBin;
+my $dir = $FindBin::Bin;
 require "$dir/common.pl";
 
 sub dlen_frame {

@@ -4,8 +4,8 @@
 # Unit 2 (unified.pl, centralunit2.pl); on its own: perl inclino-ascii.pl [X Y] (default 0.5 -0.25).
 use strict;
 use warnings;
-my ($dir) = __FILE__ =~ m{^(.*)/} ? ($1) : (".");
-$dir = "./$dir" unless $dir =~ m{^[/.]};
+use FindBin;
+my $dir = $FindBin::Bin;
 require "$dir/common.pl";
 
 sub inclino_ascii_frame {

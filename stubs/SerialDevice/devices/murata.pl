@@ -6,8 +6,8 @@
 # perl murata.pl [X Y] (degrees, default 0.5 -0.25).
 use strict;
 use warnings;
-my ($dir) = __FILE__ =~ m{^(.*)/} ? ($1) : (".");
-$dir = "./$dir" unless $dir =~ m{^[/.]};
+use FindBin;
+my $dir = $FindBin::Bin;
 require "$dir/common.pl";
 
 sub murata_frame {

@@ -4,8 +4,8 @@
 # Usage: perl rinstrum.pl [KG] | ../serial-device.sh /dev/ttyUSB90     (KG defaults to 100.0)
 use strict;
 use warnings;
-my ($dir) = __FILE__ =~ m{^(.*)/} ? ($1) : (".");
-$dir = "./$dir" unless $dir =~ m{^[/.]};
+use FindBin;
+my $dir = $FindBin::Bin;
 require "$dir/common.pl";
 
 sub rinstrum_frame {
