@@ -475,31 +475,9 @@ namespace EldaRia
             try
             {
                 var parentForm = FindForm();
-                string filename;
-                using (var dlg = CreateOpenImageDialog(Translations))
+                var image = BiomechForm.BrowseImage_CallFromUI(parentForm, parentForm, ChangeImageConvert);
+                if (image == null)
                 {
-                    if (dlg.ShowDialog(parentForm) != DialogResult.OK)
-                    {
-                        return;
-                    }
-                    filename = dlg.FileName;
-                }
-
-                ImageSource image;
-                try
-                {
-                    image = ChangeImageConvert(filename) ?? throw new Exception("Delegate \"ChangeImageConvert\" returned null!");
-                }
-                catch (ImageSource.ImageTooBigException exc)
-                {
-                    Zennorio.Utils.ZennorioUtils.RaiseSilentErrorLog("Image too big!", exc);
-                    ShowImageTooBigMessageBox(parentForm);
-                    return;
-                }
-                catch (Exception exc) when (ImageSource.IsImageSaveException(exc))
-                {
-                    Zennorio.Utils.ZennorioUtils.RaiseSilentErrorLog("Failed to save image!", exc);
-                    ShowImageSaveErrorMessageBox(parentForm);
                     return;
                 }
 

@@ -40,10 +40,28 @@ namespace EldaRia
         {
             if (toSource == null) throw new ArgumentNullException(nameof(toSource));
 
+            var image = BrowseImage_CallFromUI(parentForm, null, toSource);
+            if (image == null)
+            {
+                return null;
+            }
+
+            // toSource is also passed on as the converter used when the user changes the image
+            // inside the dialog.
+            return ShowDialog_CallFromUI(parentForm, toSource, isEN1991, image, null, windowSettings, dragFactor, treeDensity, initialUniformMaximalWind, windowTitleSuffix);
+        }
+
+        /// <summary>
+        /// Lets the user pick an image file (the file dialog owned by dialogOwner) and converts it with
+        /// toSource. Returns null when the file dialog is cancelled, or when the image is too big or
+        /// cannot be saved (the user has been told). Any other conversion failure propagates.
+        /// </summary>
+        internal static ImageSource BrowseImage_CallFromUI(Form parentForm, IWin32Window dialogOwner, Func<string, ImageSource> toSource)
+        {
             string filename;
             using (var dlg = BiomechControl.CreateOpenImageDialog(Translations.CurrentAssemblyTranslations))
             {
-                if (dlg.ShowDialog() != DialogResult.OK)
+                if (dlg.ShowDialog(dialogOwner) != DialogResult.OK)
                 {
                     return null;
                 }
@@ -71,9 +89,7 @@ namespace EldaRia
                 return null;
             }
 
-            // toSource is also passed on as the converter used when the user changes the image
-            // inside the dialog.
-            return ShowDialog_CallFromUI(parentForm, toSource, isEN1991, image, null, windowSettings, dragFactor, treeDensity, initialUniformMaximalWind, windowTitleSuffix);
+            return image;
         }
 
         /// <summary>

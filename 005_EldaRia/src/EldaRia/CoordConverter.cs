@@ -89,10 +89,7 @@ namespace EldaRia
         {
             get
             {
-                if (!DrawnImage.IsValidCrown(drawnImage.Crown)
-                    || !DrawnImage.IsValidTrunk(drawnImage.Trunk)
-                    || !DrawnImage.IsValidLevel(drawnImage.Level)
-                    || !DrawnImage.IsValidRefLen(drawnImage.ReferenceLength))
+                if (!drawnImage.AreShapesValid)
                 {
                     return false;
                 }
@@ -163,15 +160,29 @@ namespace EldaRia
         internal Vector WorldToImage(Vector world)
         {
             GetTransform(out var angle, out var metersPerPixel, out var origin);
+            return WorldToImage(world, angle, metersPerPixel, origin);
+        }
+
+        private static Vector WorldToImage(Vector world, double angle, double metersPerPixel, Vector origin)
+        {
             var unshifted = (1 / metersPerPixel) * (world + origin);
             double cos = Math.Cos(angle);
             double sin = Math.Sin(angle);
             return new Vector(unshifted.X * cos - unshifted.Y * sin, -(unshifted.X * sin + unshifted.Y * cos));
         }
 
-        internal Polygon ImageToWorld(Polygon image) => new Polygon(image.Points.Select(ImageToWorld).ToList());
+        // The polygon forms work the transform out once for all their points.
+        internal Polygon ImageToWorld(Polygon image)
+        {
+            GetTransform(out var angle, out var metersPerPixel, out var origin);
+            return new Polygon(image.Points.Select(pt => ImageToUnshiftedWorld(pt, angle, metersPerPixel) - origin).ToList());
+        }
 
-        internal Polygon WorldToImage(Polygon world) => new Polygon(world.Points.Select(WorldToImage).ToList());
+        internal Polygon WorldToImage(Polygon world)
+        {
+            GetTransform(out var angle, out var metersPerPixel, out var origin);
+            return new Polygon(world.Points.Select(pt => WorldToImage(pt, angle, metersPerPixel, origin)).ToList());
+        }
 
         /// <summary>
         /// The strip as a world rectangle (four corners, top edge first) that reaches one image

@@ -115,12 +115,12 @@ namespace EldaRia
             var drawnImage = new DrawnImage(ValidationImage);
             drawnImage.LoadFrom((JObject)userParameters["drawnImage"]);
 
-            var result = IsValidCrown(drawnImage.Crown) &&
-                         IsValidTrunk(drawnImage.Trunk) &&
-                         IsValidLevel(drawnImage.Level) &&
-                         IsValidRefLen(drawnImage.ReferenceLength);
-
-            return result;
+            return drawnImage.AreShapesValid;
         }
+
+        internal bool AreShapesValid => IsValidCrown(Crown) &&
+                                        IsValidTrunk(Trunk) &&
+                                        IsValidLevel(Level) &&
+                                        IsValidRefLen(ReferenceLength);
     }
 }

@@ -248,13 +248,14 @@ namespace EldaRia
 
             var color = isAnyShapeEdited && !isBeingEdited ? Color.FromArgb(96, Color) : Color;
             var pen = GetPen(color, LineWidth);
-            var outline_Client = conv.ImageToClient(GetShapePolygon_Image()).Points.Select(pt => (PointF)pt).ToArray();
+            var shape_Image = GetShapePolygon_Image();
+            var outline_Client = conv.ImageToClient(shape_Image).Points.Select(pt => (PointF)pt).ToArray();
 
             if (Style != DrawnShapeStyle.Line && strip_Image != null && points.Count >= 3)
             {
                 using (var brush = new SolidBrush(Color.FromArgb(96, Color)))
                 {
-                    foreach (var part in GetShapePolygon_Image().PolygonIntersect(strip_Image, ClipperMultiplier))
+                    foreach (var part in shape_Image.PolygonIntersect(strip_Image, ClipperMultiplier))
                     {
                         g.FillPolygon(brush, conv.ImageToClient(part).Points.Select(pt => (PointF)pt).ToArray());
                     }
@@ -283,15 +284,15 @@ namespace EldaRia
 
             if (isBeingEdited || IsUnion)
             {
-                for (int i = 0; i < points.Count; i++)
+                using (var brush = new SolidBrush(color))
                 {
-                    var center = conv.ImageToClient(points[i]);
-                    var r = highlightedPointIndex == i && isBeingEdited ? 7f : 4f;
-                    using (var brush = new SolidBrush(color))
+                    for (int i = 0; i < points.Count; i++)
                     {
+                        var center = conv.ImageToClient(points[i]);
+                        var r = highlightedPointIndex == i && isBeingEdited ? 7f : 4f;
                         g.FillEllipse(brush, (float)center.X - r, (float)center.Y - r, 2 * r, 2 * r);
+                        g.DrawEllipse(Pens.White, (float)center.X - r, (float)center.Y - r, 2 * r, 2 * r);
                     }
-                    g.DrawEllipse(Pens.White, (float)center.X - r, (float)center.Y - r, 2 * r, 2 * r);
                 }
             }
 
