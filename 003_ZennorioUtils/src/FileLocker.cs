@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 
 namespace Zennorio.Utils
 {
@@ -249,48 +248,6 @@ namespace Zennorio.Utils
                 return false;
             }
         }
-
-        /// <summary>
-        /// Like IsSamePath, but also follows symbolic links of existing files, so two names of one file match.
-        /// </summary>
-        public static bool ArePathsForTheSameFile(string path1, string path2)
-        {
-            if (IsSamePath(path1, path2))
-                return true;
-            if (string.IsNullOrEmpty(path1) || string.IsNullOrEmpty(path2))
-                return false;
-            return IsSamePath(ResolveLinks(path1), ResolveLinks(path2));
-        }
-
-        private static string ResolveLinks(string path)
-        {
-            if (Path.DirectorySeparatorChar == '\\')
-                return path;
-            try
-            {
-                IntPtr resolved = realpath(Path.GetFullPath(path), IntPtr.Zero);
-                if (resolved == IntPtr.Zero)
-                    return path;
-                try
-                {
-                    return Marshal.PtrToStringAnsi(resolved);
-                }
-                finally
-                {
-                    free(resolved);
-                }
-            }
-            catch (Exception)
-            {
-                return path;
-            }
-        }
-
-        [DllImport("libc", SetLastError = true)]
-        private static extern IntPtr realpath(string path, IntPtr resolvedPath);
-
-        [DllImport("libc")]
-        private static extern void free(IntPtr ptr);
 
         private static string Normalize(string path)
         {

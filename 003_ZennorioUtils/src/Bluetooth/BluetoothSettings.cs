@@ -28,11 +28,5 @@ namespace Zennorio.Bluetooth.Reflection
 		{
 			RunOnUIAsync = runOnUIAsync;
 		}
-
-		public static void RaiseUnhandledException(Exception ex, string file, string member, int line) =>
-			UnhandledException?.Invoke(ex, file, member, line);
-
-		public static void RaiseDebugLog(string message, Exception ex, string file, string member, int line) =>
-			DebugLog?.Invoke(message, ex, file, member, line);
 	}
 }

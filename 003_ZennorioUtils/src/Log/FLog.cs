@@ -255,7 +255,7 @@ namespace Zennorio.Log
 
             foreach (var csvPath in Directory.GetFiles(dirPath, prefix + "*.csv"))
             {
-                if (openFile != null && string.Equals(Path.GetFullPath(csvPath), Path.GetFullPath(openFile), StringComparison.OrdinalIgnoreCase))
+                if (Zennorio.Utils.FileLocker.IsSamePath(csvPath, openFile))
                     continue;
                 try
                 {

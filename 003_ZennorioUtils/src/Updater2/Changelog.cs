@@ -51,7 +51,7 @@ namespace Zennorio.Updater2
 
         public static Changelog Parse(string csv)
         {
-            var rows = Translation3.TranslationDictList.ParseCsv(csv).Where(r => r.Count > 0 && !(r.Count == 1 && r[0].Length == 0)).ToList();
+            var rows = Translation3.TranslationDictList.ParseCsv(csv).Where(r => !(r.Count == 1 && r[0].Length == 0)).ToList();
             if (rows.Count == 0)
                 throw new InvalidDataException("The changelog is empty!");
             var header = rows[0].Select(h => h.Trim()).ToList();

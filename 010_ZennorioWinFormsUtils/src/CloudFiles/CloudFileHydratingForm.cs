@@ -49,10 +49,9 @@ namespace Zennorio.WinForms.Utils
         /// </summary>
         public static bool IsSupportedOS(out string os)
         {
-            var version = Environment.OSVersion;
-            os = version.VersionString;
-            return version.Platform == PlatformID.Win32NT
-                && (version.Version.Major > 10 || version.Version.Major == 10 && version.Version.Build >= 16299);
+            os = Environment.OSVersion.VersionString;
+            // The build from the registry: without a manifest OSVersion says 6.2 on Windows 10 and 11.
+            return Zennorio.Utils.ZennorioUtils.TryGetOsBuildNumber() >= 16299;
         }
 
         /// <summary>
