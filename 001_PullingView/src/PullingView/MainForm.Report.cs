@@ -154,10 +154,12 @@ namespace PullingView
                 foreach (DataSource ds in Enum.GetValues(typeof(DataSource)))
                 {
                     LastFitResult = null;
+                    var tabBefore = tcResults.SelectedTab;
                     if (!SelectInclinoTab((int)ds + 1))
                         continue;
-                    // Selecting the tab already shown does not refresh it.
-                    refreshAll();
+                    // Selecting another tab refreshes the view (tcResults_SelectedIndexChanged); the tab already shown is not refreshed.
+                    if (tcResults.SelectedTab == tabBefore)
+                        refreshAll();
                     if (LastFitResult == null)
                         continue;
 
@@ -176,8 +178,8 @@ namespace PullingView
             }
             finally
             {
+                // Refreshes the view unless it is the tab the loop showed last.
                 tcResults.SelectedTab = shownTab;
-                refreshAll();
             }
             return fits;
         }
