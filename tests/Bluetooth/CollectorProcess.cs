@@ -118,9 +118,7 @@ namespace Tests.Bluetooth
         {
             var dir = Tests.PullingCollect.CollectorApp.DeviceDir;
             devices.Add(Process.Start(new ProcessStartInfo("sh", "-c \"perl " + dir + "/devices/" + deviceScriptAndArgs + " | " + dir + "/serial-device.sh " + port + "\"") { UseShellExecute = false }));
-            var end = DateTime.UtcNow.AddSeconds(10);
-            while (!File.Exists(port) && DateTime.UtcNow < end)
-                Thread.Sleep(100);
+            Tests.PullingCollect.CollectorApp.WaitUntil(() => File.Exists(port), 10, port);
         }
 
         /// <summary>

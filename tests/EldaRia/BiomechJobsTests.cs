@@ -19,10 +19,7 @@ namespace Tests.EldaRia
     public class BiomechJobsTests
     {
         private static Button ToolbarButton(Control root, string text) =>
-            AllControls(Find<Control>(root, "toolbar")).OfType<Button>().First(b => b.Text == text);
-
-        private static IEnumerable<Control> AllControls(Control root) =>
-            root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(AllControls(c)));
+            Walk(Find<Control>(root, "toolbar")).OfType<Button>().First(b => b.Text == text);
 
         private static JArray ShapePoints(BiomechOutput output, string shape) => (JArray)output.ImageState["drawnImage"][shape]["points"];
 
@@ -225,7 +222,7 @@ namespace Tests.EldaRia
                 () => BiomechForm.ShowDialog_CallFromUI(null, Output(MakePhoto(), State(refLength_m: 50)), true, Convert),
                 form =>
                 {
-                    helpText = AllControls(Find<Control>(form, "toolbar")).OfType<Label>().Select(l => l.Text).FirstOrDefault(t => t.StartsWith("The tree"));
+                    helpText = Walk(Find<Control>(form, "toolbar")).OfType<Label>().Select(l => l.Text).FirstOrDefault(t => t.StartsWith("The tree"));
                     Find<Button>(form, "okButton").PerformClick();
                 },
                 messageCaptions: captions);
@@ -244,7 +241,7 @@ namespace Tests.EldaRia
                 () => BiomechForm.ShowDialog_CallFromUI(null, Output(MakePhoto(), State(refLength_m: null)), false, Convert),
                 form =>
                 {
-                    statusTexts = AllControls(Find<Control>(form, "toolbar")).OfType<Label>().Where(l => l.Text == "OK" || l.Text == "Missing").Select(l => l.Text).ToArray();
+                    statusTexts = Walk(Find<Control>(form, "toolbar")).OfType<Label>().Where(l => l.Text == "OK" || l.Text == "Missing").Select(l => l.Text).ToArray();
                     Find<Button>(form, "okButton").PerformClick();
                 });
 

@@ -11,9 +11,9 @@ namespace Tests.MakerLibs
 {
     public class ErrorReportTests
     {
-        private static string TempDir()
+        internal static string TempDir()
         {
-            var dir = Path.Combine(Path.GetTempPath(), "errorreporttest-" + Path.GetRandomFileName());
+            var dir = Path.Combine(Path.GetTempPath(), "makerlibstest-" + Path.GetRandomFileName());
             Directory.CreateDirectory(dir);
             return dir;
         }

@@ -27,6 +27,9 @@ namespace Tests.MakerLibs
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             Environment.SetEnvironmentVariable(ServiceUrl.EnvironmentVariable, "http://127.0.0.1:" + Port + "/");
+            // A server still running when the tests end goes with them (xunit unloads their domain).
+            AppDomain.CurrentDomain.DomainUnload += (s, e) => Stop();
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => Stop();
             if (start)
                 Start();
         }
@@ -34,8 +37,11 @@ namespace Tests.MakerLibs
         public string DataDirPath { get; }
         public int Port { get; }
 
+        /// <summary>Starts the server unless it runs already.</summary>
         public void Start()
         {
+            if (process != null && !process.HasExited)
+                return;
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceStandIn.exe");
             process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" \"" + DataDirPath + "\" " + Port)
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
@@ -43,9 +49,6 @@ namespace Tests.MakerLibs
             process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (requests) requests.Add(e.Data); };
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            // A server still running when the tests end goes with them (xunit unloads their domain).
-            AppDomain.CurrentDomain.DomainUnload += (s, e) => Stop();
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => Stop();
             for (int i = 0; i < 100; i++)
             {
                 try

@@ -16,13 +16,6 @@ namespace Tests.MakerLibs
             public CultureInfo CurrentLanguage => CultureInfo.GetCultureInfo("de-DE");
         }
 
-        private static string TempDir()
-        {
-            var dir = Path.Combine(Path.GetTempPath(), "updatertest-" + Path.GetRandomFileName());
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         /// <summary>
         /// The start-up check as MainForm.RunUpdater makes it, with the code's own addresses
         /// pointed at the stand-in server by the setting.
@@ -39,7 +32,7 @@ namespace Tests.MakerLibs
                     "version,date,en,de\n2.5.0,2026-12-01,\"New plot, faster\",\"Neuer Plot, schneller\"\n2.4.1,2026-10-01,Fixes,Fehlerbehebungen\n");
                 var integration = new Integration();
                 var current = new Version(2, 4, 1);
-                var appDataDir = TempDir();
+                var appDataDir = ErrorReportTests.TempDir();
 
                 var clientInfo = LatestAppInstaller.MetadataFileUrl.GetClientInfoDict(current, appDataDir);
                 var latest = LatestAppInstaller.DownloadLatestInfo(LatestAppInstaller.MetadataFileUrl.GetLegacyPullingTest(clientInfo),
@@ -62,7 +55,7 @@ namespace Tests.MakerLibs
         public void UnreachableMetadataGivesNullAndAWarning()
         {
             var integration = new Integration();
-            var latest = LatestAppInstaller.DownloadLatestInfo(new Uri(Path.Combine(TempDir(), "missing.json")).AbsoluteUri,
+            var latest = LatestAppInstaller.DownloadLatestInfo(new Uri(Path.Combine(ErrorReportTests.TempDir(), "missing.json")).AbsoluteUri,
                 null, integration, null, TimeSpan.FromSeconds(2));
             Assert.Null(latest);
             Assert.Contains("Failed to download the latest version info", integration.Warnings);

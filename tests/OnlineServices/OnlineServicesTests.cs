@@ -32,16 +32,10 @@ namespace Tests.OnlineServices
         static void Online(bool running, Action action)
         {
             if (!running) Server.Stop();
-            else if (!IsListening()) Server.Start();
+            else Server.Start();
             Environment.SetEnvironmentVariable(ServiceUrl.EnvironmentVariable, "http://127.0.0.1:" + Server.Port + "/");
             try { Viewer.Run(action); }
             finally { Environment.SetEnvironmentVariable(ServiceUrl.EnvironmentVariable, null); }
-        }
-
-        static bool IsListening()
-        {
-            try { using (new System.Net.Sockets.TcpClient("127.0.0.1", Server.Port)) return true; }
-            catch (System.Net.Sockets.SocketException) { return false; }
         }
 
         static string ServerDir(params string[] parts) => Path.Combine(new[] { Server.DataDirPath }.Concat(parts).ToArray());
@@ -53,12 +47,6 @@ namespace Tests.OnlineServices
             Viewer.Answering(() => { Viewer.Get<Button>(f, "btOpen").PerformClick(); Viewer.Pump(100); }, d => Viewer.AcceptFileDialog(d, path));
             Viewer.PumpUntil(() => f.document?.FilePath == path);
             Viewer.Pump(300);
-        }
-
-        static void Close(MainForm f)
-        {
-            Viewer.Answering(() => { f.Close(); Viewer.Pump(100); }, d => { d.DialogResult = DialogResult.No; return true; });
-            f.Dispose();
         }
 
         static bool Press(Form d, string text)
@@ -85,7 +73,7 @@ namespace Tests.OnlineServices
                 var seen = Viewer.Answering(() => f = Viewer.Start(), d => Press(d, "Later"));
                 Assert.Empty(seen);
                 Viewer.PumpUntil(() => Server.CountRequests("GET /updates.example/pullingtest/latest.json") > checks);
-                Close(f);
+                Viewer.Close(f);
 
                 File.WriteAllText(Path.Combine(dir, "latest.json"), "{\"version\":\"" + newer + "\",\"installer_url\":\"setup.exe\"}");
                 try { seen = Viewer.Answering(() => f = Viewer.Start(), d => d is UpdaterForm && Press(d, "Later")); }
@@ -94,7 +82,7 @@ namespace Tests.OnlineServices
                 Assert.Contains(newer.ToString(), offer);
                 Assert.Contains("Faster plots, new report", offer);
                 Assert.DoesNotContain("Fixes", offer);
-                Close(f);
+                Viewer.Close(f);
             });
         }
 
@@ -228,7 +216,7 @@ namespace Tests.OnlineServices
                     Assert.Contains("\"inclino\"", project);
                     Assert.Contains("online services try", new StreamReader(zip.GetEntry("error_report.txt").Open()).ReadToEnd());
                 }
-                Close(f);
+                Viewer.Close(f);
             });
         }
 
@@ -245,7 +233,7 @@ namespace Tests.OnlineServices
                 RaiseAndSend(f, () => Files(local).Count(p => p.EndsWith(".zip")) > before);
                 Viewer.Pump(500);
                 Assert.True(Files(local).Count(p => p.EndsWith(".zip")) > before);
-                Close(f);
+                Viewer.Close(f);
                 sent = Files(ReportsDir).Length;
             });
             Online(true, () =>
@@ -253,7 +241,7 @@ namespace Tests.OnlineServices
                 var f = Viewer.Start();
                 Viewer.PumpUntil(() => Files(local).Count(p => p.EndsWith(".zip")) == 0);
                 Assert.True(Files(ReportsDir).Length > sent);
-                Close(f);
+                Viewer.Close(f);
             });
         }
 
@@ -270,7 +258,7 @@ namespace Tests.OnlineServices
                 Viewer.Pump(300);
                 using (var zip = new ZipArchive(File.OpenRead(zipPath)))
                     Assert.Contains(zip.Entries, e => e.FullName.StartsWith("logs/pviewlog_"));
-                Close(f);
+                Viewer.Close(f);
             });
         }
 
@@ -285,7 +273,7 @@ namespace Tests.OnlineServices
                 Assert.Empty(seen);
                 Open(f, Viewer.MakeJson("offline_json"));
                 Assert.True(C<Label>(f, "lbFmaxValue").Visible);
-                Close(f);
+                Viewer.Close(f);
             });
         }
 
@@ -300,10 +288,7 @@ namespace Tests.OnlineServices
             var settings = Path.Combine(configDir, "Zennorio", "PullingTest");
             Directory.CreateDirectory(settings);
             File.WriteAllText(Path.Combine(settings, "bt_devices.csv"), "LS3,00:11:22:33:44:55,LineScale 3,AQIDBA==,false\r\n");
-            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PullingCollect.exe");
-            if (!File.Exists(exe))
-                exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../004_PullingCollect/bin/Release/net48/PullingCollect.exe"));
-            var info = new ProcessStartInfo("mono", "\"" + exe + "\" --norestart --debugLog") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            var info = new ProcessStartInfo("mono", "\"" + Tests.Bluetooth.CollectorProcess.ExePath + "\" --norestart --debugLog") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = configDir;
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             if (online)
@@ -332,8 +317,7 @@ namespace Tests.OnlineServices
         [Fact]
         public void CollectorsDeviceListReachesTheStandIn()
         {
-            if (!IsListening())
-                Server.Start();
+            Server.Start();
             var configDir = Path.Combine(Path.GetTempPath(), "collectoronline-" + Path.GetRandomFileName());
             var received = ServerDir("service.example", "pullingtest", "v1", "save_classic_bt_device");
             int before = Files(received).Length;

@@ -137,6 +137,13 @@ namespace Tests.PullingView
             return field?.GetValue(f) as string ?? string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text));
         }
 
+        /// <summary>Closes the window, answering "No" to the unsaved-changes question.</summary>
+        internal static void Close(MainForm f)
+        {
+            Answering(() => { f.Close(); Pump(100); }, d => { d.DialogResult = DialogResult.No; return true; });
+            f.Dispose();
+        }
+
         /// <summary>
         /// Fills a Mono file dialog's file name box and presses its accept button.
         /// </summary>

@@ -36,13 +36,6 @@ namespace Tests.PullingView
             Viewer.PumpUntil(() => f.document?.FilePath == path && C<Label>(f, "lbFmaxValue").Visible);
         }
 
-        /// <summary>Closes the window, answering "No" to the unsaved-changes question.</summary>
-        static void Close(MainForm f)
-        {
-            Viewer.Answering(() => { f.Close(); Viewer.Pump(100); }, d => { d.DialogResult = DialogResult.No; return true; });
-            f.Dispose();
-        }
-
         static bool Accept(Form d, string path) => Viewer.AcceptFileDialog(d, path);
 
         [Fact]
@@ -81,7 +74,7 @@ namespace Tests.PullingView
                 }
                 options.SetValue(null, null);
                 Assert.Equal("open_json", C<TextBox>(f, "tbName").Text);
-                Close(f);
+                Viewer.Close(f);
             });
         }
 
@@ -120,7 +113,7 @@ namespace Tests.PullingView
                 Viewer.Pump(200);
                 Assert.True(C<Label>(f, "lbFmaxValue").Visible);
                 Assert.Contains("‰", pane.YAxis.Title.Text);
-                Close(f);
+                Viewer.Close(f);
             });
         }
 
@@ -160,7 +153,7 @@ namespace Tests.PullingView
                 Assert.Equal(node, f.document.TreeSpecies);
                 Assert.True(C<TextBox>(f, "tbDrag").ReadOnly);
                 Assert.Equal(node.DragFactor_Wessolly.ToString("0.##", Zennorio.WinForms.Utils.WinFormsUtils.NumberCulture), C<TextBox>(f, "tbDrag").Text);
-                Close(f);
+                Viewer.Close(f);
             });
         }
 
@@ -237,7 +230,7 @@ namespace Tests.PullingView
                 Open(f, path);
                 Assert.Equal(torqueText, torque.Text);
                 Assert.False(C<ComboBox>(f, "uniformBiomechComboBox").SelectedIndex == 0);
-                Close(f);
+                Viewer.Close(f);
             });
         }
 
@@ -253,7 +246,7 @@ namespace Tests.PullingView
                     d => d is Zennorio.WinForms.Utils.ExportImageForm ? (d.DialogResult = DialogResult.OK) == DialogResult.OK : Accept(d, png));
                 using (var image = Image.FromFile(png))
                     Assert.True(image.Width >= 100);
-                Close(f);
+                Viewer.Close(f);
             });
         }
 
@@ -268,7 +261,7 @@ namespace Tests.PullingView
                 string text = Clipboard.GetText();
                 Assert.Contains("clip_pul", text);
                 Assert.Contains("F_max\t" + C<Label>(f, "lbFmaxValue").Text + "\tN", text);
-                Close(f);
+                Viewer.Close(f);
             });
         }
 
@@ -286,7 +279,7 @@ namespace Tests.PullingView
                 languages.SelectedIndex = languages.Items.Cast<string>().ToList().FindIndex(s => s.StartsWith("English"));
                 Viewer.Pump(100);
                 Assert.Equal("Save", C<Button>(f, "btSave").Text);
-                Close(f);
+                Viewer.Close(f);
             });
         }
 
@@ -305,7 +298,7 @@ namespace Tests.PullingView
                 Assert.StartsWith("%PDF", File.ReadAllText(manual));
                 seen = Viewer.Answering(() => Click(f, "showManualToolStripMenuItem"), d => { d.Close(); return true; });
                 Assert.Contains(seen, s => s.Contains("showManualToolStripMenuItem_Click"));
-                Close(f);
+                Viewer.Close(f);
             });
         }
     }

@@ -30,12 +30,6 @@ namespace Tests.Report
             Viewer.PumpUntil(() => f.document?.FilePath == path && C<Label>(f, "lbFmaxValue").Visible);
         }
 
-        static void Close(MainForm f)
-        {
-            Viewer.Answering(() => { f.Close(); Viewer.Pump(100); }, d => { d.DialogResult = DialogResult.No; return true; });
-            f.Dispose();
-        }
-
         /// <summary>
         /// Clicks File ▸ Save report and handles the windows that come up, the top one at a time,
         /// with the steps in turn (a step returns true when it is done with its window). Returns
@@ -164,7 +158,7 @@ namespace Tests.Report
                 // The plots of both inclinometers and the crown photo.
                 Assert.Equal(2, media.Count(m => m.EndsWith(".png")));
                 Assert.Single(media, m => m.EndsWith(".jpeg"));
-                Close(f);
+                Viewer.Close(f);
             });
         }
 
@@ -197,7 +191,7 @@ namespace Tests.Report
                     var messages = SaveReport(f, Report(name), Target(target), Message(DialogResult.No), Cancel);
                     Assert.Contains(messages, m => m.Contains(name) && m.Contains("Unclosed placeholder"));
                     Assert.False(File.Exists(target));
-                    Close(f);
+                    Viewer.Close(f);
                 }
                 finally
                 {
@@ -220,7 +214,7 @@ namespace Tests.Report
                     messages = SaveReport(f, Report(), Target(target), Message(DialogResult.Yes), Message(DialogResult.OK), Cancel);
                 Assert.Contains(string.Format(Translations.report_targetLocked_MsgBoxText, "report_locked.docx"), messages);
                 Assert.Equal("open elsewhere", File.ReadAllText(target));
-                Close(f);
+                Viewer.Close(f);
             });
         }
 
@@ -241,7 +235,7 @@ namespace Tests.Report
                     Assert.Contains(Translations.report_invalidTargetDir_MsgBoxText, messages);
                     Assert.False(File.Exists(Path.Combine(TemplateDir, name + ".docx")));
                     Assert.True(File.Exists(elsewhere));
-                    Close(f);
+                    Viewer.Close(f);
                 }
                 finally
                 {
@@ -279,7 +273,7 @@ namespace Tests.Report
                     // The copy is selected in the list; the report is saved with it.
                     SaveReport(f, addTemplate, nameCopy, Report(), Target(Path.Combine(Viewer.Dir, "report_mine.docx")));
                     Assert.True(File.Exists(Path.Combine(TemplateDir, name + ".docx")));
-                    Close(f);
+                    Viewer.Close(f);
 
                     f = Viewer.Start();
                     Open(f, project);
@@ -296,7 +290,7 @@ namespace Tests.Report
                     Assert.Equal(name, offered);
                     // Only the default template stays above it.
                     Assert.Equal(1, index);
-                    Close(f);
+                    Viewer.Close(f);
                 }
                 finally
                 {

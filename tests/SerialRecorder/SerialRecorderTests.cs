@@ -97,8 +97,7 @@ namespace Tests.SerialRecorder
         private Process StartDevice(string port)
         {
             var device = Start("sh", $"\"{Path.Combine(DeviceDir, "serial-device.sh")}\" \"{port}\"");
-            for (int i = 0; i < 100 && !File.Exists(port); i++)
-                Thread.Sleep(100);
+            Tests.PullingCollect.CollectorApp.WaitUntil(() => File.Exists(port), 10, port);
             return device;
         }
 
