@@ -1,6 +1,5 @@
 using CsvHelper;
 using System;
-using Zennorio.Translation3;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
@@ -537,7 +536,7 @@ namespace Zennorio.Taxonomy2
 			int fieldIdx = 3;//First language
 			//These strings / Latin names are stored in the same order as the /columns/ in the database file. ([Dictionary] doesn't guarantee any particular order.)
 
-			var translations = new Dictionary<CultureInfo, string>(LanguageComparer.Default);
+			var translations = new Dictionary<CultureInfo, string>(CultureInfoComparer.Default);
 			foreach (var language in languages)
 			{
 				fieldValue = reader.GetField<string>(fieldIdx);

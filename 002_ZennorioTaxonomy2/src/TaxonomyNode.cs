@@ -1,5 +1,4 @@
 using System;
-using Zennorio.Translation3;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
@@ -18,7 +17,7 @@ namespace Zennorio.Taxonomy2
         public static readonly StringComparer ConstantNameComparer = StringComparer.Ordinal;
 
         private static readonly Dictionary<CultureInfo, ReadOnlyCollection<string>> EmptyTranslations =
-            new Dictionary<CultureInfo, ReadOnlyCollection<string>>(LanguageComparer.Default);
+            new Dictionary<CultureInfo, ReadOnlyCollection<string>>(CultureInfoComparer.Default);
 
         internal static readonly ReadOnlyCollection<string> EmptyStringCollection = new ReadOnlyCollection<string>(Array.Empty<string>());
 
@@ -59,7 +58,7 @@ namespace Zennorio.Taxonomy2
 
             if (translations?.Count > 0)
             {
-                var dict = new Dictionary<CultureInfo, ReadOnlyCollection<string>>(LanguageComparer.Default);
+                var dict = new Dictionary<CultureInfo, ReadOnlyCollection<string>>(CultureInfoComparer.Default);
 
                 foreach (var pair in translations)
                 {

@@ -209,6 +209,10 @@ namespace PullingCollect
                     case "collector_reports_savedone":
                         AddLog("Saved " + (string)m["val"]);
                         break;
+                    case "settings_set":
+                        if ((string)m["key"] == "collector_dir")
+                            tbFolder.Text = (string)m["val"];
+                        break;
                     case "collector_reports_error":
                         lbError.Text = (string)m["val"];
                         AddLog((string)m["val"]);
@@ -359,6 +363,9 @@ namespace PullingCollect
             messageQueue.Broadcast(new { msg = "user_new_meta" });
             tbName.Text = string.Empty;
             SendName();
+            // The new test keeps the shown rope height and anchor distance.
+            nudRopeHeight_ValueChanged(sender, e);
+            nudAnchorDistance_ValueChanged(sender, e);
         }
 
         private void btStart_Click(object sender, EventArgs e)

@@ -48,7 +48,8 @@ namespace Tests.PullingCollect
             using (var device = StartTaredUnified("/dev/ttyUSB82"))
             {
                 app.Send(new { msg = "user_sets_collector_dir", val = dir });
-                app.Ui(() => { app.Form.tbName.Text = "Oak 1"; app.Form.nudRopeHeight.Value = 3.5m; });
+                // New test clears the stored metadata; the shown rope height stays and is recorded.
+                app.Ui(() => { app.Form.nudRopeHeight.Value = 3.5m; app.Form.btNewTest.PerformClick(); app.Form.tbName.Text = "Oak 1"; });
                 device.Set("1.0 0.5 125 1100 2250");
                 app.WaitForUi(f => f.lbForceValue.Text == "25.0 kg", 20, "force");
                 app.Ui(() => app.Form.btStart.PerformClick());
@@ -124,8 +125,8 @@ namespace Tests.PullingCollect
         [Fact]
         public void SettingsAreKeptAcrossARestart()
         {
-            // The settings of the earlier session (CollectorApp) are back in the window ...
-            app.WaitForUi(f => f.nudInclinoLimit.Value == 4.5m && f.tbFolder.Text == app.Dir, 20, "restored settings");
+            // The settings of the earlier session (CollectorApp, which waits for its folder) are back in the window ...
+            app.WaitForUi(f => f.nudInclinoLimit.Value == 4.5m, 20, "restored settings");
             // ... and a changed one is saved for the next.
             app.Ui(() => app.Form.nudForceLimit.Value = 321);
             string settingsPath = Path.Combine(app.SettingsDir, "settings.json");
@@ -150,7 +151,9 @@ namespace Tests.PullingCollect
         public void NotWritableFolderShowsAccessDenied()
         {
             app.Send(new { msg = "user_sets_collector_dir", val = "/proc/no-such-folder" });
-            app.WaitForUi(f => f.lbError.Text == "Access denied: /proc/no-such-folder", 10, "access denied");
+            // The collector falls back to the Personal folder, and the window shows it.
+            app.WaitForUi(f => f.lbError.Text == "Access denied: /proc/no-such-folder"
+                && f.tbFolder.Text == Environment.GetFolderPath(Environment.SpecialFolder.Personal), 10, "access denied");
             app.Send(new { msg = "user_sets_collector_dir", val = app.Dir });
         }
 

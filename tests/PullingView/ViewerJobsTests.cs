@@ -54,6 +54,9 @@ namespace Tests.PullingView
                 Viewer.Answering(() => Click(f, "btOpen"), d => Accept(d, pit));
                 Viewer.PumpUntil(() => f.document.FilePath == pit);
                 Assert.Equal(NumberFormatter.Format(8, 2), C<TextBox>(f, "tbRopeHeight").Text);
+                // The .pit's wind speed, crown area and crown centre height fill the manual entry boxes.
+                Assert.Equal(new[] { 32.7, 60, 11 }.Select(v => NumberFormatter.Format(v, 2)),
+                    new[] { "tbWind", "tbCrownArea", "tbCrownCenterHeight" }.Select(n => C<TextBox>(f, n).Text));
 
                 Click(f, "btRecent");
                 var recent = C<ListBox>(f, "lbRecent");

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -10,6 +9,7 @@ using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using PullingView;
 using PullingView.Report;
+using Tests.EldaRia;
 using Tests.PullingView;
 using Xunit;
 
@@ -97,24 +97,18 @@ namespace Tests.Report
         }
 
         /// <summary>
-        /// A JSON project with drawn biomechanics: a crown photo and its EN 1991 result.
+        /// A JSON project with drawn biomechanics: a crown photo, its drawn shapes and its EN 1991 result.
         /// </summary>
-        static string MakeJsonWithBiomechanics(string name)
+        static string MakeJsonWithBiomechanics(string name, out byte[] photo)
         {
             string path = Viewer.MakeJson(name);
             var o = JObject.Parse(File.ReadAllText(path));
-            byte[] photo;
-            using (var bitmap = new Bitmap(64, 48))
-            using (var stream = new MemoryStream())
-            {
-                bitmap.Save(stream, ImageFormat.Jpeg);
-                photo = stream.ToArray();
-            }
+            photo = EldaRiaHarness.Convert(EldaRiaHarness.MakePhoto()).Bytes;
             o["en1991_biomech"] = new JObject
             {
                 ["imageFileName"] = "crown.jpg",
                 ["imageBase64"] = Convert.ToBase64String(photo),
-                ["guiParameters"] = new JObject(),
+                ["guiParameters"] = EldaRiaHarness.State(),
                 ["en1991Result"] = new JObject { ["crownArea_m2"] = 55.5, ["trunkArea_m2"] = 3.0, ["torque_Nm"] = 123456.0 },
             };
             File.WriteAllText(path, o.ToString());
@@ -147,7 +141,7 @@ namespace Tests.Report
                 Assert.DoesNotContain("{{", document);
                 Assert.Single(media);
 
-                Open(f, MakeJsonWithBiomechanics("report_biomech"));
+                Open(f, MakeJsonWithBiomechanics("report_biomech", out byte[] photo));
                 string biomech = Path.Combine(Viewer.Dir, "report_biomech.docx");
                 SaveReport(f, Report(withBiomechImage: true), Target(biomech));
                 (document, media) = ReadDocx(biomech);
@@ -158,6 +152,14 @@ namespace Tests.Report
                 // The plots of both inclinometers and the crown photo.
                 Assert.Equal(2, media.Count(m => m.EndsWith(".png")));
                 Assert.Single(media, m => m.EndsWith(".jpeg"));
+                // The drawn image is the photo with the shapes: the crown's top (200, 60) in the crown line's red.
+                var drawn = new MemoryStream();
+                using (var zip = ZipFile.OpenRead(biomech))
+                using (var stream = zip.GetEntry(media.Single(m => m.EndsWith(".jpeg"))).Open())
+                    stream.CopyTo(drawn);
+                Assert.NotEqual(photo, drawn.ToArray());
+                using (var image = new Bitmap(drawn))
+                    Assert.Contains(Enumerable.Range(55, 11).Select(y => image.GetPixel(200, y)), c => c.R > 180 && c.G < 90 && c.B < 90);
                 Viewer.Close(f);
             });
         }

@@ -28,7 +28,7 @@ namespace PullingView
                 reportForm.InitialReportNameWithoutExt = string.IsNullOrEmpty(name)
                     ? Path.GetFileNameWithoutExtension(document.FilePath)
                     : Util.Filenameize(name);
-                // The drawn biomechanics image is the photo; it is partial while a shape is missing.
+                // The drawn biomechanics image is the photo with the shapes; it is partial while a shape is missing.
                 if (!(lastBiomechOutput?.ImageSource?.Bytes is { Length: > 0 }))
                     reportForm.IndicateDrawnBiomechImageIsNotAvailable();
                 else if (!lastBiomechOutput.AreAllShapesValid())
@@ -138,7 +138,16 @@ namespace PullingView
                 SelectedDataSource: tcResults.SelectedTab == tpInclino2 ? DataSource.Inclino2 : DataSource.Inclino1,
                 Uniform: new UniformData(classicBiomechTabPage.Text, manual, photo, manualSelected),
                 EN1991: en1991,
-                DrawnBiomechImage: addDrawnBiomechImage ? lastBiomechOutput?.ImageSource?.Bytes : null);
+                DrawnBiomechImage: addDrawnBiomechImage ? ExportDrawnBiomechImage() : null);
+        }
+
+        private byte[] ExportDrawnBiomechImage()
+        {
+            if (!(lastBiomechOutput?.ImageSource?.Bytes is { Length: > 0 }))
+                return null;
+            var jpeg = new MemoryStream();
+            EldaRia.BiomechForm.ExportDrawnImage(jpeg, lastBiomechOutput);
+            return jpeg.ToArray();
         }
 
         /// <summary>

@@ -76,6 +76,7 @@ namespace PullingView {
 			);
 			result.ImportMetadataFromJson_Locked(obj);
 			result.ImportDataFromJson_Locked(obj);
+			result.ImportUniformManualEntryValuesFromClassicBiomech();
 			return result;
 		}
 
