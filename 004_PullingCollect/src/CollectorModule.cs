@@ -670,8 +670,11 @@ namespace PullingCollect
 						// special filtered messages
 						case "inclino_status_change":
 							var value = DeviceStatusTracker.Parse(msg.message["status"].ToString());
-							if (msg.originator == "inclino2") inclino2_isalive = value != DeviceStatusTracker.Status.NoData; else
-							inclino_isalive = value != DeviceStatusTracker.Status.NoData;
+							if (msg.originator == "inclino2") {
+								inclino2_isalive = value != DeviceStatusTracker.Status.NoData;
+							} else {
+								inclino_isalive = value != DeviceStatusTracker.Status.NoData;
+							}
 							break;
 						case "force_status_change":
 							value = DeviceStatusTracker.Parse(msg.message["val"].ToString());

@@ -232,7 +232,6 @@ namespace PullingCollect
                 tbFolder.Text = (string)settings["collector_dir"];
                 nudInclinoLimit.Value = ToDecimal(settings["inclino_limit"], nudInclinoLimit);
                 nudForceLimit.Value = ToDecimal(settings["force_limit"], nudForceLimit);
-                nudElasticWarning.Value = ToDecimal(settings["elastic_warning"], nudElasticWarning);
                 if (settings["rinstrum_units"] is JToken units)
                     PullingView.AppSettings.RinstrumForceUnit = RinstrumUnits.FromShortNameToValue((string)units);
                 cbRinstrumUnit.SelectedIndex = Array.IndexOf(RinstrumUnits.Values, PullingView.AppSettings.RinstrumForceUnit);
@@ -310,10 +309,8 @@ namespace PullingCollect
 
         private void nudElasticWarning_ValueChanged(object sender, EventArgs e)
         {
-            if (applyingSettings)
-                return;
-            messageQueue.Broadcast(new { msg = "user_sets_elasticwarning", val = (float)nudElasticWarning.Value });
-            messageQueue.Broadcast(new { msg = "settings_set", key = "elastic_warning", val = (float)nudElasticWarning.Value });
+            if (!applyingSettings)
+                messageQueue.Broadcast(new { msg = "user_sets_elasticwarning", val = (float)nudElasticWarning.Value });
         }
 
         private void cbRinstrumUnit_SelectedIndexChanged(object sender, EventArgs e)

@@ -77,7 +77,5 @@ namespace Zennorio.Bluetooth.Platform
 		}
 
 		public byte[] ToArray() => (byte[])bytes.Clone();
-
-		public override string ToString() => BitConverter.ToString(bytes).Replace("-", " ");
 	}
 }

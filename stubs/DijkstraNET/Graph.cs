@@ -31,9 +31,6 @@ namespace DijkstraNET
 
         public void Connect(int from, int to, double cost)
         {
-            if (from < 0 || from >= edges.Count) throw new EdgeNotFoundException(from);
-            if (to < 0 || to >= edges.Count) throw new EdgeNotFoundException(to);
-
             edges[from].Add((to, cost));
         }
 

@@ -54,7 +54,7 @@ namespace DocxTemplater
         /// </summary>
         public DocxTemplate(Stream stream, ProcessSettings settings)
         {
-            this.settings = settings ?? new ProcessSettings();
+            this.settings = settings;
             using (var copy = new MemoryStream())
             {
                 stream.CopyTo(copy);
@@ -90,8 +90,6 @@ namespace DocxTemplater
 
         public void BindModel(string name, object model)
         {
-            if (string.IsNullOrWhiteSpace(name) || name.Contains("."))
-                throw new ArgumentException("Invalid model name!", nameof(name));
             models[name] = model;
         }
 

@@ -25,13 +25,19 @@ namespace Tests.Bluetooth
         readonly Process process;
         readonly List<string> lines = new List<string>();
         readonly List<Process> devices = new List<Process>();
+        readonly string serviceUrl;
 
-        internal CollectorProcess()
+        /// <param name="serviceUrl">ZENNORIO_SERVICE_URL, or null for the code's own addresses.</param>
+        /// <param name="btDevicesCsv">The collector's stored Bluetooth device list (bt_devices.csv), or null.</param>
+        internal CollectorProcess(string serviceUrl = "http://127.0.0.1:9/", string btDevicesCsv = null)
         {
+            this.serviceUrl = serviceUrl;
             Directory.CreateDirectory(RecordingDir);
             var settingsDir = Path.Combine(Dir, "config", "Zennorio", "PullingTest");
             Directory.CreateDirectory(settingsDir);
             File.WriteAllText(Path.Combine(settingsDir, "settings.json"), "{\"collector_dir\": \"" + RecordingDir + "\"}");
+            if (btDevicesCsv != null)
+                File.WriteAllText(Path.Combine(settingsDir, "bt_devices.csv"), btDevicesCsv);
             // Not the ports of the collector's in-process tests (tests/PullingCollect, /dev/ttyUSB8x), which may run
             // at the same time: this collector would read their devices too.
             process = Start(new[] { "--debugLog" }.Concat(Enumerable.Range(80, 10).Select(n => "--skipPort/dev/ttyUSB" + n)).ToArray());
@@ -68,7 +74,10 @@ namespace Tests.Bluetooth
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Dir, "config");
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Dir, "registry");
             info.EnvironmentVariables["ZENNORIO_BLUETOOTH_DEVICES"] = Path.Combine(Dir, "devices.txt");
-            info.EnvironmentVariables["ZENNORIO_SERVICE_URL"] = "http://127.0.0.1:9/";
+            if (serviceUrl != null)
+                info.EnvironmentVariables["ZENNORIO_SERVICE_URL"] = serviceUrl;
+            else
+                info.EnvironmentVariables.Remove("ZENNORIO_SERVICE_URL");
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Tests.PullingCollect.CollectorApp.DeviceDir, "libptyioctl.so");
             return Process.Start(info);
@@ -95,6 +104,8 @@ namespace Tests.Bluetooth
             throw new TimeoutException("The collector " + (process.HasExited ? "ended (is another collector running on this machine?) and " : "")
                 + "logged no \"" + text + "\". Its log:\n" + Log);
         }
+
+        internal bool HasExited => process.HasExited;
 
         internal int LineCount { get { lock (lines) return lines.Count; } }
 

@@ -5,20 +5,18 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using Zennorio.Utils;
 
 namespace Tests.MakerLibs
 {
     /// <summary>
-    /// Runs stubs/ServiceStandIn on a free local port with its own data folder and points the
-    /// code's service addresses at it (ZENNORIO_SERVICE_URL) until disposed.
+    /// Runs stubs/ServiceStandIn on a free local port with its own data folder.
     /// </summary>
-    internal sealed class StandInServer : IDisposable
+    internal sealed class StandInServer
     {
         private Process process;
         private readonly List<string> requests = new List<string>();
 
-        public StandInServer(bool start = true)
+        public StandInServer()
         {
             DataDirPath = Path.Combine(Path.GetTempPath(), "standin-" + Path.GetRandomFileName());
             Directory.CreateDirectory(DataDirPath);
@@ -26,12 +24,9 @@ namespace Tests.MakerLibs
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            Environment.SetEnvironmentVariable(ServiceUrl.EnvironmentVariable, "http://127.0.0.1:" + Port + "/");
             // A server still running when the tests end goes with them (xunit unloads their domain).
             AppDomain.CurrentDomain.DomainUnload += (s, e) => Stop();
             AppDomain.CurrentDomain.ProcessExit += (s, e) => Stop();
-            if (start)
-                Start();
         }
 
         public string DataDirPath { get; }
@@ -80,12 +75,6 @@ namespace Tests.MakerLibs
             }
             process?.Dispose();
             process = null;
-        }
-
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable(ServiceUrl.EnvironmentVariable, null);
-            Stop();
         }
     }
 }

@@ -7,9 +7,11 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using PullingView;
+using Tests.Bluetooth;
 using Tests.MakerLibs;
 using Tests.PullingView;
 using Xunit;
+using static Tests.PullingCollect.CollectorApp;
 using Zennorio.ErrorReport;
 using Zennorio.Updater2.Gui;
 using Zennorio.Utils;
@@ -23,7 +25,7 @@ namespace Tests.OnlineServices
     public class OnlineServicesTests
     {
         // One server for the process: the viewer reads some addresses once (UploadRequest.UrlBase).
-        static readonly StandInServer Server = new StandInServer(start: false);
+        static readonly StandInServer Server = new StandInServer();
 
         // The setting is given only while a test wants it.
         static OnlineServicesTests() => Environment.SetEnvironmentVariable(ServiceUrl.EnvironmentVariable, null);
@@ -111,8 +113,8 @@ namespace Tests.OnlineServices
         static void Save(Process viewer, string project)
         {
             var written = File.GetLastWriteTimeUtc(project);
-            Tests.Bluetooth.CollectorProcess.Xdotool("search --sync --onlyvisible --name \" - " + Path.GetFileNameWithoutExtension(project) + "$\" windowfocus --sync key ctrl+s");
-            WaitFor(viewer, null, () => File.GetLastWriteTimeUtc(project) != written);
+            CollectorProcess.Xdotool("search --sync --onlyvisible --name \" - " + Path.GetFileNameWithoutExtension(project) + "$\" windowfocus --sync key ctrl+s");
+            WaitUntil(() => File.GetLastWriteTimeUtc(project) != written, 30, "the saved project");
         }
 
         /// <summary>The server's count of these requests, once it has printed the expected number (or after 5 s).</summary>
@@ -139,7 +141,7 @@ namespace Tests.OnlineServices
             Server.Stop();
             var viewer = StartViewer(configDir, project);
             Save(viewer, project);
-            WaitFor(viewer, null, () => Files(queue).Any(n => n.Contains("main.")) && Files(queue).Any(n => n.Contains("part.")));
+            WaitUntil(() => Files(queue).Any(n => n.Contains("main.")) && Files(queue).Any(n => n.Contains("part.")), 30, "the queued parts");
             Thread.Sleep(1000);
             Stop(viewer);
             Server.Start();
@@ -158,7 +160,7 @@ namespace Tests.OnlineServices
             // The next start sends the queue.
             int posts = Server.CountRequests("POST /uploads.example/");
             var viewer = StartViewer(configDir);
-            WaitFor(viewer, null, () => Files(queue).Length == 0);
+            WaitUntil(() => Files(queue).Length == 0, 30, "the sent queue");
             Stop(viewer);
             Assert.Equal(posts + queued.Count, Requests("POST /uploads.example/", posts + queued.Count));
             Assert.All(queued, n => Assert.True(File.Exists(Path.Combine(uploads, n))));
@@ -171,7 +173,7 @@ namespace Tests.OnlineServices
             Assert.True(again.Count > fresh);
             int asks = Server.CountRequests("GET /uploads.example/pullingtest/v1/pexists");
             viewer = StartViewer(configDir);
-            WaitFor(viewer, null, () => Files(queue).Length == 0);
+            WaitUntil(() => Files(queue).Length == 0, 30, "the sent queue");
             Stop(viewer);
             Assert.Equal(asks + again.Count, Requests("GET /uploads.example/pullingtest/v1/pexists", asks + again.Count));
             Assert.Equal(posts + queued.Count + fresh, Requests("POST /uploads.example/", posts + queued.Count + fresh));
@@ -280,87 +282,41 @@ namespace Tests.OnlineServices
         #region The collector, as its own process
 
         /// <summary>
-        /// PullingCollect.exe with its settings in a new folder holding bt_devices.csv with one
-        /// device not sent yet; --debugLog makes it print its log lines (errors included).
+        /// The collector with one Bluetooth device in its stored list that was not sent yet.
         /// </summary>
-        static Process StartCollector(string configDir, bool online, Action<string> output)
-        {
-            var settings = Path.Combine(configDir, "Zennorio", "PullingTest");
-            Directory.CreateDirectory(settings);
-            File.WriteAllText(Path.Combine(settings, "bt_devices.csv"), "LS3,00:11:22:33:44:55,LineScale 3,AQIDBA==,false\r\n");
-            var info = new ProcessStartInfo("mono", "\"" + Tests.Bluetooth.CollectorProcess.ExePath + "\" --norestart --debugLog") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            info.EnvironmentVariables["XDG_CONFIG_HOME"] = configDir;
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            if (online)
-                info.EnvironmentVariables[ServiceUrl.EnvironmentVariable] = "http://127.0.0.1:" + Server.Port + "/";
-            else
-                info.EnvironmentVariables.Remove(ServiceUrl.EnvironmentVariable);
-            var process = Process.Start(info);
-            process.OutputDataReceived += (s, e) => { if (e.Data != null) output(e.Data); };
-            process.ErrorDataReceived += (s, e) => { if (e.Data != null) output(e.Data); };
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            return process;
-        }
-
-        /// <summary>Waits while the program runs (only one viewer and one collector run on a machine at a time).</summary>
-        static void WaitFor(Process program, System.Collections.Concurrent.ConcurrentQueue<string> log, Func<bool> condition, int timeoutMs = 30000)
-        {
-            for (var end = DateTime.UtcNow.AddMilliseconds(timeoutMs); !condition(); Thread.Sleep(100))
-            {
-                Assert.False(program.HasExited, "The program exited:\n" + string.Join("\n", log ?? Enumerable.Empty<string>()));
-                if (DateTime.UtcNow > end)
-                    throw new TimeoutException("Condition not met in time.");
-            }
-        }
+        static CollectorProcess StartCollector(bool online) =>
+            new CollectorProcess(online ? "http://127.0.0.1:" + Server.Port + "/" : null, "LS3,00:11:22:33:44:55,LineScale 3,AQIDBA==,false\r\n");
 
         [Fact]
         public void CollectorsDeviceListReachesTheStandIn()
         {
             Server.Start();
-            var configDir = Path.Combine(Path.GetTempPath(), "collectoronline-" + Path.GetRandomFileName());
             var received = ServerDir("service.example", "pullingtest", "v1", "save_classic_bt_device");
             int before = Files(received).Length;
-            var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
-            using (var collector = StartCollector(configDir, true, log.Enqueue))
+            using (var collector = StartCollector(true))
             {
-                try
-                {
-                    WaitFor(collector, log, () => Files(received).Length > before);
-                    var posted = File.ReadAllText(Files(received).OrderBy(File.GetLastWriteTimeUtc).Last());
-                    Assert.Contains("\"bluetoothAddress\":\"00:11:22:33:44:55\"", posted);
-                    Assert.Contains("\"data\":\"AQIDBA==\"", posted);
-                    var csv = Path.Combine(configDir, "Zennorio", "PullingTest", "bt_devices.csv");
-                    WaitFor(collector, log, () => File.ReadAllText(csv).Contains("true"));
-                }
-                finally
-                {
-                    if (!collector.HasExited) collector.Kill();
-                }
+                WaitUntil(() => Files(received).Length > before, 30, "the device list");
+                var posted = File.ReadAllText(Files(received).OrderBy(File.GetLastWriteTimeUtc).Last());
+                Assert.Contains("\"bluetoothAddress\":\"00:11:22:33:44:55\"", posted);
+                Assert.Contains("\"data\":\"AQIDBA==\"", posted);
+                var csv = Path.Combine(collector.Dir, "config", "Zennorio", "PullingTest", "bt_devices.csv");
+                WaitUntil(() => File.ReadAllText(csv).Contains("true"), 30, "the device marked as sent");
             }
         }
 
         [Fact]
         public void CollectorStartsOfflineWithoutTheSetting()
         {
-            var configDir = Path.Combine(Path.GetTempPath(), "collectoroffline-" + Path.GetRandomFileName());
-            var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
-            using (var collector = StartCollector(configDir, false, log.Enqueue))
+            using (var collector = StartCollector(false))
             {
-                try
-                {
-                    // The reader module sends the list first, then looks for ports.
-                    WaitFor(collector, log, () => log.Any(l => l.Contains("module com_reader")));
-                    Thread.Sleep(5000);
-                    Assert.False(collector.HasExited, string.Join("\n", log));
-                    Assert.DoesNotContain(log, l => l.Contains("Unhandled exception") || l.Contains("Error:"));
-                    // The device stays unsent for the next start.
-                    Assert.Contains(",false", File.ReadAllText(Path.Combine(configDir, "Zennorio", "PullingTest", "bt_devices.csv")));
-                }
-                finally
-                {
-                    if (!collector.HasExited) collector.Kill();
-                }
+                // The reader module sends the list first, then looks for ports.
+                collector.WaitForLine("module com_reader");
+                Thread.Sleep(5000);
+                Assert.False(collector.HasExited, collector.Log);
+                Assert.DoesNotContain("Unhandled exception", collector.Log);
+                Assert.DoesNotContain("Error:", collector.Log);
+                // The device stays unsent for the next start.
+                Assert.Contains(",false", File.ReadAllText(Path.Combine(collector.Dir, "config", "Zennorio", "PullingTest", "bt_devices.csv")));
             }
         }
 

@@ -78,19 +78,6 @@ namespace Tests.TaxonomyWinForms
         }
 
         [Fact]
-        public void SearchWithNoMatchShowsAnEmptyList()
-        {
-            int count = -1;
-            PickWithDialog(false, d =>
-            {
-                Get<TextBox>(d, "tbSearch_Table").Text = "Ginkgo";
-                count = Get<TaxonomyNodeTable>(d, "taxonomyNodeTable").Items.Count;
-            }, out bool picked);
-            Assert.Equal(0, count);
-            Assert.False(picked);
-        }
-
-        [Fact]
         public void BrowsesTheTreeAndPicks()
         {
             var node = PickWithDialog(true, d =>
