@@ -141,10 +141,11 @@ namespace PullingView
                 DrawnBiomechImage: addDrawnBiomechImage ? ExportDrawnBiomechImage() : null);
         }
 
+        /// <summary>
+        /// Only called when the photo is there: otherwise ReportForm hides and unchecks the image option.
+        /// </summary>
         private byte[] ExportDrawnBiomechImage()
         {
-            if (!(lastBiomechOutput?.ImageSource?.Bytes is { Length: > 0 }))
-                return null;
             var jpeg = new MemoryStream();
             EldaRia.BiomechForm.ExportDrawnImage(jpeg, lastBiomechOutput);
             return jpeg.ToArray();
