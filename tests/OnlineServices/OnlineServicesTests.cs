@@ -44,13 +44,6 @@ namespace Tests.OnlineServices
 
         static string[] Files(string dir) => Directory.Exists(dir) ? Directory.GetFiles(dir) : new string[0];
 
-        static void Open(MainForm f, string path)
-        {
-            Viewer.Answering(() => { Viewer.Get<Button>(f, "btOpen").PerformClick(); Viewer.Pump(100); }, d => Viewer.AcceptFileDialog(d, path));
-            Viewer.PumpUntil(() => f.document?.FilePath == path);
-            Viewer.Pump(300);
-        }
-
         static bool Press(Form d, string text)
         {
             var button = Viewer.AllControls(d).OfType<Button>().FirstOrDefault(b => b.Text == text);
@@ -203,7 +196,7 @@ namespace Tests.OnlineServices
             Online(true, () =>
             {
                 var f = Viewer.Start();
-                Open(f, Viewer.MakeJson("report_json"));
+                Viewer.Open(f, Viewer.MakeJson("report_json"));
                 int before = Files(ReportsDir).Length;
                 RaiseAndSend(f, () => Files(ReportsDir).Length > before);
 
@@ -273,7 +266,7 @@ namespace Tests.OnlineServices
                 MainForm f = null;
                 var seen = Viewer.Answering(() => { f = Viewer.Start(); Viewer.Pump(2000); }, d => { d.Close(); return true; });
                 Assert.Empty(seen);
-                Open(f, Viewer.MakeJson("offline_json"));
+                Viewer.Open(f, Viewer.MakeJson("offline_json"));
                 Assert.True(C<Label>(f, "lbFmaxValue").Visible);
                 Viewer.Close(f);
             });

@@ -144,6 +144,14 @@ namespace Tests.PullingView
             f.Dispose();
         }
 
+        /// <summary>Opens the project with the Open button, discarding unsaved changes, and waits for its results.</summary>
+        internal static void Open(MainForm f, string path)
+        {
+            Answering(() => { Get<Button>(f, "btOpen").PerformClick(); Pump(100); }, d =>
+                d.GetType().Name == "MessageBoxForm" ? (d.DialogResult = DialogResult.No) == DialogResult.No : AcceptFileDialog(d, path));
+            PumpUntil(() => f.document?.FilePath == path && Get<Label>(f, "lbFmaxValue").Visible);
+        }
+
         /// <summary>
         /// Fills a Mono file dialog's file name box and presses its accept button.
         /// </summary>

@@ -22,14 +22,6 @@ namespace Tests.Report
     {
         static T C<T>(Form f, string name) where T : class => Viewer.Get<T>(f, name);
 
-        /// <summary>Opens the project with the Open button, discarding unsaved changes.</summary>
-        static void Open(MainForm f, string path)
-        {
-            Viewer.Answering(() => { C<Button>(f, "btOpen").PerformClick(); Viewer.Pump(100); }, d =>
-                d.GetType().Name == "MessageBoxForm" ? (d.DialogResult = DialogResult.No) == DialogResult.No : Viewer.AcceptFileDialog(d, path));
-            Viewer.PumpUntil(() => f.document?.FilePath == path && C<Label>(f, "lbFmaxValue").Visible);
-        }
-
         /// <summary>
         /// Clicks File ▸ Save report and handles the windows that come up, the top one at a time,
         /// with the steps in turn (a step returns true when it is done with its window). Returns
@@ -130,7 +122,7 @@ namespace Tests.Report
             Viewer.Run(() =>
             {
                 var f = Viewer.Start();
-                Open(f, Viewer.MakePul("report_plain"));
+                Viewer.Open(f, Viewer.MakePul("report_plain"));
                 string plain = Path.Combine(Viewer.Dir, "report_plain.docx");
                 SaveReport(f, Report(), Target(plain));
                 var (document, media) = ReadDocx(plain);
@@ -141,7 +133,7 @@ namespace Tests.Report
                 Assert.DoesNotContain("{{", document);
                 Assert.Single(media);
 
-                Open(f, MakeJsonWithBiomechanics("report_biomech", out byte[] photo));
+                Viewer.Open(f, MakeJsonWithBiomechanics("report_biomech", out byte[] photo));
                 string biomech = Path.Combine(Viewer.Dir, "report_biomech.docx");
                 SaveReport(f, Report(withBiomechImage: true), Target(biomech));
                 (document, media) = ReadDocx(biomech);
@@ -188,7 +180,7 @@ namespace Tests.Report
                     }
 
                     var f = Viewer.Start();
-                    Open(f, Viewer.MakePul("report_broken"));
+                    Viewer.Open(f, Viewer.MakePul("report_broken"));
                     string target = Path.Combine(Viewer.Dir, "report_broken.docx");
                     var messages = SaveReport(f, Report(name), Target(target), Message(DialogResult.No), Cancel);
                     Assert.Contains(messages, m => m.Contains(name) && m.Contains("Unclosed placeholder"));
@@ -208,7 +200,7 @@ namespace Tests.Report
             Viewer.Run(() =>
             {
                 var f = Viewer.Start();
-                Open(f, Viewer.MakePul("report_locked"));
+                Viewer.Open(f, Viewer.MakePul("report_locked"));
                 string target = Path.Combine(Viewer.Dir, "report_locked.docx");
                 File.WriteAllText(target, "open elsewhere");
                 List<string> messages;
@@ -230,7 +222,7 @@ namespace Tests.Report
                 {
                     Directory.CreateDirectory(TemplateDir);
                     var f = Viewer.Start();
-                    Open(f, Viewer.MakePul("report_folder"));
+                    Viewer.Open(f, Viewer.MakePul("report_folder"));
                     string elsewhere = Path.Combine(Viewer.Dir, "report_folder.docx");
                     var messages = SaveReport(f, Report(), Target(Path.Combine(TemplateDir, name + ".docx")),
                         Message(DialogResult.OK), Target(elsewhere));
@@ -256,7 +248,7 @@ namespace Tests.Report
                 {
                     var f = Viewer.Start();
                     string project = Viewer.MakePul("report_mine");
-                    Open(f, project);
+                    Viewer.Open(f, project);
                     Func<Form, bool> addTemplate = d =>
                     {
                         if (!(d is ReportForm))
@@ -278,7 +270,7 @@ namespace Tests.Report
                     Viewer.Close(f);
 
                     f = Viewer.Start();
-                    Open(f, project);
+                    Viewer.Open(f, project);
                     string offered = null;
                     int index = -1;
                     SaveReport(f, d =>
