@@ -289,7 +289,14 @@ namespace PullingView
                 langName = CurrentLanguage.Name;
             else
                 langName = IO.File.ReadAllText(LanguageFilePath).Trim();
-            SetGuiLanguage_Locked(CultureInfo.GetCultureInfo(langName), out _);
+            CultureInfo language;
+            try {
+                language = CultureInfo.GetCultureInfo(langName);
+            } catch (CultureNotFoundException ex) {
+                FLog.Warn($"Unknown GUI language '{langName}'; keeping the current language.", ex);
+                return;
+            }
+            SetGuiLanguage_Locked(language, out _);
         }
 
 
