@@ -89,9 +89,9 @@ namespace PullingView
                 throw new ArgumentNullException("language");
 
             // Uses the parent culture's native name when it has one, so "de-AT" shows as its
-            // neutral language. An invariant parent has an empty name, which is why the
-            // null-coalescing fallback alone does not cover every case.
-            CultureInfo displayLanguage = language.Parent ?? language;
+            // neutral language. An invariant parent has an empty name, so the language itself is
+            // used in that case.
+            CultureInfo displayLanguage = String.IsNullOrEmpty(language.Parent?.Name) ? language : language.Parent;
             string[] tokens = displayLanguage.NativeName.Split();
 
             // Only the first word is title-cased, using the rules of the language itself, since
