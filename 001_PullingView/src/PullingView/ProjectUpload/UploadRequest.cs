@@ -11,7 +11,7 @@ namespace PullingView.ProjectUpload
     internal class UploadRequest // this could be static class too
     {
         private static readonly string UrlBase = Zennorio.Utils.ServiceUrl.Resolve("https://uploads.example/pullingtest/v1/");
-        private static readonly TimeSpan FileUploadTimeout = TimeSpan.FromSeconds(10);
+        private static readonly TimeSpan FileUploadTimeout = Timeout.InfiniteTimeSpan;
         /// <summary>
         /// Together these limit each request to about 10 seconds.
         /// </summary>
