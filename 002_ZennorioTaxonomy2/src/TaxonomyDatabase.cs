@@ -628,9 +628,9 @@ namespace Zennorio.Taxonomy2
 
 			writer.NextRecord();
 
-			// Rows are written in ascending ID order. A parent's row therefore comes before its
-			// children's only when its ID is smaller, which the loader needs for depth lookups.
-			foreach (var node in Nodes.OrderBy(n => n.Id))
+			// Rows are written by depth, then in ascending ID order. A parent's row therefore
+			// always comes before its children's, which the loader needs for depth lookups.
+			foreach (var node in Nodes.OrderBy(n => depthById[n.Id]).ThenBy(n => n.Id))
 			{
 				writer.WriteField(node.Id);
 				writer.WriteField(node.ParentId);
