@@ -12,7 +12,7 @@ namespace Zennorio.Taxonomy2
     {
         /// <summary>
         /// Every reader shares one configuration: invariant culture, an error when a row's column
-        /// count differs from earlier rows, blank lines kept as records, and the underlying text
+        /// count differs from earlier rows, blank lines skipped, and the underlying text
         /// reader disposed along with the CSV reader.
         /// </summary>
         private static CsvReader CreateCsvReader(TextReader textReader)
@@ -20,7 +20,7 @@ namespace Zennorio.Taxonomy2
             var c = new CsvConfiguration(CultureInfo.InvariantCulture)
             {
                 DetectColumnCountChanges = true,
-                IgnoreBlankLines = false,
+                IgnoreBlankLines = true,
                 LeaveOpen = false
             };
             return new CsvReader(textReader, c);
