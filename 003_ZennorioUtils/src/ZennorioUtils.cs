@@ -418,6 +418,10 @@ namespace Zennorio.Utils
             }
             if (trimmedFullPath.Length >= MAX_PATH) // safe to prefix according to docs (MAX_PATH = 248; 254 = 248 + "file://".Length)
             {
+                if (trimmedFullPath.StartsWith(@"\\", StringComparison.Ordinal))
+                {
+                    return Prefix + "UNC" + trimmedFullPath.Substring(1); // \\server\share becomes \\?\UNC\server\share
+                }
                 return Prefix + trimmedFullPath; // https://learn.microsoft.com/en-us/windows/win32/fileio/maximum-file-path-limitation
             }
             return trimmedFullPath;
