@@ -14,6 +14,7 @@ namespace PullingCollect
             if (!BleReader.TryStart())
             {
                 BleReader.TryStop();
+                RunOnAppExiting(() => buffer.CompleteAdding());
                 return;
             }
             BleReader.BytesRead += (eventId, timestamp, buf) =>
