@@ -138,10 +138,6 @@ namespace PullingCollect
         /// </summary>
         private static void Dissect(MessageQueue messageQueue, Dictionary<SerialPortInfo, SerialPortBytes> bytesAvailable)
         {
-            // The frame buffer is created fresh on each call and shared by every port in the loop,
-            // so bytes from an earlier port in the same pass can take part in the frame search.
-            GenericFramebuf centralUnit2Framebuf = new GenericFramebuf();
-
             foreach (var kvp in bytesAvailable)
             {
                 var serialPort = kvp.Value.KnownPort;
@@ -154,6 +150,9 @@ namespace PullingCollect
                 // order, and the first one that matches sets the format.
                 if (bytes.DataFormat == null && str.Length > 100)
                 {
+                    // The frame buffer is created fresh for each undetected port in the loop, so
+                    // bytes from different ports never take part in the same frame search.
+                    GenericFramebuf centralUnit2Framebuf = new GenericFramebuf();
                     centralUnit2Framebuf.AddBytes(bytesArray);
                     if (centralUnit2Framebuf.TryGetNextFrame(out var payloadBytes)
                         && (GenericFramebuf.IsCentralUnit2PayloadFrame(payloadBytes) || GenericFramebuf.IsCentralUnit2MetaFrame(payloadBytes)))
