@@ -509,9 +509,9 @@ class PortCollection
             // Marks the port as having no live data, so the blocked-port check cannot match it
             // while it is closed.
             knownPort.LastDataReceivedTime = KnownSerialPort.InvalidLastDataReceivedTime;
-            // This may find nothing, because Close(info) already removed the entry. The result is
-            // ignored.
-            openPorts.TryRemove(knownPort.Info, out var oldReader);
+            // This may find nothing, because Close(info) already removed the entry. Only the entry
+            // holding this reader is removed. The result is ignored.
+            ((ICollection<KeyValuePair<SerialPortInfo, SerialPortReader>>)openPorts).Remove(new KeyValuePair<SerialPortInfo, SerialPortReader>(knownPort.Info, reader));
             // Every reader end is reported through ClosedSerialPorts, whether the close was
             // requested or happened inside the reader.
             ClosedSerialPorts.Enqueue(knownPort.Info);
