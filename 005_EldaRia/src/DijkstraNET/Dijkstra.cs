@@ -34,7 +34,7 @@ namespace DijkstraNET
                 current.Remove(u);
 
                 // Nodes already reached in depth edges are not expanded further.
-                if (depth != d[u])
+                if (depth <= 0 || depth != d[u])
                 {
                     graph[u](delegate (int node, double cost)
                     {
@@ -59,7 +59,7 @@ namespace DijkstraNET
                     });
                 }
             }
-            while (q.Any() && depth > 0);
+            while (q.Any());
 
             // The target was not reached: Distance is double.MaxValue and there is no path.
             return new ShortestPathResult(from, to);
