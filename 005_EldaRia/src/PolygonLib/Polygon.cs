@@ -72,7 +72,7 @@ namespace PolygonLib
         public static bool operator !=(Polygon a, Polygon b) => !(a == b);
         public bool Equals(Polygon other) => this == other;
         public override bool Equals(object obj) => (obj is Polygon objPolygon) && this == objPolygon;
-        public override int GetHashCode() => 480822998 + EqualityComparer<IList<Vector>>.Default.GetHashCode(Points);
+        public override int GetHashCode() => Points.Aggregate(480822998, (hash, p) => unchecked(hash + p.GetHashCode()));
 
         /// <summary>
         /// Any integer wraps round the ring. With 5 points, this[-1] is Points[4] and this[5] is
