@@ -219,6 +219,7 @@ namespace PullingtestGui
             if (!DoYouWantToProceedDialog()) return;
 
             document = new PullingtestDocument();
+            filename = null;
             // A new document has no subscribers, so DataChanged must be attached again or the
             // display stops refreshing.
             document.DataChanged += document_DataChanged;
@@ -446,6 +447,8 @@ namespace PullingtestGui
 
         private void loadToolStripMenuItem_Click(object sender, EventArgs e)
         {
+            if (!DoYouWantToProceedDialog()) return;
+
             string filename2;
             if (openFileDialog.ShowDialog() == DialogResult.OK)
             {
@@ -808,8 +811,11 @@ namespace PullingtestGui
                 }
                 serialPortForLine = "";
 
+                double fv;
+                if (!double.TryParse(f, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fv)) return;
+
                 currentForceValueDelegate d = new currentForceValueDelegate(currentForceValue);
-                this.BeginInvoke(d, Convert.ToDouble(f, CultureInfo.InvariantCulture));
+                this.BeginInvoke(d, fv);
             }
         }
 
