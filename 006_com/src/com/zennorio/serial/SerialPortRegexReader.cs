@@ -142,9 +142,9 @@ namespace com.zennorio.serial
 
                     Match match = readRegex.Match(buffer);
                     if(match.Success) {
-                        // The whole buffer is discarded on a match, so any text after the matched
-                        // message is dropped with it.
-                        buffer = "";
+                        // Text up to the end of the match is discarded; any text after the matched
+                        // message is kept for the next pass.
+                        buffer = buffer.Substring(match.Index + match.Length);
 
                         lock(readSerialDataLock)
                         {
