@@ -160,13 +160,27 @@ namespace Zennorio.Streams.Sqlite
             var dbStreams = new DbByteStreams(dbConnection);
 
             //Ensure database tables exist
-            SqliteCommand transactionCommand;
+            SqliteCommand transactionCommand = null;
             // The connection is shared with other users through dbSync, so every use of it on this
             // thread holds that lock.
             lock (dbSync)
             {
-                transactionCommand = dbConnection.CreateCommand();
-                dbStreams.CreateTablesIfMissing();
+                try
+                {
+                    transactionCommand = dbConnection.CreateCommand();
+                    dbStreams.CreateTablesIfMissing();
+                }
+                catch (Exception ex)
+                {
+                    this.RaiseUnhandledException(ex);
+                    transactionCommand?.Dispose();
+                    transactionCommand = null;
+                }
+            }
+            if (transactionCommand == null)
+            {
+                MarkAsStopped();
+                return;
             }
 
             try
@@ -197,12 +211,18 @@ namespace Zennorio.Streams.Sqlite
                     {
                         lock (dbSync)
                         {
-                            AppendStreamBytes_Unlocked(dbStreams, transactionChunks, infosByName, dbConnection, transactionCommand);
+                            try
+                            {
+                                AppendStreamBytes_Unlocked(dbStreams, transactionChunks, infosByName, dbConnection, transactionCommand);
+                                // Cleared only after a successful commit; if the append throws, the
+                                // same chunks are retried by the next commit or the final flush below.
+                                transactionChunks.Clear();
+                            }
+                            catch (Exception ex)
+                            {
+                                this.RaiseUnhandledException(ex);
+                            }
                         }
-
-                        // Cleared only after a successful commit; if the append throws, the loop
-                        // exits and the final flush below retries the same chunks.
-                        transactionChunks.Clear();
                     }
                 }
             }
@@ -262,12 +282,16 @@ namespace Zennorio.Streams.Sqlite
         private static void AppendStreamBytes_Unlocked(DbByteStreams dbStreams, List<StreamChunk> transactionChunks, Dictionary<string, StreamInfo> infosByName,
                     SqliteConnection connection, SqliteCommand command)
         {
+            var addedNames = new List<string>();
+            var addedCounts = new List<(StreamInfo info, int count)>();
             using (var transaction = connection.BeginTransaction())
             {
                 try
                 {
                     foreach (var item in transactionChunks)
                     {
+                        if (!infosByName.ContainsKey(item.StreamName))
+                            addedNames.Add(item.StreamName);
                         var info = AddOrGetStreamInfo_Unlocked(infosByName, item.StreamName, dbStreams, command, transaction);
 
                         dbStreams.AppendUncompressed(info.StreamId, item.Data, command, transaction);
@@ -276,13 +300,18 @@ namespace Zennorio.Streams.Sqlite
                         dbStreams.AddTimestamp(info.StreamId, new UnixTimestamp(item.UnixTimestamp),
                             info.NumBytesWritten, item.Data.Length, command, transaction);
 
-                        // Updated only after both inserts succeed; a rollback still leaves counts
+                        // Updated only after both inserts succeed; a rollback undoes counts
                         // already added for earlier chunks of the same batch.
                         info.AddBytesWritten(item.Data.Length);
+                        addedCounts.Add((info, item.Data.Length));
                     }
                 }
                 catch
                 {
+                    foreach (var added in addedCounts)
+                        added.info.AddBytesWritten(-added.count);
+                    foreach (var name in addedNames)
+                        infosByName.Remove(name);
                     transaction.Rollback();
                     throw;
                 }
