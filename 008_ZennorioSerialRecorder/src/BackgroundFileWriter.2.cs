@@ -97,9 +97,10 @@ namespace Zennorio.SerialRecorder
         {
             // Prepare directory for recording.
             string directoryPath = Path.GetDirectoryName(filePath);
-            // Throws if filePath has no directory part, because GetDirectoryName then returns null
+            // Skipped if filePath has no directory part, because GetDirectoryName then returns null
             // or empty.
-            Directory.CreateDirectory(directoryPath);
+            if (!string.IsNullOrEmpty(directoryPath))
+                Directory.CreateDirectory(directoryPath);
 
             var flags = FileOptions.SequentialScan;
             if (autoFlush)
