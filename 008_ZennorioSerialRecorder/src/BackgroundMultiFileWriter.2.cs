@@ -151,9 +151,10 @@ namespace Zennorio.SerialRecorder
                     // We have either writes or a final completion event to handle.
                     // Continue reading more, until there is nothing else to read.
                     reader.TryRead(out (string streamId, RecordEntry entry) val);
-                    // If writing throws, the loop ends and later entries for every stream are
-                    // abandoned.
-                    WriteToFile(val.streamId, val.entry, writers); // Automatically creates writers (files) as needed (when a new StreamID arrives).
+                    // If writing throws, the error is reported and that stream's writer is dropped;
+                    // the loop goes on with later entries.
+                    try { WriteToFile(val.streamId, val.entry, writers); } // Automatically creates writers (files) as needed (when a new StreamID arrives).
+                    catch (System.Exception ex) { RaiseUnhandledException(ex); }
                     val.entry.ReturnToPool(true);
                 }
             }
