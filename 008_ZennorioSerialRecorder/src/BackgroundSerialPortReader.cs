@@ -89,11 +89,11 @@ namespace Zennorio.SerialRecorder
                     return true;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 if (!cancellationToken.IsCancellationRequested)
                 {
-                    BackgroundEvents.RaiseUnhandledException(ex);
+                    throw;
                 }
             }
             newArray = null;
