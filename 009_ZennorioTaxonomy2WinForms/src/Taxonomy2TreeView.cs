@@ -113,13 +113,15 @@ namespace Zennorio.Taxonomy2.WinForms {
         private void UpdateContent_CallFromUI() {
             SuspendLayout();
             try {
-                TaxonomyDatabase db = Database_CallFromUI ?? throw new InvalidOperationException("Database must be specified first!");
+                TaxonomyDatabase db = Database_CallFromUI;
                 CultureInfo currentLanguage = WinFormsUtils.Translations.CurrentAssemblyLanguage;
                 // The tree is rebuilt from scratch, so any previous selection is lost; the event
                 // then reports the new selection, normally null.
                 Nodes.Clear();
-                foreach( TaxonomyNode root in db.GetRoots().OrderBy( e => e, treeNodeTextComparer ) ) {
-                    this.Nodes.Add(CreateTreeNode(db, root, currentLanguage, treeNodeTextComparer));
+                if( db != null ) {
+                    foreach( TaxonomyNode root in db.GetRoots().OrderBy( e => e, treeNodeTextComparer ) ) {
+                        this.Nodes.Add(CreateTreeNode(db, root, currentLanguage, treeNodeTextComparer));
+                    }
                 }
                 RaiseSelectionChanged( SelectedTaxonomyNode_CallFromUI );
             }
