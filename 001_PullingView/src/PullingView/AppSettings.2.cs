@@ -324,9 +324,18 @@ namespace PullingView
 			}
 
 			// This sets the field directly, so loading never rewrites the language file. An
-			// unknown culture name in the file throws here, which falls into the load's catch and
-			// reloads empty settings, and that throws again for the same reason.
-			SetGuiLanguage_Locked(CultureInfo.GetCultureInfo(langName), out _);
+			// unknown culture name in the file keeps the current language.
+			CultureInfo language;
+			try
+			{
+				language = CultureInfo.GetCultureInfo(langName);
+			}
+			catch (CultureNotFoundException ex)
+			{
+				FLog.Warn($"Unknown GUI language '{langName}'; keeping the current language.", ex);
+				return;
+			}
+			SetGuiLanguage_Locked(language, out _);
 		}
 		#endregion /GUI Language
 
