@@ -260,8 +260,9 @@ namespace PullingView
 			if (language == null)
 				throw new ArgumentNullException(nameof(language));
 			// Uses the parent culture's native name and title-cases the first word; for example,
-			// fr-FR gives "Français".
-			var names = (language.Parent?.NativeName ?? language.NativeName).Split();
+			// fr-FR gives "Français". A neutral language, whose parent is the invariant culture,
+			// uses its own name.
+			var names = (string.IsNullOrEmpty(language.Parent?.Name) ? language : language.Parent).NativeName.Split();
 			names[0] = language.TextInfo.ToTitleCase(names[0]);
 			return string.Join(" ", names);
 		}
