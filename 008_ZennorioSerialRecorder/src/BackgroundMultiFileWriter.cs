@@ -133,7 +133,14 @@ namespace Zennorio.SerialRecorder
                     // As the only reader, this thread is guaranteed to find an item after
                     // WaitToReadAsync returned true.
                     reader.TryRead(out item);
-                    WriteToFile(streamId: item.streamId, entry: item.entry, writers);
+                    try
+                    {
+                        WriteToFile(streamId: item.streamId, entry: item.entry, writers);
+                    }
+                    catch (Exception ex)
+                    {
+                        RaiseUnhandledException(ex);
+                    }
                     item.entry.ReturnToPool(ownsBytes: true);
                 }
             }
@@ -210,8 +217,8 @@ namespace Zennorio.SerialRecorder
                 {
                     RaiseUnhandledException(ex);
                 }
-                // Rethrowing ends the loop in BackgroundWork, which then closes every writer and
-                // marks the writer as stopped.
+                // Rethrowing reports the error in BackgroundWork, which goes on with later
+                // entries.
                 throw;
             }
         }
