@@ -733,16 +733,18 @@ namespace PullingtestGui
 
             if (m.Success)
             {
-                double i1 = Convert.ToDouble(m.Groups[1].Value, CultureInfo.InvariantCulture);
-                double i2 = Convert.ToDouble(m.Groups[2].Value, CultureInfo.InvariantCulture);
+                // Clearing after a match also drops anything that arrived behind the matched frame
+                // in the same buffer.
+                Line = "";
+
+                double i1, i2;
+                if (!double.TryParse(m.Groups[1].Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out i1)
+                    || !double.TryParse(m.Groups[2].Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out i2)) return;
 
                 currentInclinoValueDelegate d = new currentInclinoValueDelegate(currentInclinoValue);
                 // BeginInvoke moves the value to the UI thread without blocking this serial
                 // thread. The controls and the document are only touched in currentInclinoValue.
                 this.BeginInvoke(d, i1, i2);
-                // Clearing after a match also drops anything that arrived behind the matched frame
-                // in the same buffer.
-                Line = "";
             }
         }
 
