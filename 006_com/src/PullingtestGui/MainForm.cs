@@ -713,7 +713,7 @@ namespace PullingtestGui
             try
             {
                 // SerialPort raises DataReceived on a worker thread, and one event can carry only
-                // part of a frame. Text is therefore appended to Line, which is cleared only after
+                // part of a frame. Text is therefore appended to Line, which is cut back only after
                 // a full match, so a frame split across events is still found.
                 Line += this.serialPortInc.ReadExisting();
             }
@@ -733,9 +733,9 @@ namespace PullingtestGui
 
             if (m.Success)
             {
-                // Clearing after a match also drops anything that arrived behind the matched frame
-                // in the same buffer.
-                Line = "";
+                // Text up to the end of the match is discarded; anything that arrived behind the
+                // matched frame is kept for the next event.
+                Line = Line.Substring(m.Index + m.Length);
 
                 double i1, i2;
                 if (!double.TryParse(m.Groups[1].Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out i1)
@@ -811,7 +811,7 @@ namespace PullingtestGui
                 {
                     f = "-" + f;
                 }
-                serialPortForLine = "";
+                serialPortForLine = serialPortForLine.Substring(m.Index + m.Length);
 
                 double fv;
                 if (!double.TryParse(f, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out fv)) return;
