@@ -282,6 +282,17 @@ namespace Tests.PullingView
                 languages.SelectedIndex = languages.Items.Cast<string>().ToList().FindIndex(s => s.StartsWith("English"));
                 Viewer.Pump(100);
                 Assert.Equal("Save", C<Button>(f, "btSave").Text);
+
+                // An unknown language in language.txt keeps the language and loads the other settings.
+                string languageFile = Path.Combine(AppSettings.SettingsDirPath, "language.txt");
+                AppSettings.LastReportTemplateFilePath = "kept.docx";
+                AppSettings.TrySaveSettingsIfChanged(true);
+                AppSettings.LastReportTemplateFilePath = null;
+                File.WriteAllText(languageFile, "xx-NOPE");
+                AppSettings.TryLoadSettings(true);
+                File.WriteAllText(languageFile, "en-US");
+                Assert.Equal("kept.docx", AppSettings.LastReportTemplateFilePath);
+                Assert.Equal("en", AppSettings.GuiLanguage.TwoLetterISOLanguageName);
                 Viewer.Close(f);
             });
         }

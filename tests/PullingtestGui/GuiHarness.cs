@@ -63,23 +63,35 @@ namespace Tests.PullingtestGui
             return path;
         }
 
-        static void AnswerNextFileDialog(string path)
+        void AnswerNextFileDialog(string path) => AnswerNext(f => f.GetType().FullName.Contains("DialogForm"), dialog =>
+        {
+            dialog.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+            dialog.Controls.OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
+        });
+
+        /// <summary>The next message box (the save question) gets <paramref name="answer"/>.</summary>
+        public void AnswerNextQuestion(DialogResult answer) => AnswerNext(f => f.GetType().Name == "MessageBoxForm", f => f.DialogResult = answer);
+
+        /// <summary>An answer still waiting for its window at the end is dropped with the harness.</summary>
+        void AnswerNext(Func<Form, bool> isIt, Action<Form> answer)
         {
             var timer = new Timer { Interval = 100 };
+            timers.Add(timer);
             timer.Tick += (s, e) =>
             {
-                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().FullName.Contains("DialogForm"));
+                var dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(isIt);
                 if (dialog == null) return;
                 timer.Stop();
-                timer.Dispose();
-                dialog.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
-                dialog.Controls.OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
+                answer(dialog);
             };
             timer.Start();
         }
 
+        readonly System.Collections.Generic.List<Timer> timers = new System.Collections.Generic.List<Timer>();
+
         public void Dispose()
         {
+            timers.ForEach(t => t.Dispose());
             Form.Close();
             Form.Dispose();
             System.Threading.Thread.CurrentThread.CurrentCulture = culture;

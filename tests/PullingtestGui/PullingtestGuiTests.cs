@@ -67,6 +67,14 @@ namespace Tests.PullingtestGui
                 PullingtestDocument.Load(back, pit);
                 Assert.Equal(41, back.RawData.Count);
                 Assert.Equal(8, back.UservalueHk);
+
+                // After New, Save asks for a name instead of overwriting the saved file.
+                h.Click("newToolStripMenuItem");
+                h.WaitForRefresh();
+                h.Click("saveToolStripMenuItem", h.File("new.pit"));
+                PullingtestDocument.Load(back, pit);
+                Assert.Equal(41, back.RawData.Count);
+                Assert.True(File.Exists(h.File("new.pit")));
             }
         }
 
@@ -80,11 +88,25 @@ namespace Tests.PullingtestGui
                 doc.AddRawLine(new PullingtestDataPoint(1.3, 2.4, 5000));
                 doc.UservalueL = 20;
                 PullingtestDocument.Save(doc, h.File("hand.pit"));
+                h.AnswerNextQuestion(DialogResult.No);
                 h.Click("loadToolStripMenuItem", h.File("hand.pit"));
                 h.WaitForRefresh();
                 Assert.Equal(2, h.Get<ListView>("listRawData").Items.Count);
                 Assert.Equal("20.00", h.Get<TextBox>("textBox_l").Text);
                 Assert.Equal(0.5, h.Get<PullingtestDocument>("document").WorkingData.Inclination(1), 9);
+            }
+        }
+
+        [Fact]
+        public void LoadAsksToSaveUnsavedDataFirst()
+        {
+            using (var h = Imported())
+            {
+                PullingtestDocument.Save(new PullingtestDocument(), h.File("other.pit"));
+                h.AnswerNextQuestion(DialogResult.Cancel);
+                h.Click("loadToolStripMenuItem", h.File("other.pit"));
+                h.WaitForRefresh();
+                Assert.Equal(41, h.Get<ListView>("listRawData").Items.Count);
             }
         }
 

@@ -76,6 +76,14 @@ namespace Tests.Taxonomy
             Assert.Equal(db.Nodes.Count, back.Nodes.Count);
             Assert.Equal("Winterlinde", back.FindNode(1100).GetFirstTranslationOrNull(new CultureInfo("de-DE")));
             Assert.Equal(db.FindNode(1010).DryDensityMC12, back.FindNode(1010).DryDensityMC12);
+
+            // A parent with a larger id than its child, and a mapping file with a blank line.
+            var odd = TaxonomyDatabase.ParseFile(new StringReader("ID,Parent ID,Latin,en-US,A\n5,-1,Plantae,Plants,\n3,5,Quercus,Oaks,1\n"),
+                new StringReader("Quercus robur,3\n\nQuercus sessilis,3\n"), new StringReader(""), false);
+            Assert.Equal(3, odd.FindNodeByLegacyName("Quercus sessilis").Id);
+            var text = new StringWriter();
+            odd.SaveTo(text, false);
+            Assert.Equal(5, TaxonomyDatabase.ParseFile(new StringReader(text.ToString()), new StringReader(""), new StringReader(""), false).FindNode(3).ParentId);
         }
 
         [Fact]
