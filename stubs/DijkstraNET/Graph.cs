@@ -1,5 +1,5 @@
 // Stands in for the graph types of the Dijkstra.NET library, whose search code this tree keeps in a
-// fork (005_EldaRia/src/DijkstraNET, int node keys and double costs) without its graph. Only what
+// fork (EldaRia/src/DijkstraNET, int node keys and double costs) without its graph. Only what
 // the fork and PolygonLib.Polygon.GetVisibilityGraph call is present.
 using System;
 using System.Collections.Generic;

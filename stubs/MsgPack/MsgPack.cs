@@ -1,5 +1,5 @@
 // Stand-in for MsgPack.Cli (MessagePack for CLI), which no registry here serves.
-// Only the members that 008's RecordWriter and RecordReader call, with the real MessagePack
+// Only the members that ZennorioSerialRecorder's RecordWriter and RecordReader call, with the real MessagePack
 // wire format: array headers (fixarray, array16, array32), float64/float32 and bin8/16/32.
 using System;
 using System.IO;

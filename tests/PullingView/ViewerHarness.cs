@@ -16,7 +16,7 @@ namespace Tests.PullingView
 {
     /// <summary>
     /// Runs the viewer's window on one UI thread for all tests, and makes the try projects:
-    /// a .pul written through 007 the way the collector writes it, a JSON project and a legacy
+    /// a .pul written through ZennorioStreamsSqlite the way the collector writes it, a JSON project and a legacy
     /// .pit of PullingtestGui.
     /// </summary>
     internal static class Viewer

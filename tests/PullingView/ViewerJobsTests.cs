@@ -141,7 +141,7 @@ namespace Tests.PullingView
                 Assert.Equal(Color.Red, rope.BackColor);
                 Assert.Equal(12, f.document.GetDouble("rope_height"));
 
-                // The finder dialog of 009 opens from the species box.
+                // The finder dialog of ZennorioTaxonomy2WinForms opens from the species box.
                 var species = C<Zennorio.Taxonomy2.WinForms.Taxonomy2RecentListView>(f, "taxonomy2RecentListView");
                 var seen = Viewer.Answering(() => Viewer.Call(f, "taxonomy2RecentListView_FindTreeSpeciesClicked", species, EventArgs.Empty),
                     d => { d.DialogResult = DialogResult.Cancel; return true; });
@@ -196,7 +196,7 @@ namespace Tests.PullingView
         {
             Viewer.Run(() =>
             {
-                // A project with a crown drawing as 005's dialog saves it (tests/EldaRia's photo and shapes).
+                // A project with a crown drawing as EldaRia's dialog saves it (tests/EldaRia's photo and shapes).
                 JObject drawn;
                 using (var parent = new Form())
                     drawn = BiomechForm.CalculateOnly(parent, EldaRiaHarness.Output(EldaRiaHarness.MakePhoto(), EldaRiaHarness.State()), true)
@@ -210,7 +210,7 @@ namespace Tests.PullingView
                 // With the EN 1991 model the wind moment is the drawing's torque.
                 Assert.Equal(torqueText, C<Label>(f, "lbMwindValue").Text + " Nm");
 
-                // The dialog of 005 opens on the drawing and gives it back.
+                // The dialog of EldaRia opens on the drawing and gives it back.
                 EldaRiaHarness.RunDialog<object>(() => { Click(f, "showEN1991BiomechanicsButton"); return null; },
                     form => EldaRiaHarness.Find<Button>(form, "okButton").PerformClick());
                 Assert.Equal(torqueText, torque.Text);

@@ -9,7 +9,7 @@ using Zennorio.Streams.Sqlite;
 
 namespace Tests.StreamsSqlite
 {
-    // Called as 004's CollectorModule (recording a .pul file) and 001's ProjectFile (opening it) call 007.
+    // Called as PullingCollect's CollectorModule (recording a .pul file) and PullingView's ProjectFile (opening it) call ZennorioStreamsSqlite.
     public class StreamsSqliteTests
     {
         static string NewPulPath() => Path.Combine(Path.GetTempPath(), "streams-" + Path.GetRandomFileName() + ".pul");
@@ -56,7 +56,7 @@ namespace Tests.StreamsSqlite
             }
         }
 
-        // The stored bytes of a stream, decoded here independently of 007 (0 = uncompressed, zstd otherwise).
+        // The stored bytes of a stream, decoded here independently of ZennorioStreamsSqlite (0 = uncompressed, zstd otherwise).
         static byte[] StreamBytes(SqliteConnection connection, string name)
         {
             var chunks = Query(connection, "SELECT c.compression, c.data FROM stream_chunks c JOIN streams s USING (stream_id) " +

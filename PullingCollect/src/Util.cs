@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 
 /// <summary>
-/// The collector's own helpers; the shared ones are in 001's Util.cs.
+/// The collector's own helpers; the shared ones are in PullingView's Util.cs.
 /// </summary>
 internal static partial class Util
 {
