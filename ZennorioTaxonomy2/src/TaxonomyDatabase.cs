@@ -797,9 +797,9 @@ namespace Zennorio.Taxonomy2
 
 			foreach (var node in Nodes.Where(IsGenusOrSpecies))
 			{
-				bool foundMatch = node.ContainsNormalizedString(normalizedSearchString, searchLanguage, compareOptions, out string trasnlationMatch, out string latinMatch, out TaxonomyNode.StringMatchKind translationMatchKind, out TaxonomyNode.StringMatchKind latinMatchKind);
+				bool foundMatch = node.ContainsNormalizedString(normalizedSearchString, searchLanguage, compareOptions, out string latinMatch, out string translationMatch, out TaxonomyNode.StringMatchKind latinMatchKind, out TaxonomyNode.StringMatchKind translationMatchKind);
 				if (foundMatch)
-					yield return new SearchResult(node, translationMatchKind, latinMatchKind, trasnlationMatch, latinMatch);
+					yield return new SearchResult(node, latinMatchKind, translationMatchKind, latinMatch, translationMatch);
 			}
 		}
 
