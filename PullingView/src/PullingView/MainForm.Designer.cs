@@ -211,7 +211,7 @@ namespace PullingView
             this.ckFilterTareForce.AutoSize = true;
             this.ckFilterTareForce.Checked = true;
             this.ckFilterTareForce.CheckState = System.Windows.Forms.CheckState.Checked;
-            this.ckFilterTareForce.Location = new System.Drawing.Point(WM_SETREDRAW, 19);
+            this.ckFilterTareForce.Location = new System.Drawing.Point(11, 19);
             this.ckFilterTareForce.Name = "ckFilterTareForce";
             this.ckFilterTareForce.Size = new System.Drawing.Size(135, 17);
             this.ckFilterTareForce.TabIndex = 0;
@@ -237,7 +237,7 @@ namespace PullingView
             this.ckFilterMonoI.AutoSize = true;
             this.ckFilterMonoI.Checked = true;
             this.ckFilterMonoI.CheckState = System.Windows.Forms.CheckState.Checked;
-            this.ckFilterMonoI.Location = new System.Drawing.Point(WM_SETREDRAW, 63);
+            this.ckFilterMonoI.Location = new System.Drawing.Point(11, 63);
             this.ckFilterMonoI.Name = "ckFilterMonoI";
             this.ckFilterMonoI.Size = new System.Drawing.Size(151, 17);
             this.ckFilterMonoI.TabIndex = 2;
@@ -249,7 +249,7 @@ namespace PullingView
             this.ckFilterMonoF.AutoSize = true;
             this.ckFilterMonoF.Checked = true;
             this.ckFilterMonoF.CheckState = System.Windows.Forms.CheckState.Checked;
-            this.ckFilterMonoF.Location = new System.Drawing.Point(WM_SETREDRAW, 41);
+            this.ckFilterMonoF.Location = new System.Drawing.Point(11, 41);
             this.ckFilterMonoF.Name = "ckFilterMonoF";
             this.ckFilterMonoF.Size = new System.Drawing.Size(128, 17);
             this.ckFilterMonoF.TabIndex = 1;
@@ -788,7 +788,7 @@ namespace PullingView
             this.lblTiltWarning.Margin = new System.Windows.Forms.Padding(3);
             this.lblTiltWarning.Name = "lblTiltWarning";
             this.lblTiltWarning.Size = new System.Drawing.Size(322, 13);
-            this.lblTiltWarning.TabIndex = WM_SETREDRAW;
+            this.lblTiltWarning.TabIndex = 11;
             this.lblTiltWarning.Text = "Warning: at least 0.05° of tilt required for a good result.";
             this.lblTiltWarning.Visible = false;
             // 
@@ -1180,7 +1180,7 @@ namespace PullingView
             this.lbAlphaUnit.Location = new System.Drawing.Point(97, 3);
             this.lbAlphaUnit.Margin = new System.Windows.Forms.Padding(3, 3, 3, 2);
             this.lbAlphaUnit.Name = "lbAlphaUnit";
-            this.lbAlphaUnit.Size = new System.Drawing.Size(WM_SETREDRAW, 13);
+            this.lbAlphaUnit.Size = new System.Drawing.Size(11, 13);
             this.lbAlphaUnit.TabIndex = 26;
             this.lbAlphaUnit.Text = "°";
             // 
