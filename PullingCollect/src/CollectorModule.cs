@@ -706,8 +706,8 @@ namespace PullingCollect
 					// "meta_name" with "Oak 1" sets "name". The length check is "> 5", so a bare
 					// "meta_" is ignored.
 					if (val.Length > 5 && val.Substring(0, 5) == "meta_") {
-						var newval = val.Substring(5, val.Length - 5);
-						SetMetadata_Locked(newval, msg.message["val"]);
+						var metadataKey = val.Substring(5, val.Length - 5);
+						SetMetadata_Locked(metadataKey, msg.message["val"]);
 						SetLastSaveTime_Locked();
 					}
 				});

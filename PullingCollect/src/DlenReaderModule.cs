@@ -288,21 +288,21 @@ namespace PullingCollect
                 var v2_um = Util.safeParseFloat(abMatch.Groups[3].ToString());
                 // The correction factor scales the reading after the tara is taken off, and the
                 // result is still in micrometres.
-                var adjusted_permille_1_um = (v1_um - tara1.GetValueOrDefault()) * dlen_v1_corr;
-                var adjusted_permille_2_um = (v2_um - tara2.GetValueOrDefault()) * dlen_v2_corr;
+                var adjusted_1_um = (v1_um - tara1.GetValueOrDefault()) * dlen_v1_corr;
+                var adjusted_2_um = (v2_um - tara2.GetValueOrDefault()) * dlen_v2_corr;
 
                 buffer.Clear();
 
                 messageQueue.Broadcast(new
                 {
                     msg = "dlen_data",
-                    val1_um = adjusted_permille_1_um,
-                    val2_um = adjusted_permille_2_um,
+                    val1_um = adjusted_1_um,
+                    val2_um = adjusted_2_um,
                     extra = Convert.ToBase64String(Encoding.ASCII.GetBytes(data))
                 });
 
-                var elastic_val_1_permille = Util.FromMicrometersToPerMille(adjusted_permille_1_um);
-                var elastic_val_2_permille = Util.FromMicrometersToPerMille(adjusted_permille_2_um);
+                var elastic_val_1_permille = Util.FromMicrometersToPerMille(adjusted_1_um);
+                var elastic_val_2_permille = Util.FromMicrometersToPerMille(adjusted_2_um);
 
                 if ((limit_permille != 0) && (Math.Abs(elastic_val_1_permille) > limit_permille || Math.Abs(elastic_val_2_permille) > limit_permille))
                 {
@@ -358,10 +358,10 @@ namespace PullingCollect
                         extra = Convert.ToBase64String(Encoding.ASCII.GetBytes(data))
                     });
 
-                    var elastic_val1_ppm = Util.FromMicrometersToPerMille(v1_um);
-                    var elastic_val2_ppm = Util.FromMicrometersToPerMille(v2_um);
+                    var elastic_val_1_permille = Util.FromMicrometersToPerMille(v1_um);
+                    var elastic_val_2_permille = Util.FromMicrometersToPerMille(v2_um);
 
-                    if ((limit_permille!=0) && (Math.Abs(elastic_val1_ppm)>limit_permille || Math.Abs(elastic_val2_ppm) > limit_permille))
+                    if ((limit_permille!=0) && (Math.Abs(elastic_val_1_permille)>limit_permille || Math.Abs(elastic_val_2_permille) > limit_permille))
                     {
                         // device "alerting" state is an approximation -- it doesn't take into account any tara values.
 

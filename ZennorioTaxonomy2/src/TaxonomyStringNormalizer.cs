@@ -123,10 +123,10 @@ namespace Zennorio.Taxonomy2
         /// </summary>
         internal static bool HasInvalidSubstring(string str, out string substrFound)
         {
-            var is_ok = FindAll(str, StringsToReplaceInNormalizer);
-            if (is_ok.Length > 0)
+            var dottedMarkers = FindAll(str, StringsToReplaceInNormalizer);
+            if (dottedMarkers.Length > 0)
             {
-                var result = is_ok[0];
+                var result = dottedMarkers[0];
                 substrFound = result.Substr;
                 return true;
             }

@@ -559,9 +559,9 @@ namespace PullingView
             foreach (ForceInclino fi in doc)
             {
                 string inclFmt = EldaRia.EN1991.NumberFormatter.Format(fi.InclinoDeg, 3);
-                string forcekgFmt = EldaRia.EN1991.NumberFormatter.Format(KgToN(fi.ForceKg), 0);
+                string forceNFmt = EldaRia.EN1991.NumberFormatter.Format(KgToN(fi.ForceKg), 0);
                 // Each line is prepended, so the box lists the readings in reverse order.
-                forceValueSplitLineText = $"{forcekgFmt,8}N {inclFmt,12}°\r\n" + forceValueSplitLineText;
+                forceValueSplitLineText = $"{forceNFmt,8}N {inclFmt,12}°\r\n" + forceValueSplitLineText;
             }
             tbData.Text = forceValueSplitLineText;
         }
@@ -581,8 +581,8 @@ namespace PullingView
             foreach (ForceElasto er in elastoDataList)
             {
                 string forceCompr_mmMFmt = EldaRia.EN1991.NumberFormatter.Format(er.ElastoPerMille, 3);
-                string forcekgFmt = EldaRia.EN1991.NumberFormatter.Format(KgToN(er.ForceKg), 0);
-                forceValueSplitLineText += $"{forcekgFmt,8}N {forceCompr_mmMFmt,12}\r\n";
+                string forceNFmt = EldaRia.EN1991.NumberFormatter.Format(KgToN(er.ForceKg), 0);
+                forceValueSplitLineText += $"{forceNFmt,8}N {forceCompr_mmMFmt,12}\r\n";
             }
             tbData.Text = forceValueSplitLineText;
         }

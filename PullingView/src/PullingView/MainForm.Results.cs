@@ -108,10 +108,10 @@ namespace PullingView
                 {
                     raw_key = "inclino2";
                 }
-                // The flag is the inverse of the checkbox: higher tare values are filtered in the
-                // data loader only while the tare-force filter is unchecked.
-                bool filterHigherTare = !ckFilterTareForce.Checked;
-                var its_data = jsonToFiDataList(document, raw_key, filterHigherTare);
+                // The flag is the inverse of the checkbox: the data loader takes the manual force tare
+                // off only while the tare-force filter is unchecked.
+                bool useManualForceTara = !ckFilterTareForce.Checked;
+                var its_data = jsonToFiDataList(document, raw_key, useManualForceTara);
                 var its_filtered_data = FilterRawDoc(its_data);
 
                 // A fit needs at least three points. With fewer, the view is cleared and
@@ -713,10 +713,10 @@ namespace PullingView
             {
                 // A user-facing IO error, such as the file being in use, shows the OS message
                 // instead of the general handler.
-                var sThisDocBeingUsed = ZennorioUtils.FindFirstException<UserFacingIOException>(saveException);
-                if (sThisDocBeingUsed != null)
+                var userFacingException = ZennorioUtils.FindFirstException<UserFacingIOException>(saveException);
+                if (userFacingException != null)
                 {
-                    MessageBox.Show(this, sThisDocBeingUsed.OsErrorMessage,
+                    MessageBox.Show(this, userFacingException.OsErrorMessage,
                         Translations.Get("Error"), MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }

@@ -298,15 +298,15 @@ namespace PullingView
                 return null;
             // Tilt is the X/Y distance from the first row, so the first point is always 0. For
             // example, first (1.0, 2.0) and later (4.0, 6.0) give 5.0.
-            var fegyver_x = legacyDocument.rawData[0].InclinationX;
-            var fegyver_y = legacyDocument.rawData[0].InclinationY;
+            var initialInclinoX = legacyDocument.rawData[0].InclinationX;
+            var initialInclinoY = legacyDocument.rawData[0].InclinationY;
             foreach (var oldDataPoint in legacyDocument.rawData)
             {
                 var newDataPoint = new JObject();
                 newDataPoint["force"] = new JObject();
                 newDataPoint["force"]["val"] = oldDataPoint.Force / 10d;
                 newDataPoint["inclino"] = new JObject();
-                newDataPoint["inclino"]["val"] = Math.Sqrt((oldDataPoint.InclinationX - fegyver_x) * (oldDataPoint.InclinationX - fegyver_x) + (oldDataPoint.InclinationY - fegyver_y) * (oldDataPoint.InclinationY - fegyver_y));
+                newDataPoint["inclino"]["val"] = Math.Sqrt((oldDataPoint.InclinationX - initialInclinoX) * (oldDataPoint.InclinationX - initialInclinoX) + (oldDataPoint.InclinationY - initialInclinoY) * (oldDataPoint.InclinationY - initialInclinoY));
                 newData.Add(newDataPoint);
             }
             newProject["data"] = newData;
@@ -440,10 +440,10 @@ namespace PullingView
             foreach (var f in edl)
             {
                 // Forces are held in kN, so the fitted slope is in ‰ per kN.
-                double newton = Util.KgToN(f.ForceKg) / 1000; //kN unit
-                if (newton > maxForceY)
-                    maxForceY = newton;
-                ListOfForces.Add(newton);
+                double force_kN = Util.KgToN(f.ForceKg) / 1000; //kN unit
+                if (force_kN > maxForceY)
+                    maxForceY = force_kN;
+                ListOfForces.Add(force_kN);
                 ListOfDeformations.Add(f.ElastoPerMille);
             }
 
@@ -524,8 +524,8 @@ namespace PullingView
                 // The fit is refitted after the flip and shift. Dividing the elastic limit by the
                 // slope gives the force in kN where the line reaches it, times 1000. For example,
                 // 2 ‰ / 0.5 ‰ per kN × 1000 = 4000.
-                double crowm_area = document.ActualElasticLimit.Value.PartsPerThousand / lineSlope * 1000;
-                recalcResults(crowm_area);
+                double fmaxNewton = document.ActualElasticLimit.Value.PartsPerThousand / lineSlope * 1000;
+                recalcResults(fmaxNewton);
             }
             else
             {

@@ -193,9 +193,9 @@ namespace EldaRia.EN1991
                     explanationsShownAlready = explanationsShownAlready.CopyExplanationsAvailable((isFirst && p.FormulaParams.ShowTitle), isOnlyMissingExplanations ? ExplanationKind.Full : ExplanationKind.MissingOnly);
                     // Each slice gets its own parameter copy built from the previous one, so the
                     // settings carry over from slice to slice within this strip.
-                    var newParam3 = p.With(explanationsShownAlready);
+                    var sliceParams = p.With(explanationsShownAlready);
                     GetSliceName(content.idx, content.Item4, content.isCrown, out var sliceName, out var sliceDisplayName);
-                    var slice = this.ProcessSlice(newParam3, stripFormulas, sliceName, sliceDisplayName, content.poly, content.isCrown, in qp_z, out var torqueFromWind);
+                    var slice = this.ProcessSlice(sliceParams, stripFormulas, sliceName, sliceDisplayName, content.poly, content.isCrown, in qp_z, out var torqueFromWind);
                     slices.Add((slice, torqueFromWind));
                 }
 
