@@ -646,7 +646,7 @@ namespace PullingCollect
 							checkDataPoint();
 							break;
 						case "force_tara":
-							SetMetadata_Locked("force_tara", ((float)(float)msg.message["val"]).ToString(CultureInfo.InvariantCulture));
+							SetMetadata_Locked("force_tara", ((float)msg.message["val"]).ToString(CultureInfo.InvariantCulture));
 							break;
 						case "dlen_data":
 							// The reading is dropped only when both channels are out of range.

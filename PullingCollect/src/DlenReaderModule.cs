@@ -446,7 +446,7 @@ namespace PullingCollect
 
                         case "user_sets_dlen_v1_corr":
                             {
-                                dlen_v1_corr = (float)(float)msg.message["val"];
+                                dlen_v1_corr = (float)msg.message["val"];
 
                                 messageQueue.Broadcast(new
                                 {
@@ -459,7 +459,7 @@ namespace PullingCollect
 
                         case "user_sets_dlen_v2_corr":
                             {
-                                dlen_v2_corr = (float)(float)msg.message["val"];
+                                dlen_v2_corr = (float)msg.message["val"];
 
                                 messageQueue.Broadcast(new
                                 {
@@ -472,7 +472,7 @@ namespace PullingCollect
 
                         case "user_sets_elasticwarning":
                             {
-                                limit_permille = (float)(float)msg.message["val"];
+                                limit_permille = (float)msg.message["val"];
                                 return;
                             }
                     }

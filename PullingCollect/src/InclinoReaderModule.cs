@@ -28,7 +28,7 @@ namespace PullingCollect
         // size of one binary inclinometer frame
         const int BIN_FRAME_SIZE = 18;
 
-        static readonly int MaxFrameSize = Math.Max(100, Math.Max(BIN_FRAME_SIZE, BIN_FRAME_SIZE));
+        static readonly int MaxFrameSize = Math.Max(100, BIN_FRAME_SIZE);
         static readonly int MaxGarbageCharactersStored = MaxFrameSize - 1;
 
         public InclinoReaderModule(string postfix = "")

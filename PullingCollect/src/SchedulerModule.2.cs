@@ -52,8 +52,7 @@ namespace PullingCollect
         /// </summary>
         private void RunEachSec(int secs)
         {
-            var intro_dict = new { msg = "settings_save" };
-            this.messageQueue.Broadcast(intro_dict, this.messageQueue.threadId);
+            this.messageQueue.Broadcast(new { msg = "settings_save" }, this.messageQueue.threadId);
         }
 
 

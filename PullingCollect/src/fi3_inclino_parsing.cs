@@ -405,7 +405,7 @@ namespace PullingCollect
 
                         case "user_sets_forcelimit":
                         {
-                            limit = (float)(float)msg.message["val"];
+                            limit = (float)msg.message["val"];
 
                             messageQueue.Broadcast(new
                             {

@@ -134,7 +134,7 @@ namespace PullingCollect
             _referenceZero.Sum +
             _electricQuantity +
             (byte)_unitValue +
-            (byte)_speedValue;
+            _speedValue;
 
         /// <summary>
         /// The check bytes hold the last two decimal digits of the sum as ASCII. For example, a sum

@@ -77,8 +77,7 @@ namespace PullingCollect
                 return null;
             }
 
-            var test = ToStruct(startIndex);
-            return test;
+            return ToStruct(startIndex);
         }
 
         private int IndexOfFrameEnd(int startIndex)

@@ -379,7 +379,7 @@ namespace PullingView
             // With no name in the document the title is blank, not left over from the previous
             // file.
             if (document.ContainsKey("name"))
-                myPane.Title.Text = (string)document.GetString("name");
+                myPane.Title.Text = document.GetString("name");
             else
                 myPane.Title.Text = String.Empty;
             myPane.XAxis.Title.Text = xTitle;
@@ -665,7 +665,7 @@ namespace PullingView
             if (rawInclino.StartsWith("8A") && TryParseBase64(rawInclino, out var buf2) && MurataInclinoFrame.TryParse(buf2, out MurataInclinoFrame frame))
             {
                 isMurata = true;
-                result = Tuple.Create((float)frame.Deg_X, (float)frame.Deg_Y);
+                result = Tuple.Create(frame.Deg_X, frame.Deg_Y);
                 return true;
             }
             #endregion
@@ -726,7 +726,7 @@ namespace PullingView
                         RinstrumUnits.Units.KilogramForce => parsedValue,
                         RinstrumUnits.Units.Kilonewton => parsedValue * 1000 / 9.8084f,
                         RinstrumUnits.Units.Newton => parsedValue / 9.8084f,
-                        _ => (float)parsedValue
+                        _ => parsedValue
                     };
                 }
                 return parsedValue;

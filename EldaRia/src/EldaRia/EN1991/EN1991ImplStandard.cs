@@ -222,10 +222,8 @@ namespace EldaRia.EN1991
             // the strip text shows the force before the torque.
             stripFormulas.Append(f);
 
-            var sliceFormulaName_ = sliceFormulaName;
-            var sliceDisplayName_ = sliceDisplayName;
             Vector center = p.Conv.WorldToImage(center_World);
-            var slice = new Strip.Slice(sliceFormulaName_, sliceDisplayName_, center, in area, in f_w, in center_Wind_Y, torqueFromWind);
+            var slice = new Strip.Slice(sliceFormulaName, sliceDisplayName, center, in area, in f_w, in center_Wind_Y, torqueFromWind);
             return slice;
         }
 
@@ -263,9 +261,8 @@ namespace EldaRia.EN1991
             // The combined strip reuses the slice objects of every strip, with no new calculation.
             var slices = regularStrips.SelectMany(t => t.strip.Slices).ToArray();
 
-            var distanceFromTreeBottom_ = distanceFromTreeBottom;
             Length stripHeight_ = stripEndTop - distanceFromTreeBottom;
-            var allStrip = new Strip(distanceFromTreeBottom_, stripHeight_, slices, treeTorque, CombinedStripName);
+            var allStrip = new Strip(distanceFromTreeBottom, stripHeight_, slices, treeTorque, CombinedStripName);
             return allStrip;
         }
 
