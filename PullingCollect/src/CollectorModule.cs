@@ -547,7 +547,7 @@ namespace PullingCollect
 			memoryDbMetadata.CreateTableIfMissing();
 			ResetAllMetadata_Locked();
 
-			SharedTimers.AddTickHandler(1000, () => {
+			SharedTimers.AddTickHandler(SharedTimers.INTERVAL_1SEC, () => {
 				if (IsApplicationExiting) {
 					return;
 				}

@@ -405,7 +405,7 @@ namespace PullingCollect
         {
             // Binary LDC data is sent from this timer instead of from the read loop, so output
             // comes at a steady rate whatever the frame rate.
-            SharedTimers.AddTickHandler(100, () =>
+            SharedTimers.AddTickHandler(SharedTimers.INTERVAL_100MS, () =>
             {
 
                 SendLastLdcData();

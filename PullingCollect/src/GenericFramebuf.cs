@@ -63,7 +63,7 @@ namespace PullingCollect
             }
             // The payload is the frame minus 4 header bytes and 2 CRC bytes.
             payload = frame.Skip(4).Take(frame.Count - 6).ToArray();
-            device_id = frame[2];
+            device_id = frame[FRAMEBUF_DEVICEID_INDEX];
             return true;
         }
 

@@ -199,7 +199,7 @@ namespace PullingCollect
         public override void Run()
         {
             // Status changes are polled on a 100 ms tick rather than reported at each reading.
-            SharedTimers.AddTickHandler(100, () =>
+            SharedTimers.AddTickHandler(SharedTimers.INTERVAL_100MS, () =>
             {
                 if (statusTracker.HasStatusChanged(out DeviceStatusTracker.Status status))
                 {

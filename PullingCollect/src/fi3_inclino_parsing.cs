@@ -338,7 +338,7 @@ namespace PullingCollect
 
         public override void Run()
         {
-            SharedTimers.AddTickHandler(100, () =>
+            SharedTimers.AddTickHandler(SharedTimers.INTERVAL_100MS, () =>
             {
                 if (statusTracker.HasStatusChanged(out var newStatus))
                 {

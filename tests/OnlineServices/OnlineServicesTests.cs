@@ -19,7 +19,7 @@ using Zennorio.Utils;
 namespace Tests.OnlineServices
 {
     /// <summary>
-    /// The programs' online jobs (issue 10) against stubs/ServiceStandIn, the viewer through its
+    /// The programs' online jobs against stubs/ServiceStandIn, the viewer through its
     /// window as <see cref="Viewer"/> starts it, the collector as its own process.
     /// </summary>
     public class OnlineServicesTests

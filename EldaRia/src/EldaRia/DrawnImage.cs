@@ -16,9 +16,9 @@ namespace EldaRia
         {
             Image = image ?? throw new ArgumentNullException(nameof(image));
 
-            Crown = new CrownShape("crown", System.Drawing.Color.Red, DrawnShapeStyle.BezierPolygon, isUnion: false, minPointsToDraw: 0);
-            Trunk = new TrunkShape("trunk", System.Drawing.Color.RoyalBlue, DrawnShapeStyle.Polygon, isUnion: false, minPointsToDraw: 0);
-            Level = new DrawnShape("level", System.Drawing.Color.FromArgb(255, 189, 38), DrawnShapeStyle.Line, isUnion: false, minPointsToDraw: 0);
+            Crown = new CrownShape(ShapeNames.Crown, System.Drawing.Color.Red, DrawnShapeStyle.BezierPolygon, isUnion: false, minPointsToDraw: 0);
+            Trunk = new TrunkShape(ShapeNames.Trunk, System.Drawing.Color.RoyalBlue, DrawnShapeStyle.Polygon, isUnion: false, minPointsToDraw: 0);
+            Level = new DrawnShape(ShapeNames.Level, System.Drawing.Color.FromArgb(255, 189, 38), DrawnShapeStyle.Line, isUnion: false, minPointsToDraw: 0);
 
             // The shape name "reference" differs from the JSON key "referenceLength" used in
             // LoadFrom and ToJson.
