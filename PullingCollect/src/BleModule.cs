@@ -9,19 +9,18 @@ namespace PullingCollect
     {
         public BleModule()
         {
+            // Completing adding ends the consuming loop in Run when the application exits.
+            RunOnAppExiting(() => buffer.CompleteAdding());
+
             // When startup fails, whatever started is stopped and no handler is attached, so Run
             // only waits until adding is completed.
             if (!BleReader.TryStart())
             {
                 BleReader.TryStop();
-                RunOnAppExiting(() => buffer.CompleteAdding());
                 return;
             }
             BleReader.BytesRead += (eventId, timestamp, buf) =>
                 buffer.TryAdd((eventId, buf.ToArray())); // clone
-
-            // Completing adding ends the consuming loop in Run when the application exits.
-            RunOnAppExiting(() => buffer.CompleteAdding());
         }
 
         private readonly BlockingCollection<(int, byte[])> buffer = new BlockingCollection<(int, byte[])>();
