@@ -252,8 +252,6 @@ namespace PullingCollect
 			}
 			catch {
 				// Ignore.
-				currentDb?.Dispose();
-				currentDb = null;
 			}
 			finally {
 				currentRecordingFile = null;
