@@ -160,6 +160,8 @@ namespace com.zennorio.serial
                     }
                 }
                 catch(TimeoutException) {}
+                // A port that fails to read (the device is gone) fails again at each pass, so the loop ends.
+                catch(System.IO.IOException) { running = false; }
                 catch(Exception)
                 {
                 }
