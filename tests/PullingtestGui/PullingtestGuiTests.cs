@@ -1,7 +1,12 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Windows.Forms;
+using com.zennorio.serial;
 using Pullingtest;
 using Xunit;
 using ZedGraph;
@@ -152,6 +157,35 @@ namespace Tests.PullingtestGui
             using (var s = File.Create(path))
                 new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(s, new System.Collections.ArrayList { 1 });
             Assert.Throws<SerializationException>(() => PullingtestDocument.Load(new PullingtestDocument(), path));
+        }
+
+        [Fact]
+        public void ReaderStopsWhenItsDeviceIsGone()
+        {
+            // "COM90" opens as a file of the current folder: a pseudo-terminal that goes away when its input has ended.
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName, cwd = Environment.CurrentDirectory;
+            var device = Process.Start(new ProcessStartInfo("sh", $"-c \"printf '12N 13N' | '{Path.Combine(Tests.PullingCollect.CollectorApp.DeviceDir, "serial-device.sh")}' '{dir}/COM90'\"") { UseShellExecute = false });
+            for (int i = 0; i < 50 && !File.Exists(Path.Combine(dir, "COM90")); i++) Thread.Sleep(100);
+            int frames = 0;
+            var reader = new SerialPortRegexReader(new Regex(@"(\d+)N")) { PortNumber = 90, ReadSerialData = (m, r) => frames++ };
+            try
+            {
+                Environment.CurrentDirectory = dir;
+                reader.Open();
+                device.WaitForExit(10000);
+                Thread.Sleep(500);
+                var process = Process.GetCurrentProcess();
+                var cpu = process.TotalProcessorTime;
+                Thread.Sleep(2000);
+                process.Refresh();
+                Assert.Equal(2, frames);
+                Assert.True((process.TotalProcessorTime - cpu).TotalSeconds < 1, "the reader spins on the dead port");
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+                reader.Close();
+            }
         }
     }
 }
