@@ -164,8 +164,9 @@ namespace Tests.PullingtestGui
         {
             // "COM90" opens as a file of the current folder: a pseudo-terminal that goes away when its input has ended.
             string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName, cwd = Environment.CurrentDirectory;
-            var device = Process.Start(new ProcessStartInfo("sh", $"-c \"printf '12N 13N' | '{Path.Combine(Tests.PullingCollect.CollectorApp.DeviceDir, "serial-device.sh")}' '{dir}/COM90'\"") { UseShellExecute = false });
-            for (int i = 0; i < 50 && !File.Exists(Path.Combine(dir, "COM90")); i++) Thread.Sleep(100);
+            string port = Path.Combine(dir, "COM90");
+            var device = Process.Start(new ProcessStartInfo("sh", $"-c \"printf '12N 13N' | '{Path.Combine(Tests.PullingCollect.CollectorApp.DeviceDir, "serial-device.sh")}' '{port}'\"") { UseShellExecute = false });
+            Tests.PullingCollect.CollectorApp.WaitUntil(() => File.Exists(port), 10, port);
             int frames = 0;
             var reader = new SerialPortRegexReader(new Regex(@"(\d+)N")) { PortNumber = 90, ReadSerialData = (m, r) => frames++ };
             try
